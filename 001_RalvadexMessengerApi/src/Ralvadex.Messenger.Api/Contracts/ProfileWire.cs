@@ -116,6 +116,28 @@ public sealed class DependentAccountsResponse
     public List<DependentWire>? Dependents { get; set; }
 }
 
+public sealed class DependentWire
+{
+    public long Uin { get; set; }
+    [JsonPropertyName("display_name")] public string? DisplayName { get; set; }
+    [JsonPropertyName("avatar_url")] public string? AvatarUrl { get; set; }
+
+    public DependentAccountDto ToDto() => new()
+    {
+        Uin = Uin,
+        DisplayName = DisplayName,
+        AvatarUrl = AvatarUrl
+    };
+}
+
+public sealed class PromoteDependentToIndependentBody
+{
+    public string Phone { get; set; } = "";
+    public string Code { get; set; } = "";
+    [JsonPropertyName("consent_personal_data")] public bool ConsentPersonalData { get; set; }
+    [JsonPropertyName("consent_offer")] public bool ConsentOffer { get; set; }
+}
+
 public sealed class CreateDependentAccountBody
 {
     public string Password { get; set; } = "";
@@ -146,6 +168,13 @@ public sealed class OutgoingFamilyInvitationWire
     public long Id { get; set; }
     [JsonPropertyName("contact_id")] public long? ContactId { get; set; }
     public FamilyInvitationPersonWire? Invitee { get; set; }
+}
+
+public sealed class FamilyInvitationPersonWire
+{
+    public long? Uin { get; set; }
+    [JsonPropertyName("display_name")] public string? DisplayName { get; set; }
+    [JsonPropertyName("avatar_url")] public string? AvatarUrl { get; set; }
 }
 
 public sealed class FamilyInviteBody
@@ -205,6 +234,10 @@ public sealed class UserPublicPreviewWire
     public string? AvatarUrl { get; set; }
 }
 
+public sealed class PublicUsernameCheckWire
+{
+}
+
 public sealed class MapsCatalogWire
 {
     [JsonPropertyName("style_url")] public string? StyleUrl { get; set; }
@@ -224,10 +257,35 @@ public sealed class VisibleLocationsWire
     public List<VisibleLocationWire>? Locations { get; set; }
 }
 
+public sealed class VisibleLocationWire
+{
+    public long Uin { get; set; }
+    [JsonPropertyName("display_name")] public string? DisplayName { get; set; }
+    [JsonPropertyName("avatar_url")] public string? AvatarUrl { get; set; }
+    public double Latitude { get; set; }
+    public double Longitude { get; set; }
+    [JsonPropertyName("accuracy_m")] public double? AccuracyM { get; set; }
+    public string? Mode { get; set; }
+    [JsonPropertyName("updated_at")] public string? UpdatedAt { get; set; }
+    [JsonPropertyName("expires_at")] public string? ExpiresAt { get; set; }
+    [JsonPropertyName("battery_level")] public int? BatteryLevel { get; set; }
+    [JsonPropertyName("is_current")] public bool? IsCurrent { get; set; }
+}
+
 public sealed class FamilyLocationSettingsWire
 {
     [JsonPropertyName("sharing_enabled")] public bool SharingEnabled { get; set; } = true;
     public List<FamilyLocationMemberWire>? Members { get; set; }
+}
+
+public sealed class FamilyLocationMemberWire
+{
+    public long Uin { get; set; }
+    [JsonPropertyName("display_name")] public string? DisplayName { get; set; }
+    [JsonPropertyName("avatar_url")] public string? AvatarUrl { get; set; }
+    [JsonPropertyName("can_see_my_location")] public bool CanSeeMyLocation { get; set; } = true;
+    [JsonPropertyName("shares_with_me")] public bool SharesWithMe { get; set; }
+    [JsonPropertyName("show_on_my_map")] public bool ShowOnMyMap { get; set; } = true;
 }
 
 public sealed class PutFamilyLocationSettingsBody
@@ -273,6 +331,16 @@ public sealed class FamilyCalendarSettingsWire
 {
     [JsonPropertyName("sharing_enabled")] public bool SharingEnabled { get; set; } = true;
     public List<FamilyCalendarMemberWire>? Members { get; set; }
+}
+
+public sealed class FamilyCalendarMemberWire
+{
+    public long Uin { get; set; }
+    [JsonPropertyName("display_name")] public string? DisplayName { get; set; }
+    [JsonPropertyName("avatar_url")] public string? AvatarUrl { get; set; }
+    [JsonPropertyName("can_see_my_events")] public bool CanSeeMyEvents { get; set; } = true;
+    [JsonPropertyName("shares_events_with_me")] public bool SharesEventsWithMe { get; set; }
+    [JsonPropertyName("show_on_my_calendar")] public bool ShowOnMyCalendar { get; set; } = true;
 }
 
 public sealed class PutFamilyCalendarSettingsBody

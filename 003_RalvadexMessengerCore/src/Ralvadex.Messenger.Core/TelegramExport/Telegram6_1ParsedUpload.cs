@@ -22,4 +22,6 @@ public enum TelegramSkipReason
     TooLarge,
     Empty,
     Other,
+    NotChannelPost,
+    UnsupportedFormat,
 }

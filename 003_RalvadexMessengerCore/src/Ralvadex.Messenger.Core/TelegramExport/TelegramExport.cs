@@ -1,20 +1,5 @@
 namespace Ralvadex.Messenger.Core.TelegramExport;
 
-public enum TelegramMediaKind
-{
-    Image,
-    Video
-}
-
-public enum TelegramSkipReason
-{
-    NotChannelPost,
-    Sticker,
-    UnsupportedFormat,
-    MissingFile,
-    EmptyBody
-}
-
 public sealed class TelegramExportException : Exception
 {
     public TelegramExportException(string message)
