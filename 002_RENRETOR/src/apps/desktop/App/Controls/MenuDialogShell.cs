@@ -31,7 +31,7 @@ public static class MenuDialogShell
     /// <summary>Оборачивает <paramref name="content"/> в корпус; возвращает хост: в нем body (содержимое),
     /// status (строка подтверждения) и кнопка «Закрыть»/«Применить».</summary>
     public static Host Attach(Window w, string title, string iconFileName, bool showSave,
-        string dismissLabel = "Закрыть", string saveLabel = "Применить", double width = 440)
+        string cancelLabel = "Закрыть", string saveLabel = "Применить", double width = 440)
     {
         MenuDialogSizing.Apply(w, width);
 
@@ -57,7 +57,7 @@ public static class MenuDialogShell
         footer.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         footer.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
-        var dismiss = GlassButton(dismissLabel, isPrimary: false);
+        var dismiss = GlassButton(cancelLabel, isPrimary: false);
         dismiss.Click += (_, _) => w.Close();
         Grid.SetColumn(dismiss, 1);
         footer.Children.Add(dismiss);
@@ -73,7 +73,7 @@ public static class MenuDialogShell
                 if (hostRef?.OnSaveAsync is not null)
                 {
                     try { await hostRef.OnSaveAsync(); }
-                    catch (Exception ex) { hostRef.SetStatus(ex.Message, error: true); }
+                    catch (Exception ex) { hostRef.SetStatus(ex.Message, isError: true); }
                 }
                 else hostRef?.OnSave?.Invoke();
             };
@@ -131,6 +131,12 @@ public static class MenuDialogShell
         host.Body.Children.Add(statusBlock);
     }
 
+    public static ComboBox DropDown(IEnumerable<string?> items) => new()
+    {
+        ItemsSource = items.ToList(), Padding = new Thickness(10, 8, 10, 8),
+        BorderBrush = Stroke, BorderThickness = new Thickness(1), Background = Brushes.White,
+    };
+
     public static TextBlock SectionTitle(string text, double top = 0) => new()
     {
         Text = text, FontWeight = FontWeights.Medium, FontSize = 13, Foreground = TextPrimary,
@@ -148,11 +154,11 @@ public static class MenuDialogShell
         Text = text, FontSize = 12, Foreground = TextMuted, Margin = new Thickness(0, top, 0, 4),
     };
 
-    public static TextBox FieldBox(bool multi = false) => new()
+    public static TextBox FieldBox(bool multiline = false) => new()
     {
-        Padding = new Thickness(10, 8, 10, 8), AcceptsReturn = multi,
-        TextWrapping = multi ? TextWrapping.Wrap : TextWrapping.NoWrap,
-        MinHeight = multi ? 88 : 0,
+        Padding = new Thickness(10, 8, 10, 8), AcceptsReturn = multiline,
+        TextWrapping = multiline ? TextWrapping.Wrap : TextWrapping.NoWrap,
+        MinHeight = multiline ? 88 : 0,
         BorderBrush = Stroke, BorderThickness = new Thickness(1), Background = Brushes.White,
     };
 
@@ -162,8 +168,16 @@ public static class MenuDialogShell
     };
 
     /// <summary>Стеклянная кнопка: primary (Strong) для главного действия, обычная (Panel) для второстепенного.</summary>
-    public static Button GlassButton(string text, bool isPrimary, double minWidth = 108)
-        => GlassButton(text, isPrimary, minWidth, 40);
+    public static Button GlassButton(string text, bool primary = false, double width = 108)
+        => GlassButton(text, primary, width, 40);
+
+    /// <summary>Кнопка необратимого действия (удаление): стеклянная, с текстом цвета ошибки.</summary>
+    public static Button DangerButton(string text)
+    {
+        var b = GlassButton(text);
+        b.Foreground = Brushes.IndianRed;
+        return b;
+    }
 
     /// <summary>Вариант с произвольным содержимым (например галочка в круге) и высотой;
     /// <c>height = null</c> — не фиксировать высоту (авто, не менее 40).</summary>
@@ -302,10 +316,12 @@ public static class MenuDialogShell
         /// <summary>Откладывает подмену содержимого окна через <c>MenuDialogSizing.DeferContent</c>.</summary>
         public IDisposable DeferContent() => MenuDialogSizing.DeferContent(Window);
 
-        public void SetStatus(string text, bool error = false)
+        public void AddBody(params UIElement[] elements) => MenuDialogShell.AddBody(this, elements);
+
+        public void SetStatus(string text, bool isError = false)
         {
             Status.Text = text ?? "";
-            Status.Foreground = error ? Brushes.IndianRed : TextMuted;
+            Status.Foreground = isError ? Brushes.IndianRed : TextMuted;
         }
     }
 }
