@@ -49,7 +49,7 @@ public sealed class ContactQrScannerWindow : Window
             Margin = new Thickness(16),
         };
 
-        _host = MenuDialogShell.Attach(this, "Наведите камеру на QR-код контакта", "QrCode.svg");
+        _host = MenuDialogShell.Attach(this, "Наведите камеру на QR-код контакта", "QrCode.svg", false);
         var camera = new Grid
         {
             Height = 280,
@@ -59,7 +59,7 @@ public sealed class ContactQrScannerWindow : Window
         camera.Children.Add(_preview);
         camera.Children.Add(_hint);
 
-        var fileBtn = MenuDialogShell.GlassButton("Выбрать из файла", primary: true, minWidth: 108);
+        var fileBtn = MenuDialogShell.GlassButton("Выбрать из файла", primary: true, width: 108);
         fileBtn.HorizontalAlignment = HorizontalAlignment.Stretch;
         fileBtn.Click += (_, _) => PickFromFile();
 

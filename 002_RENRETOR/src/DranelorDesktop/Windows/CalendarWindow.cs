@@ -36,7 +36,7 @@ public sealed class CalendarWindow : Window
                     if (lines.Count == 0)
                         host.SetStatus("Нет событий или API недоступен.");
                 }
-                catch (Exception ex) { host.SetStatus(ex.Message, error: true); }
+                catch (Exception ex) { host.SetStatus(ex.Message, isError: true); }
             }
         };
     }

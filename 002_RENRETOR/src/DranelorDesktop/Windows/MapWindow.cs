@@ -37,7 +37,7 @@ public sealed class MapWindow : Window
                     if (lines.Count == 0)
                         host.SetStatus("Нет точек или раздел недоступен.");
                 }
-                catch (Exception ex) { host.SetStatus(ex.Message, error: true); }
+                catch (Exception ex) { host.SetStatus(ex.Message, isError: true); }
             }
         };
     }

@@ -78,7 +78,7 @@ public sealed class SupportWindow : Window
                 form.Visibility = Visibility.Collapsed;
                 hub.Visibility = Visibility.Visible;
             }
-            catch (Exception ex) { host.SetStatus(ex.Message, error: true); }
+            catch (Exception ex) { host.SetStatus(ex.Message, isError: true); }
         };
 
         var actions = new DockPanel { Margin = new Thickness(0, 8, 0, 0) };

@@ -34,7 +34,7 @@ public sealed class TelegramImportWindow : Window
         _chat = chat;
         _folder = folder;
         _onImported = onImported;
-        _host = Attach(this, "Импорт из Telegram", "Megaphone.svg", onSave: false, primaryText: "Закрыть", secondaryText: "Применить", width: 480);
+        _host = Attach(this, "Импорт из Telegram", "Megaphone.svg", showSave: false, cancelLabel: "Закрыть", saveLabel: "Применить", width: 480);
 
         _status = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 13, Foreground = TextPrimary, Margin = new Thickness(0, 0, 0, 8) };
         _bar = new ProgressBar { Height = 8, Minimum = 0, Maximum = 1, Value = 0, Margin = new Thickness(0, 4, 0, 12) };
@@ -71,13 +71,13 @@ public sealed class TelegramImportWindow : Window
                 skipped;
             _runBtn.IsEnabled = _parsed.Posts.Count > 0;
             if (_parsed.Posts.Count == 0)
-                _host.SetStatus("Нет записей для импорта.", error: true);
+                _host.SetStatus("Нет записей для импорта.", isError: true);
         }
         catch (Exception ex)
         {
             _status.Text = ex.Message;
             _runBtn.IsEnabled = false;
-            _host.SetStatus(ex.Message, error: true);
+            _host.SetStatus(ex.Message, isError: true);
         }
     }
 
@@ -134,16 +134,16 @@ public sealed class TelegramImportWindow : Window
             ImportedOk = true;
             _status.Text = $"Готово: перенесено {imported} записей.\n" +
                            $"{_parsed.Skipped.Count} элементов пропущено (опросы, файлы и т.п.).";
-            _host.SetStatus("Импорт завершён.", error: false);
+            _host.SetStatus("Импорт завершён.", isError: false);
             try { await _onImported(); } catch { }
         }
         catch (OperationCanceledException)
         {
-            _host.SetStatus("Отменено. Если часть записей уже попала в канал — удалите канал и создайте заново.", error: true);
+            _host.SetStatus("Отменено. Если часть записей уже попала в канал — удалите канал и создайте заново.", isError: true);
         }
         catch (Exception ex)
         {
-            _host.SetStatus(ex.Message + (imported > 0 ? " Канал уже не пустой — удалите его и создайте заново, затем повторите импорт." : ""), error: true);
+            _host.SetStatus(ex.Message + (imported > 0 ? " Канал уже не пустой — удалите его и создайте заново, затем повторите импорт." : ""), isError: true);
         }
         finally
         {

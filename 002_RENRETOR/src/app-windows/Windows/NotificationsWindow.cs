@@ -26,7 +26,7 @@ public sealed class NotificationsWindow : Window
 
         UIElement CycleRow(TextBlock label, Action cycle)
         {
-            var cyc = MenuDialogShell.GlassButton("⇄", minWidth: 44);
+            var cyc = MenuDialogShell.GlassButton("⇄", width: 44);
             cyc.Click += (_, _) => { cycle(); s.Save(); Refresh(); };
             var dock = new DockPanel { Margin = new Thickness(0, 6, 0, 6) };
             DockPanel.SetDock(cyc, Dock.Right);

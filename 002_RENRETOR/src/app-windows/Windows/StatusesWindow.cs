@@ -81,8 +81,8 @@ public sealed class StatusesWindow : Window
             }
         };
 
-        var clearBtn = MenuDialogShell.GlassButton("Удалить статус", minWidth: 108);
-        var saveBtn = MenuDialogShell.GlassButton("Сохранить", primary: true, minWidth: 108);
+        var clearBtn = MenuDialogShell.GlassButton("Удалить статус", width: 108);
+        var saveBtn = MenuDialogShell.GlassButton("Сохранить", primary: true, width: 108);
 
         var actions = new DockPanel { Margin = new Thickness(0, 8, 0, 0) };
         DockPanel.SetDock(saveBtn, Dock.Right);

@@ -55,7 +55,7 @@ public sealed class FamilyWindow : Window
             showSave: true,
             cancelLabel: "Закрыть",
             saveLabel: "К подпискам",
-            contentWidth: 460);
+            width: 460);
         if (_host.SaveButton != null)
             _host.SaveButton.Visibility = Visibility.Collapsed;
         _host.OnSave = OpenSubscriptionsInBrowser;
@@ -335,13 +335,13 @@ public sealed class FamilyWindow : Window
 
             if (CanManage)
             {
-                var addBtn = MenuDialogShell.GlassButton("Добавить контакт в семью", contentWidth: 108);
+                var addBtn = MenuDialogShell.GlassButton("Добавить контакт в семью", width: 108);
                 addBtn.Margin = new Thickness(0, 10, 0, 0);
                 addBtn.HorizontalAlignment = HorizontalAlignment.Stretch;
                 addBtn.Click += (_, _) => OpenAddContactDialog(dependentUins, pendingIds);
                 _contentHost.Children.Add(addBtn);
 
-                var createBtn = MenuDialogShell.GlassButton("Создать зависимый аккаунт", contentWidth: 108);
+                var createBtn = MenuDialogShell.GlassButton("Создать зависимый аккаунт", width: 108);
                 createBtn.Margin = new Thickness(0, 8, 0, 0);
                 createBtn.HorizontalAlignment = HorizontalAlignment.Stretch;
                 createBtn.Click += (_, _) => OpenCreateDependentDialog();
@@ -386,7 +386,7 @@ public sealed class FamilyWindow : Window
                 Foreground = MenuDialogShell.TextPrimary,
                 Margin = new Thickness(0, 0, 0, 12)
             });
-            var payBtn = MenuDialogShell.GlassButton("К подпискам", save: true, contentWidth: 108);
+            var payBtn = MenuDialogShell.GlassButton("К подпискам", primary: true, width: 108);
             payBtn.HorizontalAlignment = HorizontalAlignment.Center;
             payBtn.Click += (_, _) => OpenSubscriptionsInBrowser();
             overlayStack.Children.Add(payBtn);
@@ -704,7 +704,7 @@ public sealed class FamilyWindow : Window
             Margin = new Thickness(0, 0, 0, 8)
         };
 
-        var passBtn = MenuDialogShell.GlassButton("Задать пароль", contentWidth: 108);
+        var passBtn = MenuDialogShell.GlassButton("Задать пароль", width: 108);
         passBtn.Margin = new Thickness(0, 8, 0, 0);
         passBtn.Click += (_, _) =>
         {
@@ -712,7 +712,7 @@ public sealed class FamilyWindow : Window
             OpenSetPasswordDialog(dep);
         };
 
-        var promoteBtn = MenuDialogShell.GlassButton("Сделать независимым", save: true, contentWidth: 108);
+        var promoteBtn = MenuDialogShell.GlassButton("Сделать независимым", primary: true, width: 108);
         promoteBtn.Margin = new Thickness(0, 8, 0, 0);
         promoteBtn.Click += (_, _) =>
         {
@@ -800,7 +800,7 @@ public sealed class FamilyWindow : Window
             WindowStartupLocation = WindowStartupLocation.CenterOwner
         };
         var host = MenuDialogShell.Attach(dlg, "Сделать независимым", "Family.svg", showSave: true,
-            cancelLabel: "Отмена", saveLabel: "Получить код", contentWidth: 420);
+            cancelLabel: "Отмена", saveLabel: "Получить код", width: 420);
 
         var phone = MenuDialogShell.FieldBox(multiline: false);
         phone.Text = "+7";
@@ -811,7 +811,7 @@ public sealed class FamilyWindow : Window
 
         var consentPd = MenuDialogShell.Toggle("Согласие на обработку персональных данных");
         var consentOffer = MenuDialogShell.Toggle("Согласие с офертой");
-        var smsBtn = MenuDialogShell.GlassButton("Отправить SMS-код", contentWidth: 108);
+        var smsBtn = MenuDialogShell.GlassButton("Отправить SMS-код", width: 108);
         smsBtn.Margin = new Thickness(0, 8, 0, 0);
         smsBtn.Visibility = Visibility.Collapsed;
         smsBtn.Click += async (_, _) =>

@@ -119,7 +119,7 @@ public static class AppUpdateUi
             window,
             title,
             "Information.svg",
-            isTitleBarIcon: true,
+            showSave: true,
             offer.ForceUpdate ? "Выход" : "Позже",
             "Скачать и установить",
             440);

@@ -55,7 +55,7 @@ public sealed class ProfileWindow : Window
     {
         _api = api;
         _openSecurity = openSecurity;
-        _host = MenuDialogShell.Attach(this, "Мой профиль", "CRMServices.svg", fixedHeader: true, cancelText: "Отмена", confirmText: "Сохранить", width: 480);
+        _host = MenuDialogShell.Attach(this, "Мой профиль", "CRMServices.svg", showSave: true, cancelLabel: "Отмена", saveLabel: "Сохранить", width: 480);
         _avatar = new CachedRemoteImage { Width = 92, Height = 92, CornerRadius = new CornerRadius(46) };
         _historyRow = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
         _previewName = new TextBlock { FontSize = 18, FontWeight = FontWeights.Medium, TextWrapping = TextWrapping.Wrap, Foreground = MenuDialogShell.TextPrimary };

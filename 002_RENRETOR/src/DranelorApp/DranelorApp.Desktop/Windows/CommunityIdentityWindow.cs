@@ -41,7 +41,7 @@ internal sealed class CommunityIdentityWindow : Window
         _host = MenuDialogShell.Attach(this,
             isChannel ? "Мой профиль в канале" : "Мой профиль в группе",
             isChannel ? "Megaphone.svg" : "AddGroup.svg",
-            showHeader: true, cancelText: "Отмена", saveText: "Сохранить", width: 440);
+            showSave: true, cancelLabel: "Отмена", saveLabel: "Сохранить", width: 440);
         _host.OnSaveAsync = SaveAsync;
 
         // Текущий предпросмотр (новый файл либо URL из истории/профиля), скрыт, когда показывать нечего.

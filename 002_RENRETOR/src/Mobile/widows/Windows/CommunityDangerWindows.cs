@@ -18,7 +18,7 @@ internal sealed class CommunityInviteWindow : Window
             this,
             channel ? "Пригласить в канал" : "Пригласить",
             channel ? "Megaphone.svg" : "AddGroup.svg",
-            showCancel: true,
+            showSave: true,
             cancelLabel: "Отмена",
             saveLabel: "Пригласить");
 
@@ -71,7 +71,7 @@ internal sealed class CommunityOwnerExitWindow : Window
             this,
             "Выйти как владелец",
             chat.IsChannel == true ? "Megaphone.svg" : "AddGroup.svg",
-            showCancel: false,
+            showSave: false,
             cancelLabel: "Отмена",
             saveLabel: "Применить",
             440);

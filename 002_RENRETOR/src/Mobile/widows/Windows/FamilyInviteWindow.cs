@@ -23,7 +23,7 @@ public sealed class FamilyInviteWindow : Window
             this,
             "Пригласить в семью",
             "Family.svg",
-            showCancel: false,
+            showSave: false,
             cancelLabel: "Закрыть");
         var list = new StackPanel();
         if (contacts.Count == 0)

@@ -226,14 +226,14 @@ public sealed class MyPageWindow : Window
             var p = await _api.GetProfileAsync();
             if (p == null)
             {
-                _host.SetStatus("Не удалось загрузить профиль", error: true);
+                _host.SetStatus("Не удалось загрузить профиль", isError: true);
                 return;
             }
             _profile = p;
             ApplyProfile(p);
             _host.SetStatus("");
         }
-        catch (Exception ex) { _host.SetStatus(ex.Message, error: true); }
+        catch (Exception ex) { _host.SetStatus(ex.Message, isError: true); }
     }
 
     private void ApplyProfile(ProfileDto p)
@@ -371,7 +371,7 @@ public sealed class MyPageWindow : Window
             _host.SetStatus("Сохранено в галерею");
             return true;
         }
-        _host.SetStatus("Не удалось сохранить", error: true);
+        _host.SetStatus("Не удалось сохранить", isError: true);
         return false;
     }
 
@@ -382,7 +382,7 @@ public sealed class MyPageWindow : Window
         var remaining = _photosLimit - _photos.Count;
         if (remaining <= 0)
         {
-            _host.SetStatus($"Достигнут лимит фотоальбома ({_photosLimit})", error: true);
+            _host.SetStatus($"Достигнут лимит фотоальбома ({_photosLimit})", isError: true);
             return;
         }
 
@@ -420,7 +420,7 @@ public sealed class MyPageWindow : Window
         }
         catch (Exception ex)
         {
-            _host.SetStatus(ex.Message, error: true);
+            _host.SetStatus(ex.Message, isError: true);
         }
         finally
         {
@@ -453,7 +453,7 @@ public sealed class MyPageWindow : Window
         }
         catch (Exception ex)
         {
-            _host.SetStatus(ex.Message, error: true);
+            _host.SetStatus(ex.Message, isError: true);
         }
         finally
         {
