@@ -151,7 +151,7 @@ namespace Ralvadex.Messenger.Core.Chat {
                     : n;
             var host = Cut( Cut( rest, '#' ), '?' );
             var slash = host.IndexOf( '/' );
-            var hostPart = (slash >= 0 ? host[..slash] : host).Trim().TrimEnd( '.' );
+            var hostPart = Regex.Replace( (slash >= 0 ? host[..slash] : host).Trim(), @":\d{2,5}$", "" ).TrimEnd( '.' );
             return hostPart.Length == 0 ? null : hostPart;
         }
 
