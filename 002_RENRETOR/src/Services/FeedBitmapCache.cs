@@ -52,7 +52,7 @@ public static class FeedBitmapCache
         return resolved + "|" + decodeWidth.ToString(CultureInfo.InvariantCulture);
     }
 
-    static BitmapSource? Decode(string path, int decodeWidth)
+    internal static BitmapSource? Decode(string path, int decodeWidth)
     {
         try
         {

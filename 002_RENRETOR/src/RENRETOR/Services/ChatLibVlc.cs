@@ -2,6 +2,7 @@ using System.IO;
 using LibVLCSharp.Shared;
 
 namespace Ralvadex.Messenger.App.Services;
+using Core = LibVLCSharp.Shared.Core; // LibVLC's Core, not the namespace Ralvadex.Messenger.Core
 
 internal static class ChatLibVlc
 {

@@ -165,7 +165,7 @@ public sealed class WebpSmileClip
         catch { return null; }
     }
 
-    private static BitmapSource CopyFrame(SKBitmap bitmap)
+    internal static BitmapSource CopyFrame(SKBitmap bitmap)
     {
         var stride = bitmap.RowBytes;
         var pixels = new byte[stride * bitmap.Height];
