@@ -6,7 +6,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Microsoft.Extensions.DependencyInjection;
 using Ralvadex.Messenger.App.Services;
-using Ralvadex.Messenger.App.Services.DranelorEntityCards;
+using static Ralvadex.Messenger.App.Services.DranelorEntityCards;
 using Ralvadex.Messenger.App.Windows;
 using Ralvadex.Messenger.Core.Channel;
 using Ralvadex.Messenger.Core.Chat;
