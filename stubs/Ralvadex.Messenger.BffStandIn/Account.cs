@@ -5,7 +5,7 @@ using System.Text.Json.Nodes;
 
 namespace Ralvadex.Messenger.BffStandIn;
 
-public static partial class BffStandIn
+public static partial class StandInServer
 {
     private static void MapAccount(WebApplication app, Store store)
     {

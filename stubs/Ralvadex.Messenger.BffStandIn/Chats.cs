@@ -7,7 +7,7 @@ using Ralvadex.Messenger.Core.Models;
 
 namespace Ralvadex.Messenger.BffStandIn;
 
-public static partial class BffStandIn
+public static partial class StandInServer
 {
     private static IResult InChat(Store store, HttpContext ctx, long id, Func<Chat, Account, IResult> then)
     {
@@ -81,8 +81,8 @@ public static partial class BffStandIn
             return Ok(store.View(chat, me.Uin, Base(ctx)));
         }
 
-        app.MapPost("/bff/api/chats/group", (HttpContext ctx) => Create(ctx, false));
-        app.MapPost("/bff/api/chats/channel", (HttpContext ctx) => Create(ctx, true));
+        app.MapPost("/bff/api/chats/group", async (HttpContext ctx) => await Create(ctx, false));
+        app.MapPost("/bff/api/chats/channel", async (HttpContext ctx) => await Create(ctx, true));
 
         async Task<IResult> Update(HttpContext ctx, long id)
         {

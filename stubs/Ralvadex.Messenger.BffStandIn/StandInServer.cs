@@ -7,7 +7,7 @@ using System.Threading.Channels;
 
 namespace Ralvadex.Messenger.BffStandIn;
 
-public static partial class BffStandIn
+public static partial class StandInServer
 {
     // A blank 1×1 PNG: the placeholder for smiles, whose art is not here.
     private static readonly byte[] BlankPng = Convert.FromBase64String(
@@ -126,8 +126,8 @@ public static partial class BffStandIn
             return Ok();
         }
 
-        app.MapPost("/bff/auth/request-code", RequestCode);
-        app.MapPost("/api/auth/request-sms-code", RequestCode);
+        app.MapPost("/bff/auth/request-code", async (HttpContext ctx) => await RequestCode(ctx));
+        app.MapPost("/api/auth/request-sms-code", async (HttpContext ctx) => await RequestCode(ctx));
 
         app.MapPost("/bff/auth/verify-code", async (HttpContext ctx) =>
         {

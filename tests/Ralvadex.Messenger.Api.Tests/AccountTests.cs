@@ -1,0 +1,73 @@
+using Ralvadex.Messenger.Api.Contracts;
+
+namespace Ralvadex.Messenger.Api.Tests;
+
+[Collection("stand-in")]
+public sealed class AccountTests(StandInFixture standIn)
+{
+    [Fact]
+    public async Task ContactIsAddedUpdatedAndDeleted()
+    {
+        var (api, _) = await standIn.Boris();
+
+        await api.AddContactAsync(100001, alias: "Аня");
+        var added = (await api.GetContactsAsync()).Single(c => c.ContactUin == 100001);
+        Assert.Equal(("Аня", "Анна Образцова"), (added.Alias, added.DisplayName));
+
+        await api.UpdateContactAsync(added.Id, "Анна", "Работа", note: "коллега");
+        var updated = (await api.GetContactsAsync()).Single(c => c.Id == added.Id);
+        Assert.Equal(("Анна", "Работа", "коллега"), (updated.Alias, updated.GroupName, updated.Note));
+
+        await api.UpdateContactAsync(added.Id, null, null, clearGroup: true);
+        Assert.Null((await api.GetContactsAsync()).Single(c => c.Id == added.Id).GroupName);
+
+        await api.DeleteContactAsync(added.Id, keepHistory: false);
+        Assert.DoesNotContain(await api.GetContactsAsync(), c => c.Id == added.Id);
+    }
+
+    [Fact]
+    public async Task ProfileUpdateIsReadBack()
+    {
+        var (api, _) = await standIn.Boris();
+
+        await api.UpdateProfileAsync(new Dictionary<string, object?> { ["city"] = "Казань", ["messenger_status_text"] = "на связи" });
+
+        var profile = await api.GetProfileAsync();
+        Assert.Equal(("Казань", "на связи"), (profile!.City, profile.MessengerStatusText));
+        Assert.Equal("Казань", (await api.GetMeAsync())!.City);
+    }
+
+    [Fact]
+    public async Task FamilyCalendarEventIsCreatedUpdatedAndDeleted()
+    {
+        var (api, _) = await standIn.SignedIn();
+
+        var created = await api.CreateFamilyCalendarEventAsync(new PutFamilyCalendarEventBody { Title = "Врач", EventDate = "2026-05-01", EventTime = "10:00" });
+        Assert.True(created!.Id > 0);
+        Assert.True(created.CanEdit);
+
+        var updated = await api.UpdateFamilyCalendarEventAsync(created.Id, new PutFamilyCalendarEventBody { Title = "Стоматолог", EventDate = "2026-05-02" });
+        Assert.Equal(("Стоматолог", "2026-05-02"), (updated!.Title, updated.EventDate));
+        Assert.Contains(await api.GetFamilyCalendarEventsAsync("2026-05-01", "2026-05-31"), e => e.Id == created.Id && e.Title == "Стоматолог");
+
+        await api.DeleteFamilyCalendarEventAsync(created.Id);
+        Assert.DoesNotContain(await api.GetFamilyCalendarEventsAsync("2026-05-01", "2026-05-31"), e => e.Id == created.Id);
+    }
+
+    [Fact]
+    public async Task FamilyLocationSettingsPutAreGotBack()
+    {
+        var (api, _) = await standIn.SignedIn();
+
+        await api.PutFamilyLocationSettingsAsync(new PutFamilyLocationSettingsBody
+        {
+            SharingEnabled = false,
+            Members = [new PutFamilyLocationMemberBody { Uin = StandInFixture.BorisUin, CanSeeMyLocation = false, ShowOnMyMap = true }],
+        });
+
+        var settings = await api.GetFamilyLocationSettingsAsync();
+        Assert.False(settings.SharingEnabled);
+        var member = Assert.Single(settings.Members);
+        Assert.Equal((StandInFixture.BorisUin, false, true), (member.Uin, member.CanSeeMyLocation, member.ShowOnMyMap));
+    }
+}
