@@ -59,7 +59,7 @@ public static partial class StandInServer
             var me = Me(ctx);
             if (store.Find((await Body(ctx)).Long("uin")) is not { } other)
                 return Error(404, "Пользователь не найден");
-            var chat = store.Chats.FirstOrDefault(c => c.IsPrivate && c.Members.ContainsKey(me.Uin) && c.Members.ContainsKey(other.Uin));
+            var chat = store.Chats.FirstOrDefault(c => c.IsPrivate && c.Members.Keys.ToHashSet().SetEquals([me.Uin, other.Uin]));
             if (chat is null)
             {
                 chat = new Chat { Id = store.NextId(), IsPrivate = true, CreatedBy = me.Uin };
@@ -70,7 +70,8 @@ public static partial class StandInServer
             return Ok(new { ChatId = chat.Id, chat.Id });
         });
 
-        async Task<IResult> Create(HttpContext ctx, bool channel)
+        // A Func, not a RequestDelegate, so that the answer is written.
+        Func<HttpContext, Task<IResult>> Create(bool channel) => async ctx =>
         {
             var me = Me(ctx);
             var chat = new Chat { Id = store.NextId(), IsChannel = channel, CreatedBy = me.Uin };
@@ -79,10 +80,10 @@ public static partial class StandInServer
             chat.AvatarUrl = (await Upload(store, ctx, "avatar"))?.Url;
             store.Chats.Add(chat);
             return Ok(store.View(chat, me.Uin, Base(ctx)));
-        }
+        };
 
-        app.MapPost("/bff/api/chats/group", async (HttpContext ctx) => await Create(ctx, false));
-        app.MapPost("/bff/api/chats/channel", async (HttpContext ctx) => await Create(ctx, true));
+        app.MapPost("/bff/api/chats/group", Create(false));
+        app.MapPost("/bff/api/chats/channel", Create(true));
 
         async Task<IResult> Update(HttpContext ctx, long id)
         {

@@ -117,17 +117,18 @@ public static partial class StandInServer
             return Ok(store.SignIn(account, b.Str("device_id")));
         });
 
-        async Task<IResult> RequestCode(HttpContext ctx)
+        // A Func, not a RequestDelegate, so that the answer is written.
+        Func<HttpContext, Task<IResult>> requestCode = async ctx =>
         {
             var phone = Store.Phone((await Body(ctx)).Str("phone"));
             if (phone is null)
                 return Error(422, "Некорректный номер телефона");
             store.SendCode(phone);
             return Ok();
-        }
+        };
 
-        app.MapPost("/bff/auth/request-code", async (HttpContext ctx) => await RequestCode(ctx));
-        app.MapPost("/api/auth/request-sms-code", async (HttpContext ctx) => await RequestCode(ctx));
+        app.MapPost("/bff/auth/request-code", requestCode);
+        app.MapPost("/api/auth/request-sms-code", requestCode);
 
         app.MapPost("/bff/auth/verify-code", async (HttpContext ctx) =>
         {

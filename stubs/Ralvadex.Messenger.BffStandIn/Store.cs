@@ -164,7 +164,7 @@ public sealed class Store
     public readonly Dictionary<string, List<JsonObject>> Items = new();
     public readonly List<(long Uin, Channel<string> Events)> Streams = new();
     public readonly List<SystemMessageDto> SystemMessages = new();
-    private long _nextId = 1000;
+    private long _nextId = 1000, _nextUin = 100000;
 
     public Store(IConfiguration settings) => Settings = settings;
 
@@ -190,7 +190,7 @@ public sealed class Store
 
     public Account AddAccount(string? phone, string password, string name)
     {
-        var account = new Account { Uin = 100001 + Accounts.Count, Phone = phone, Password = password, DisplayName = name };
+        var account = new Account { Uin = ++_nextUin, Phone = phone, Password = password, DisplayName = name };
         Accounts.Add(account);
         return account;
     }
