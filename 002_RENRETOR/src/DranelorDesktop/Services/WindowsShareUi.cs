@@ -20,7 +20,7 @@ internal static class WindowsShareUi
     private static readonly Guid DataTransferManagerIid = new("a5caee9b-8708-49d1-8d36-67d25a8da00c");
 
     /// <param name="owner">Main shell window that owns the share UI.</param>
-    public static bool Show(Window owner, string? text, BitmapSource? image)
+    public static bool Show(Window owner, string? text, BitmapSource? image = null)
     {
         string? tmpPng = null;
         try
@@ -61,7 +61,7 @@ internal static class WindowsShareUi
                     dataObject.SetImage(image);
                 }
 
-                Clipboard.SetDataObject(dataObject, true);
+                System.Windows.Clipboard.SetDataObject(dataObject, true);
             }
             catch
             {

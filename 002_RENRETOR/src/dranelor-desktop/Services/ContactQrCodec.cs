@@ -82,4 +82,12 @@ public static class ContactQrCodec
         }
         catch { return null; }
     }
+
+    public static void SavePng(BitmapSource image, string path)
+    {
+        var encoder = new PngBitmapEncoder();
+        encoder.Frames.Add(BitmapFrame.Create(image));
+        using var stream = File.Create(path);
+        encoder.Save(stream);
+    }
 }
