@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Windows;
 using Ralvadex.Messenger.Api;
+using Ralvadex.Messenger.Api.Contracts;
 
 namespace Ralvadex.Messenger.App.Windows;
 
@@ -20,7 +21,11 @@ public sealed class CreateCommunityWindow : Window
         descr.MinHeight = 64;
         host.OnSaveAsync = async () =>
         {
-            await api.CreateGroupAsync(name.Text.Trim(), Array.Empty<long>(), channel);
+            await api.CreateCommunityAsync(new CommunityWriteRequest
+            {
+                Name = name.Text.Trim(), Type = "private", Channel = channel,
+                ShortDescription = channel ? descr.Text.Trim() : null,
+            });
             await onCreated();
             Close();
         };

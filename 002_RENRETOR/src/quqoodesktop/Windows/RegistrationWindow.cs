@@ -6,6 +6,7 @@ using System.Windows.Media.Effects;
 using Ralvadex.Messenger.Api;
 using Ralvadex.Messenger.Api.Contracts;
 using Ralvadex.Messenger.Core;
+using Ralvadex.Messenger.App.Services;
 using Ralvadex.Messenger.App.Themes;
 using Ralvadex.Messenger.App.ViewModels;
 
@@ -126,10 +127,10 @@ public sealed class RegistrationWindow : Window
                 _root.Children.Add(GlassInput("Телефон +7…", _phone, v => _phone = v));
                 _root.Children.Add(CheckRow(
                     "Я ознакомился и согласен с Политикой обработки персональных данных",
-                    _agreePd, v => _agreePd = v));
+                    _agreePd, v => { _agreePd = v; Render(); }));
                 _root.Children.Add(CheckRow(
                     "Я ознакомился и принимаю Пользовательское соглашение",
-                    _agreeOffer, v => _agreeOffer = v));
+                    _agreeOffer, v => { _agreeOffer = v; Render(); }));
                 _root.Children.Add(GreenButton(_busy ? "Отправка..." : "Получить код", !_busy && _agreePd && _agreeOffer, async () =>
                 {
                     var formatted = AuthPhone.NormalizeRuPhone(_phone);

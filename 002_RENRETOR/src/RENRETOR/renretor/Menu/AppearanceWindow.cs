@@ -19,12 +19,15 @@ public sealed class AppearanceWindow : Window
     private bool _showStatus;
     private bool _autoPreview;
     private double _fontScale;
+    private WindowLayoutMode _layoutMode;
     private readonly string _baselinePaletteId;
     private readonly string _baselineBackgroundKey;
     private bool _applied;
 
     private Border? _statusRadio;
     private Border? _messageRadio;
+    private Border? _singleRadio;
+    private Border? _multiRadio;
     private Border? _avRound;
     private Border? _avSquare;
     private Border? _avFade;
@@ -56,6 +59,7 @@ public sealed class AppearanceWindow : Window
         _showStatus = s.ContactListShowStatus;
         _autoPreview = s.AutoOpenPreviewOnUnread;
         _fontScale = s.FontScale;
+        _layoutMode = s.LayoutMode;
 
         var root = new DockPanel { Margin = new Thickness(16) };
 
@@ -88,6 +92,7 @@ public sealed class AppearanceWindow : Window
             _applied = true;
             DialogResult = true;
             Close();
+            sc.SetLayoutMode(_layoutMode);
         };
         actions.Children.Add(cancelBtn);
         actions.Children.Add(applyBtn);
@@ -96,6 +101,9 @@ public sealed class AppearanceWindow : Window
         var body = new StackPanel();
         body.Children.Add(SectionTitle("Цвет и фон приложения"));
         body.Children.Add(BuildColorAndBackgroundRow());
+
+        body.Children.Add(SectionTitle("Шаблон окон", 12));
+        body.Children.Add(BuildLayoutModeRadios());
 
         body.Children.Add(SectionTitle("Под именем в списке", 12));
         body.Children.Add(BuildSubtitleModeRadios());
@@ -193,7 +201,27 @@ public sealed class AppearanceWindow : Window
                 RefreshSubtitleRadios();
                 RebuildCardPreviews();
             });
+        return RadioGroup(_statusRadio, _messageRadio);
+    }
 
+    private UIElement BuildLayoutModeRadios()
+    {
+        _singleRadio = IosRadioRow("Однооконный: список и чат в одном окне", _layoutMode == WindowLayoutMode.Single,
+            isFirst: true, isLast: false, onSelect: () => SelectLayoutMode(WindowLayoutMode.Single));
+        _multiRadio = IosRadioRow("Многооконный: список контактов и отдельные окна чатов", _layoutMode == WindowLayoutMode.Multi,
+            isFirst: false, isLast: true, onSelect: () => SelectLayoutMode(WindowLayoutMode.Multi));
+        return RadioGroup(_singleRadio, _multiRadio);
+    }
+
+    private void SelectLayoutMode(WindowLayoutMode mode)
+    {
+        _layoutMode = mode;
+        ApplyIosRadioVisual(_singleRadio, mode == WindowLayoutMode.Single);
+        ApplyIosRadioVisual(_multiRadio, mode == WindowLayoutMode.Multi);
+    }
+
+    private static Border RadioGroup(Border first, Border second)
+    {
         var group = new Border
         {
             CornerRadius = new CornerRadius(10),
@@ -204,8 +232,8 @@ public sealed class AppearanceWindow : Window
             ClipToBounds = true
         };
         var stack = new StackPanel();
-        stack.Children.Add(_statusRadio);
-        stack.Children.Add(_messageRadio);
+        stack.Children.Add(first);
+        stack.Children.Add(second);
         group.Child = stack;
         RoundedClip.Attach(group, 10);
         return group;

@@ -6,6 +6,7 @@ using System.Windows.Media;
 using System.Windows.Media.Effects;
 using Ralvadex.Messenger.Api;
 using Ralvadex.Messenger.Api.Contracts;
+using Ralvadex.Messenger.App.Services;
 using Ralvadex.Messenger.App.Themes;
 using Ralvadex.Messenger.App.ViewModels;
 
