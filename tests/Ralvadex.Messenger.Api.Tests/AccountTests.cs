@@ -38,6 +38,23 @@ public sealed class AccountTests(StandInFixture standIn)
     }
 
     [Fact]
+    public async Task AnEarlierAvatarFromTheHistoryIsAppliedAndDeleted()
+    {
+        var (api, _) = await standIn.Boris();
+        var file = Path.Combine(standIn.NewFolder(), "avatar.png");
+        await File.WriteAllBytesAsync(file, [0x89, 0x50, 0x4E, 0x47]);
+        await api.UploadProfileAvatarAsync(file);
+        await api.UploadProfileAvatarAsync(file);
+
+        var earlier = (await api.GetProfileAvatarHistoryAsync())[^1];
+        await api.ApplyProfileAvatarHistoryAsync(earlier.Filename);
+        Assert.Equal(earlier.AvatarUrl, (await api.GetProfileAsync())!.AvatarUrl);
+
+        await api.DeleteProfileAvatarHistoryAsync(earlier.Filename);
+        Assert.DoesNotContain(await api.GetProfileAvatarHistoryAsync(), h => h.Filename == earlier.Filename);
+    }
+
+    [Fact]
     public async Task FamilyCalendarEventIsCreatedUpdatedAndDeleted()
     {
         var (api, _) = await standIn.SignedIn();
