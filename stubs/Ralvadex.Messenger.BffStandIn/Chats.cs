@@ -205,6 +205,37 @@ public static partial class StandInServer
 
         app.MapPost("/bff/api/chats/{id:long}/telegram-import/start", (HttpContext ctx, long id) =>
             InChat(store, ctx, id, (_, _) => Ok(new { ImportId = Guid.NewGuid().ToString("N"), Accepted = true })));
+
+        // Imported posts land in the channel under their own dates, without events; the client reloads after finish.
+        app.MapPost("/bff/api/chats/{id:long}/telegram-import/posts", async (HttpContext ctx, long id) =>
+        {
+            var posts = ((await Body(ctx))["posts"] as JsonArray ?? []).OfType<JsonObject>().ToList();
+            return InChat(store, ctx, id, (chat, me) =>
+            {
+                foreach (var p in posts)
+                {
+                    var m = new Msg
+                    {
+                        Id = store.NextId(), ChatId = chat.Id, Sender = me.Uin, AsChannel = chat.IsChannel,
+                        Type = p.Str("message_type") ?? "text", Body = p.Str("body"), ClientId = p.Str("client_message_id"),
+                        Caption = p.Str("attachment_caption"), CreatedAt = p.Str("created_at") ?? Store.Now(),
+                    };
+                    AttachRefs(m, p);
+                    chat.Messages.Add(m);
+                }
+                return Ok(new { Imported = posts.Count });
+            });
+        });
+
+        app.MapPost("/bff/api/chats/{id:long}/telegram-import/finish", (HttpContext ctx, long id) =>
+            InChat(store, ctx, id, (_, _) => Ok()));
+    }
+
+    private static void AttachRefs(Msg m, JsonObject body)
+    {
+        foreach (var r in (body["attachment_refs"] as JsonArray ?? []).OfType<JsonObject>())
+            if (r.Long("media_file_id") is { } mediaId)
+                m.Attachments.Add((mediaId, r.Str("kind") ?? "image", (int)(r.Long("position") ?? m.Attachments.Count)));
     }
 
     private static void MapMessages(WebApplication app, Store store)
@@ -263,9 +294,7 @@ public static partial class StandInServer
                     AsChannel = chat.IsChannel,
                     ChannelPost = b["channel_post"]?.Deserialize<ChannelPostDto>(Store.Json),
                 };
-                foreach (var r in (b["attachment_refs"] as JsonArray ?? []).OfType<JsonObject>())
-                    if (r.Long("media_file_id") is { } mediaId)
-                        m.Attachments.Add((mediaId, r.Str("kind") ?? "image", (int)(r.Long("position") ?? m.Attachments.Count)));
+                AttachRefs(m, b);
                 if (m.Attachments.Count == 0 && b.Long("media_id") is { } single && store.Media.TryGetValue(single, out var media))
                     m.Attachments.Add((single, media.Kind, 0));
                 if (m.Attachments.Count == 0 && store.Chats.SelectMany(c => c.Messages)

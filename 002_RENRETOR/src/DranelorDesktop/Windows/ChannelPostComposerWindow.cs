@@ -743,7 +743,7 @@ public sealed class ChannelPostComposerWindow : Window
             MediaId = audio.MediaId,
             WaveReveal = audio.WaveReveal,
             Preparing = string.IsNullOrEmpty(audio.UploadError) && audio.MediaId is not > 0
-        }, localPath: audio.Path);
+        }, null, localPath: audio.Path);
         if (track)
             _audioWaves[audio] = card;
         return card;
@@ -788,7 +788,7 @@ public sealed class ChannelPostComposerWindow : Window
                     Margin = new Thickness(0, 8, 0, 0),
                     IsHitTestVisible = false
                 };
-                player.Apply(known);
+                player.Apply(known, null, null, null);
                 card.Children.Add(player);
             }
             return;

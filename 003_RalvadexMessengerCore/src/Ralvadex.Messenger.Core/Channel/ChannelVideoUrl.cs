@@ -107,7 +107,7 @@ public static class ChannelVideoUrl
         return c.Length > 0 ? c : (fileName ?? "").Trim();
     }
 
-    public static (string Line1, string Line2) AudioLines(string? author, string? title, string? fileName = null)
+    public static (string Artist, string Title) AudioLines(string? author, string? title, string? fileName = null)
     {
         var a = (author ?? "").Trim();
         var t = (title ?? "").Trim();

@@ -446,9 +446,9 @@ public sealed class LinkPreviewCard : StackPanel
         var title = data?.Title?.Trim();
         _stream.Apply(
             stream,
-            hintTitle: null,
-            trackTitle: string.IsNullOrWhiteSpace(title) ? null : title,
-            artUrl: data?.ImageUrl);
+            artist: null,
+            title: string.IsNullOrWhiteSpace(title) ? null : title,
+            cover: data?.ImageUrl);
     }
 
     private void Show(string url, LinkPreviewService.Data data)
