@@ -28,7 +28,7 @@ public sealed class CalendarWindow : Window
                         foreach (var e in arr.EnumerateArray())
                         {
                             var title = e.TryGetProperty("title", out var t) ? t.GetString() : "Событие";
-                            var when = e.TryGetProperty("starts_at", out var s) ? s.GetString() : "";
+                            var when = e.TryGetProperty("event_date", out var s) ? s.GetString() : "";
                             lines.Add($"{when} — {title}");
                         }
                     }

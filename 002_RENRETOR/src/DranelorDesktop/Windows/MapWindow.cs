@@ -19,7 +19,7 @@ public sealed class MapWindow : Window
             {
                 try
                 {
-                    using var doc = await api.GetJsonAsync("bff/api/locations/visible");
+                    using var doc = await api.GetJsonAsync("bff/api/location/visible");
                     var lines = new List<string>();
                 if (doc != null &&
                     doc.RootElement.TryGetProperty("locations", out var arr) &&

@@ -11,6 +11,7 @@ using Microsoft.Win32;
 using Ralvadex.Messenger.Api;
 using Ralvadex.Messenger.Api.Contracts;
 using Ralvadex.Messenger.App.Controls;
+using Ralvadex.Messenger.Core;
 using Ralvadex.Messenger.Core.Models;
 
 namespace Ralvadex.Messenger.App.Windows;
@@ -266,7 +267,11 @@ public sealed class FamilyMapWindow : Window
 
             _web.Source = new Uri(htmlPath);
             _pollTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(60) };
-            _pollTimer.Tick += async (_, _) => await RefreshPeersAsync(quiet: true);
+            _pollTimer.Tick += async (_, _) =>
+            {
+                await RefreshPeersAsync(quiet: true);
+                await RefreshStaleAsync();
+            };
             _pollTimer.Start();
         }
         catch (Exception ex)
@@ -296,6 +301,7 @@ public sealed class FamilyMapWindow : Window
                 await RefreshPeersAsync(quiet: false);
                 await PushMarkersAsync();
                 await PostCmd(new { cmd = "fitAll" });
+                await RefreshStaleAsync();
                 if (_markers.Count == 0)
                     await PostCmd(new { cmd = "focus", lat = 55.75, lng = 37.62, zoom = 4 });
                 _status.Text = string.IsNullOrWhiteSpace(_status.Text) ? "" : _status.Text;
@@ -476,6 +482,27 @@ public sealed class FamilyMapWindow : Window
         catch (Exception ex)
         {
             _status.Text = "Геолокация: " + ex.Message;
+        }
+    }
+
+    /// <summary>Пока карта открыта, снимки старше <see cref="FamilyLocationStale.StaleAfter"/> освежаются:
+    /// свой — заново, у близких — автоматическим запросом.</summary>
+    private async Task RefreshStaleAsync()
+    {
+        var now = DateTimeOffset.UtcNow;
+        foreach (var m in _markers.Values.Where(m => FamilyLocationStale.NeedsForegroundRefresh(m.UpdatedAt, now)).ToList())
+        {
+            try
+            {
+                if (m.Key == SelfKey)
+                    await RefreshSelfAsync();
+                else if (m.Uin is { } uin)
+                    await _api.RequestLocationRefreshAsync(uin, automatic: true);
+            }
+            catch
+            {
+                // тихо: освежение в фоне
+            }
         }
     }
 

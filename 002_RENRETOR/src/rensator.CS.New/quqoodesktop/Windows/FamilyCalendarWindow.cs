@@ -430,7 +430,8 @@ public sealed class FamilyCalendarWindow : Window
         {
             var settings = await _api.GetFamilyCalendarSettingsAsync();
             var w = new FamilyCalendarSettingsWindow(_api, settings) { Owner = this };
-            w.ShowDialog();
+            if (w.ShowDialog() == true)
+                await ReloadAsync();
         }
         catch (Exception ex)
         {
