@@ -492,16 +492,12 @@ public sealed class FamilyMapWindow : Window
         var now = DateTimeOffset.UtcNow;
         foreach (var m in _markers.Values.Where(m => FamilyLocationStale.NeedsForegroundRefresh(m.UpdatedAt, now)).ToList())
         {
-            try
+            if (m.Key == SelfKey)
+                await RefreshSelfAsync();
+            else if (m.Uin is { } uin)
             {
-                if (m.Key == SelfKey)
-                    await RefreshSelfAsync();
-                else if (m.Uin is { } uin)
-                    await _api.RequestLocationRefreshAsync(uin, automatic: true);
-            }
-            catch
-            {
-                // тихо: освежение в фоне
+                try { await _api.RequestLocationRefreshAsync(uin, automatic: true); }
+                catch { /* тихо: освежение в фоне */ }
             }
         }
     }
