@@ -208,14 +208,14 @@ public sealed class BffClient
         await SendWithRefreshAsync(req, ct);
     }
 
-    public async Task RegisterDeviceAsync(string pushToken, CancellationToken ct = default)
+    public async Task RegisterDeviceAsync(string? pushToken = null, string? deviceLabel = null, CancellationToken ct = default)
     {
         using var req = Authed(HttpMethod.Post, "bff/api/devices/register");
         req.Content = JsonContent.Create(
             new RegisterDeviceBody
             {
                 DeviceId = _session.EnsureDeviceId(),
-                DeviceName = Environment.MachineName,
+                DeviceName = deviceLabel ?? Environment.MachineName,
                 Platform = "windows",
                 PushProvider = "wns",
                 PushToken = pushToken,

@@ -113,9 +113,6 @@ public partial class App : System.Windows.Application
             NetworkChange.NetworkAddressChanged += OnNetworkAddressChanged;
             NetworkChange.NetworkAvailabilityChanged += OnNetworkAvailabilityChanged;
 
-            if (e.Args.Length > 0)
-                await deepLink.HandleAsync(e.Args[0]);
-
             if (session.State.HasSession)
             {
                 try
@@ -133,6 +130,8 @@ public partial class App : System.Windows.Application
                     sse.Start();
                     await Services.GetRequiredService<ContactListViewModel>().InitializeAsync();
                     windows.ShowContactList();
+                    if (e.Args.Length > 0)
+                        await deepLink.HandleAsync(e.Args[0]);
                     _ = smileCatalog.EnsureLoadedAsync();
                     _ = AppUpdateUi.CheckInBackgroundAsync();
                 }
