@@ -117,6 +117,17 @@ public static partial class StandInServer
             return Ok();
         });
 
+        // Reminders are fired by the client itself; the backend only keeps them.
+        app.MapPut("/bff/api/me/message-reminders", async (HttpContext ctx) =>
+        {
+            var b = await Body(ctx);
+            Me(ctx).MessageReminders[$"{b.Long("chat_id")}:{b.Long("message_id")}"] = b;
+            return Ok();
+        });
+
+        app.MapDelete("/bff/api/me/message-reminders", (HttpContext ctx, long chat_id, long message_id) =>
+            Ok(new { Ok = Me(ctx).MessageReminders.Remove($"{chat_id}:{message_id}") }));
+
         app.MapGet("/bff/api/system-messages", (HttpContext ctx) => Ok(new
         {
             Messages = store.SystemMessages.Where(m => !Me(ctx).DismissedSystemMessages.Contains(m.Id)).ToList(),

@@ -21,6 +21,7 @@ public sealed class Account
     public List<JsonObject> Photos = new(), AvatarHistory = new();
     public Dictionary<string, string> NotificationOverrides = new();
     public Dictionary<string, JsonObject> Devices = new();
+    public Dictionary<string, JsonObject> MessageReminders = new();
     public HashSet<long> DismissedSystemMessages = new();
 
     public string? Field(string key) => Profile.Str(key);

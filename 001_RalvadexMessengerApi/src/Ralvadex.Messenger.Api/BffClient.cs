@@ -354,10 +354,10 @@ public sealed class BffClient
         long? afterId = null,
         long? aroundMessageId = null,
         int? limit = null,
-        bool peek = false,
+        bool background = false,
         CancellationToken ct = default)
     {
-        var page = await GetMessagesPageAsync(chatId, afterId, aroundMessageId, limit, peek, null, ct);
+        var page = await GetMessagesPageAsync(chatId, afterId, aroundMessageId, limit, background, null, ct);
         return page.Messages;
     }
 

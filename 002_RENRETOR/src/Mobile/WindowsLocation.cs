@@ -5,7 +5,7 @@ namespace Ralvadex.Messenger.App.Services;
 /// <summary>WinRT-геолокация.</summary>
 public static class WindowsLocation
 {
-    public static async Task<(double Lat, double Lon)?> TryGetAsync()
+    public static async Task<(double lat, double lon)?> TryGetAsync()
     {
         try
         {

@@ -420,6 +420,8 @@ public sealed class ChatMessageWire
 
     public List<ChatPollDto>? Polls { get; set; }
 
+    public ChatChecklistDto? Checklist { get; set; }
+
     [JsonPropertyName("channel_post")]
     public ChannelPostDto? ChannelPost { get; set; }
 
@@ -482,6 +484,7 @@ public sealed class ChatMessageWire
             ImageAlbumSlotCount = ImageAlbumSlotCount,
             Poll = Poll,
             Polls = Polls,
+            Checklist = Checklist,
             ChannelPost = ChannelPost,
         };
 

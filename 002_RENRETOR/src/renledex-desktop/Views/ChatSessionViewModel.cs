@@ -504,7 +504,7 @@ public partial class ChatSessionViewModel : ObservableObject
 
     public async Task SetReactionAsync(MessageRowVm? row, string smile)
     {
-        var msg = row?.Source;
+        var msg = _live.FirstOrDefault(m => m.Id == row?.Source.Id);
         if (msg == null || msg.Id <= 0)
             return;
         var name = (smile ?? "").Trim();
@@ -614,7 +614,7 @@ public partial class ChatSessionViewModel : ObservableObject
 
     public async Task ToggleFavoriteAsync(MessageRowVm? row)
     {
-        var msg = row?.Source;
+        var msg = _live.FirstOrDefault(m => m.Id == row?.Source.Id);
         if (msg == null || msg.Id <= 0)
             return;
         try
@@ -670,7 +670,7 @@ public partial class ChatSessionViewModel : ObservableObject
 
     public async Task DeleteForEveryoneAsync(MessageRowVm? row)
     {
-        var msg = row?.Source;
+        var msg = _live.FirstOrDefault(m => m.Id == row?.Source.Id);
         if (msg == null || msg.Id <= 0)
             return;
         try

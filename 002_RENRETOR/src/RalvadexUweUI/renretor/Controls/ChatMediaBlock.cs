@@ -296,6 +296,55 @@ public sealed partial class ChatMediaBlock : Grid
         }
     }
 
+    /// <summary>Значки действий в углу медиа: «скачать» и «лайк». В альбоме плитку нажимает рамка
+    /// (открывает просмотр), поэтому там значок лайка лишь показывает состояние.</summary>
+    private UIElement BuildActionsOverlay(MediaThumbVm item, bool album)
+    {
+        var bar = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            HorizontalAlignment = HorizontalAlignment.Right,
+            VerticalAlignment = VerticalAlignment.Bottom,
+            Margin = new Thickness(4),
+            IsHitTestVisible = !album,
+        };
+        var hit = album ? 30 : 40;
+        if (!album && item.ShowDownload && DownloadCommand is { } download)
+        {
+            var btn = ActionHit("pack://application:,,,/Assets/icons/download_circle.svg", Brushes.White, "Скачать фото", hit);
+            btn.PreviewMouseLeftButtonUp += (_, e) =>
+            {
+                e.Handled = true;
+                download.Execute(item);
+            };
+            bar.Children.Add(btn);
+        }
+
+        if (item.LikeLiked is { } liked && (liked || !album))
+        {
+            var heart = ActionHit(
+                liked ? "pack://application:,,,/Assets/icons/heart_fill.svg" : "pack://application:,,,/Assets/icons/heart_outline.svg",
+                liked ? HeartLiked : Brushes.White,
+                liked ? (item.CanToggleLike ? "Убрать лайк" : "Лайк на фото") : "Лайкнуть фото",
+                hit);
+            if (item.CanToggleLike && ToggleLikeCommand is { } toggle)
+            {
+                heart.PreviewMouseLeftButtonUp += (_, e) =>
+                {
+                    e.Handled = true;
+                    toggle.Execute(item);
+                };
+            }
+            else
+            {
+                heart.Cursor = Cursors.Arrow;
+            }
+            bar.Children.Add(heart);
+        }
+
+        return bar;
+    }
+
     private static Border ActionHit(string packIcon, Brush brush, string tip, double hit)
     {
         var icon = new SvgIcon

@@ -7,6 +7,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
+using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
@@ -182,6 +183,7 @@ public sealed partial class MessageActionPopup
         host.StateChanged += OnHostStateChanged;
         host.IsVisibleChanged += OnHostIsVisibleChanged;
         host.Closed += OnHostClosed;
+        host.LocationChanged += OnHostMoved;
         _hostLifecycleHooked = true;
     }
 
@@ -191,6 +193,7 @@ public sealed partial class MessageActionPopup
         _host.StateChanged -= OnHostStateChanged;
         _host.IsVisibleChanged -= OnHostIsVisibleChanged;
         _host.Closed -= OnHostClosed;
+        _host.LocationChanged -= OnHostMoved;
         _hostLifecycleHooked = false;
     }
 
@@ -210,6 +213,25 @@ public sealed partial class MessageActionPopup
         UnhookOutsideClick();
         UnhookHostLifecycle();
         _host = null;
+    }
+
+    /// <summary>Окно попапа — во владение окна чата: сворачивается, прячется и закрывается вместе с ним.</summary>
+    private void AttachPopupToHostWindow()
+    {
+        if (_host == null || !_popup.IsOpen) return;
+        if (PresentationSource.FromVisual(_root) is not HwndSource popupSource) return;
+        var hostHwnd = new WindowInteropHelper(_host).Handle;
+        if (hostHwnd != IntPtr.Zero)
+            SetWindowLongPtr(popupSource.Handle, GwlpHwndParent, hostHwnd);
+    }
+
+    /// <summary>Окно сдвинули — попап переставить к той же точке чата.</summary>
+    private void OnHostMoved(object? sender, EventArgs e)
+    {
+        if (!_popup.IsOpen) return;
+        var x = _popup.HorizontalOffset;
+        _popup.HorizontalOffset = x + 0.01;
+        _popup.HorizontalOffset = x;
     }
 
     private void HookOutsideClick(Window host)
