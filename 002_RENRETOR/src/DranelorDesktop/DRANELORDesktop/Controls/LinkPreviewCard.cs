@@ -6,7 +6,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Microsoft.Extensions.DependencyInjection;
 using Ralvadex.Messenger.App.Services;
-using Ralvadex.Messenger.App.Services.DranelorEntityCards;
+using static Ralvadex.Messenger.App.Services.DranelorEntityCards;
 using Ralvadex.Messenger.App.Windows;
 using Ralvadex.Messenger.Core.Channel;
 using Ralvadex.Messenger.Core.Chat;
@@ -446,9 +446,9 @@ public sealed class LinkPreviewCard : StackPanel
         var title = data?.Title?.Trim();
         _stream.Apply(
             stream,
-            hintTitle: null,
-            trackTitle: string.IsNullOrWhiteSpace(title) ? null : title,
-            artUrl: data?.ImageUrl);
+            artist: null,
+            title: string.IsNullOrWhiteSpace(title) ? null : title,
+            cover: data?.ImageUrl);
     }
 
     private void Show(string url, LinkPreviewService.Data data)
