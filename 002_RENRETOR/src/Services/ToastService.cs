@@ -11,7 +11,7 @@ namespace Ralvadex.Messenger.App.Services;
 
 /// <summary>
 /// Всплывающие уведомления Windows (WinRT) от имени приложения (<see cref="AppIdentity.AppUserModelIdMain"/>).
-/// Нажатие на уведомление вызывает обработчик в UI-потоке.
+/// Нажатие на уведомление вызывает обработчик в UI-потоке; в режиме «без звука» уведомление беззвучно.
 /// </summary>
 public sealed class ToastService
 {
@@ -31,7 +31,9 @@ public sealed class ToastService
                 "<toast><visual><binding template=\"ToastGeneric\">" +
                 $"<text>{SecurityElement.Escape(title ?? "")}</text>" +
                 $"<text>{SecurityElement.Escape(body ?? "")}</text>" +
-                "</binding></visual></toast>");
+                "</binding></visual>" +
+                (NotificationSettings.Instance.GlobalMode == "silent" ? "<audio silent=\"true\"/>" : "") +
+                "</toast>");
             var toast = new ToastNotification(xml);
             toast.Activated += (_, _) =>
             {
