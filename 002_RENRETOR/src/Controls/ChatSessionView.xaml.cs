@@ -616,6 +616,20 @@ public partial class ChatSessionView : UserControl
         RefreshScrollToBottomButton();
         if (_pinnedToTail && e.ExtentHeightChange > 0)
             ScrollToEnd();
+        else if (e.VerticalChange < 0 && sender is ScrollViewer sv && sv.VerticalOffset <= 0)
+            _ = LoadOlderKeepingPlaceAsync(sv);
+    }
+
+    /// <summary>Старые сообщения встают над прочитанным: место чтения держится по расстоянию от низа ленты.</summary>
+    private async Task LoadOlderKeepingPlaceAsync(ScrollViewer sv)
+    {
+        if (ViewModel is not { } vm)
+            return;
+        var fromBottom = sv.ExtentHeight - sv.VerticalOffset;
+        await vm.LoadOlderAsync();
+        if (ReferenceEquals(vm, ViewModel))
+            Dispatcher.BeginInvoke(() => sv.ScrollToVerticalOffset(sv.ExtentHeight - fromBottom),
+                System.Windows.Threading.DispatcherPriority.Loaded);
     }
 
     private void OnScrollToBottomClick(object sender, RoutedEventArgs e)

@@ -55,6 +55,9 @@ public partial class ChatSessionViewModel : ObservableObject
     private string? _lastPublishFp;
     private bool _initialRevealSignaled;
     private int _publishGen;
+    private int _historyPage;
+    private bool _historyEnd;
+    private bool _loadingOlder;
     public bool IsWindowActive { get; set; } = true;
     private const int MaxPendingAttaches = 5;
     private const int ReceiptRefreshSeconds = 12;
@@ -140,6 +143,36 @@ public partial class ChatSessionViewModel : ObservableObject
         {
             if (!_detached)
                 SignalInitialReveal();
+        }
+    }
+
+    /// <summary>Лента прокручена к началу: следующая более старая страница истории.</summary>
+    public async Task LoadOlderAsync()
+    {
+        if (_loadingOlder || _historyEnd || _detached)
+            return;
+        _loadingOlder = true;
+        try
+        {
+            var known = _live.Count;
+            while (!_historyEnd && _live.Count <= known)
+            {
+                var page = await _api.GetMessagesPageAsync(Chat.Id, limit: ChatHistorySync.PageSize, pageNumber: _historyPage + 1);
+                if (_detached) return;
+                _historyEnd = !ChatHistorySync.HasNextPage(++_historyPage, page.LastPage, page.Messages.Count, ChatHistorySync.PageSize);
+                _live = ChatMessageMerge.OverlayLive(page.Messages, _live).ToList();
+            }
+            Publish(_live);
+        }
+        catch (Exception ex)
+        {
+            Core.Logging.AppLog.Error("chat", $"LoadOlderAsync chat={Chat.Id}", ex);
+            if (!_detached)
+                Status = ex.Message;
+        }
+        finally
+        {
+            _loadingOlder = false;
         }
     }
 
