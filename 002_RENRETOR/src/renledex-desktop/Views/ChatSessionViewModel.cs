@@ -724,7 +724,7 @@ public partial class ChatSessionViewModel : ObservableObject
 
     public async Task TogglePinAsync(MessageRowVm? row)
     {
-        var msg = row?.Source;
+        var msg = _live.FirstOrDefault(m => m.Id == row?.Source.Id);
         if (msg == null || msg.Id <= 0)
             return;
         var wasPinned = msg.IsPinned == true || Chat.PinnedMessageId == msg.Id;
