@@ -32,7 +32,7 @@ public static partial class StandInServer
                 chat.Members.TryAdd(u, "member");
     }
 
-    private static object Preview(Store store, Chat c, string baseUrl) => new
+    private static object Preview(Chat c, string baseUrl) => new
     {
         c.Id,
         Name = c.Form.GetValueOrDefault("name"),
@@ -41,7 +41,7 @@ public static partial class StandInServer
         Description = c.Form.GetValueOrDefault(c.IsChannel ? "description" : "short_description"),
         MembersCount = c.Members.Count,
         PublicUsername = c.Username,
-        PublicUrl = store.View(c, 0, baseUrl).PublicUrl,
+        PublicUrl = Store.PublicUrl(c, baseUrl),
     };
 
     private static void MapChats(WebApplication app, Store store)
@@ -117,11 +117,11 @@ public static partial class StandInServer
         });
 
         app.MapGet("/bff/api/chats/{id:long}/public-preview", (HttpContext ctx, long id) =>
-            store.Chats.FirstOrDefault(c => c.Id == id && !c.IsPrivate) is { } chat ? Ok(Preview(store, chat, Base(ctx))) : Error(404, "Чат не найден"));
+            store.Chats.FirstOrDefault(c => c.Id == id && !c.IsPrivate) is { } chat ? Ok(Preview(chat, Base(ctx))) : Error(404, "Чат не найден"));
 
         app.MapGet("/bff/api/chats/by-username/{username}/public-preview", (HttpContext ctx, string username) =>
             store.Chats.FirstOrDefault(c => string.Equals(c.Username, username, StringComparison.OrdinalIgnoreCase)) is { } chat
-                ? Ok(Preview(store, chat, Base(ctx)))
+                ? Ok(Preview(chat, Base(ctx)))
                 : Error(404, "Сообщество не найдено"));
 
         app.MapGet("/bff/api/chats/{id:long}/public-username/check", (HttpContext ctx, long id, string? username) => Ok(new

@@ -368,7 +368,7 @@ public sealed class Store
         dto.GroupType = F("type") ?? "private";
         dto.GroupAvatarUrl = c.AvatarUrl;
         dto.PublicUsername = c.Username;
-        dto.PublicUrl = c.Username is null ? null : $"{baseUrl}c/{c.Username}";
+        dto.PublicUrl = PublicUrl(c, baseUrl);
         dto.CreatedBy = c.CreatedBy;
         dto.ChannelDescription = F("description");
         dto.ChannelTopic = F("topic");
@@ -387,6 +387,8 @@ public sealed class Store
         dto.CanInviteMembers = dto.CanManageCommunity == true || (!c.IsChannel && dto.MembersCanInvite != false);
         return dto;
     }
+
+    public static string? PublicUrl(Chat c, string baseUrl) => c.Username is null ? null : $"{baseUrl}c/{c.Username}";
 
     public List<MediaDescriptorDto> Attachments(Msg m) => m.Attachments
         .Where(a => Media.ContainsKey(a.Media))
