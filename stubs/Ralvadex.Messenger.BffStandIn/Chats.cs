@@ -297,8 +297,8 @@ public static partial class StandInServer
                 AttachRefs(m, b);
                 if (m.Attachments.Count == 0 && b.Long("media_id") is { } single && store.Media.TryGetValue(single, out var media))
                     m.Attachments.Add((single, media.Kind, 0));
-                if (m.Attachments.Count == 0 && store.Chats.SelectMany(c => c.Messages)
-                        .FirstOrDefault(o => o.Id == b.Long("forward_from_message_id") && o.ChatId == b.Long("forward_from_chat_id")) is { } source)
+                if (m.Attachments.Count == 0 && b.Long("forward_from_message_id") is { } forwarded && b.Long("forward_from_chat_id") is { } sourceChat
+                    && store.Chats.FirstOrDefault(c => c.Id == sourceChat)?.Messages.FirstOrDefault(o => o.Id == forwarded) is { } source)
                     m.Attachments.AddRange(source.Attachments);
                 if (b["poll"] is JsonObject poll)
                 {
