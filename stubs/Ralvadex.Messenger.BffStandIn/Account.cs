@@ -198,7 +198,8 @@ public static partial class StandInServer
 
         app.MapDelete("/bff/api/dependent-accounts/{uin:long}", (HttpContext ctx, long uin) =>
         {
-            store.Accounts.RemoveAll(a => a == Dependent(ctx, uin));
+            if (Dependent(ctx, uin) is { } child)
+                store.Accounts.Remove(child);
             return Ok();
         });
 
