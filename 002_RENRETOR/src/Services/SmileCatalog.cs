@@ -56,7 +56,7 @@ public sealed class SmileCatalog
         }
     }
 
-    /// <summary>При старте: наборы с диска, если сервер ещё не ответил.</summary>
+    /// <summary>Наборы с диска, пока сервер их не дал: при старте и после пустого ответа.</summary>
     public async Task WarmFromAssetsAsync()
     {
         try
@@ -85,9 +85,7 @@ public sealed class SmileCatalog
                 return;
             }
             AppLog.Warn("smiles", "server gave no smile sets");
-            var saved = await BundledSmileSets.LoadAsync(_cache).ConfigureAwait(false);
-            if (saved.Count > 0 && _snapshot is not { Sets.Count: > 0 })
-                Publish(saved);
+            await WarmFromAssetsAsync().ConfigureAwait(false);
         }
         catch (Exception ex)
         {
