@@ -1,4 +1,5 @@
 using Ralvadex.Messenger.Api;
+using Ralvadex.Messenger.App.Windows;
 using Ralvadex.Messenger.Core.Cache;
 using Ralvadex.Messenger.Core.Logging;
 using Ralvadex.Messenger.Core.Models;
@@ -100,22 +101,12 @@ public sealed class SmileCatalog
         {
             if (string.IsNullOrWhiteSpace(item.Url))
                 continue;
-            var url = Absolute(item.Url.Trim());
+            var url = MenuDialogShell.AbsoluteMediaUrl(item.Url)!;
             if (!string.IsNullOrWhiteSpace(item.Name))
                 map.TryAdd(item.Name.Trim(), url);
             map.TryAdd(item.Url.Trim(), url);
             map.TryAdd(url, url);
         }
         _snapshot = new Snapshot(sets, map);
-    }
-
-    private static string Absolute(string url)
-    {
-        if (url.Contains("://", StringComparison.Ordinal))
-            return url;
-        var baseUrl = HttpImageCache.Shared.ApiBaseUrlProvider?.Invoke()?.TrimEnd('/');
-        if (string.IsNullOrWhiteSpace(baseUrl))
-            return url;
-        return url.StartsWith('/') ? baseUrl + url : baseUrl + "/" + url;
     }
 }
