@@ -20,9 +20,10 @@ public static class ChatGallerySaver
             var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures), AppIdentity.ProductDisplayName);
             Directory.CreateDirectory(dir);
             var ext = Path.GetExtension(source);
-            var target = Path.Combine(dir, $"{AppIdentity.ProductDisplayName}_{DateTime.Now:yyyyMMdd_HHmmss}{ext}");
+            var stem = Path.Combine(dir, $"{AppIdentity.ProductDisplayName}_{DateTime.Now:yyyyMMdd_HHmmss}");
+            var target = stem + ext;
             for (var n = 2; File.Exists(target); n++)
-                target = Path.Combine(dir, $"{AppIdentity.ProductDisplayName}_{DateTime.Now:yyyyMMdd_HHmmss}_{n}{ext}");
+                target = $"{stem}_{n}{ext}";
             File.Copy(source, target);
             return target;
         }
