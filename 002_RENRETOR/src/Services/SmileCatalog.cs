@@ -1,4 +1,5 @@
 using Ralvadex.Messenger.Api;
+using Ralvadex.Messenger.App.Windows;
 using Ralvadex.Messenger.Core.Cache;
 using Ralvadex.Messenger.Core.Logging;
 using Ralvadex.Messenger.Core.Models;
@@ -56,7 +57,7 @@ public sealed class SmileCatalog
         }
     }
 
-    /// <summary>При старте: наборы с диска, если сервер ещё не ответил.</summary>
+    /// <summary>Наборы с диска, пока сервер их не дал: при старте и после пустого ответа.</summary>
     public async Task WarmFromAssetsAsync()
     {
         try
@@ -85,9 +86,7 @@ public sealed class SmileCatalog
                 return;
             }
             AppLog.Warn("smiles", "server gave no smile sets");
-            var saved = await BundledSmileSets.LoadAsync(_cache).ConfigureAwait(false);
-            if (saved.Count > 0 && _snapshot is not { Sets.Count: > 0 })
-                Publish(saved);
+            await WarmFromAssetsAsync().ConfigureAwait(false);
         }
         catch (Exception ex)
         {
@@ -102,22 +101,12 @@ public sealed class SmileCatalog
         {
             if (string.IsNullOrWhiteSpace(item.Url))
                 continue;
-            var url = Absolute(item.Url.Trim());
+            var url = MenuDialogShell.AbsoluteMediaUrl(item.Url)!;
             if (!string.IsNullOrWhiteSpace(item.Name))
                 map.TryAdd(item.Name.Trim(), url);
             map.TryAdd(item.Url.Trim(), url);
             map.TryAdd(url, url);
         }
         _snapshot = new Snapshot(sets, map);
-    }
-
-    private static string Absolute(string url)
-    {
-        if (url.Contains("://", StringComparison.Ordinal))
-            return url;
-        var baseUrl = HttpImageCache.Shared.ApiBaseUrlProvider?.Invoke()?.TrimEnd('/');
-        if (string.IsNullOrWhiteSpace(baseUrl))
-            return url;
-        return url.StartsWith('/') ? baseUrl + url : baseUrl + "/" + url;
     }
 }
