@@ -50,7 +50,7 @@ public sealed class MessengerSyncCoordinator
     {
         try
         {
-            await Task.Delay(ChatsListDebounceMs, ct).ConfigureAwait(false);
+            await Task.Delay(ChatsListDebounceMs, ct);
             await refresh().ConfigureAwait(false);
         }
         catch (OperationCanceledException)
