@@ -75,4 +75,14 @@ public sealed class SessionTests(StandInFixture standIn)
         Assert.Equal(session.State.DeviceId, reloaded.State.DeviceId);
         Assert.Equal(100001, (await reloadedApi.GetMeAsync())!.Uin);
     }
+
+    [Fact]
+    public async Task SmileSetsLoadAfterSignIn()
+    {
+        var (api, _) = await standIn.SignedIn();
+
+        var sets = await api.GetSmileSetsAsync();
+
+        Assert.Contains(sets.Single().Items, i => i.Name == "heart");
+    }
 }

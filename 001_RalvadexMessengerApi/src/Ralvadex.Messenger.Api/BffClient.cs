@@ -1247,7 +1247,6 @@ public sealed class BffClient
 
     public async Task RequestSmsCodeAsync(string phone, bool forPasswordRecovery = false, CancellationToken ct = default)
     {
-        ApplyBaseUrl();
         var body = new Dictionary<string, object?> { ["phone"] = phone };
         if (forPasswordRecovery)
             body["for_password_recovery"] = true;
@@ -1459,7 +1458,6 @@ public sealed class BffClient
 
     public async Task<IReadOnlyList<SmileSetDto>> GetSmileSetsAsync(CancellationToken ct = default)
     {
-        ApplyBaseUrl();
         try
         {
             using var req = new HttpRequestMessage(HttpMethod.Get, ApiUri("bff/smiles/sets"));
