@@ -672,10 +672,11 @@ public partial class ContactListViewModel : ObservableObject
                 if (data.TryGetProperty("uin", out var u) && u.TryGetInt64(out var uin) &&
                     data.TryGetProperty("is_online", out var on))
                 {
+                    var online = on.ValueKind == JsonValueKind.True || on.ValueKind == JsonValueKind.String && on.GetString() == "1";
                     var c = _contacts.FirstOrDefault(c => c.ContactUin == uin);
-                    if (c != null) c.IsOnline = on.ValueKind == JsonValueKind.True || on.ValueKind == JsonValueKind.String && on.GetString() == "1";
+                    if (c != null) c.IsOnline = online;
                     var chat = _chats.FirstOrDefault(c => c.OtherUin == uin);
-                    if (chat != null) chat.OtherUserStatus = c?.IsOnline == true ? "online" : "offline";
+                    if (chat != null) chat.OtherUserStatus = online ? "online" : "offline";
                     Rebuild();
                 }
             }
