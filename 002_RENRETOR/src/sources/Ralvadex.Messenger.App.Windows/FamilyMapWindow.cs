@@ -271,6 +271,7 @@ public sealed class FamilyMapWindow : Window
             {
                 await RefreshPeersAsync(quiet: true);
                 await RefreshStaleAsync();
+                await PushMarkersAsync();
             };
             _pollTimer.Start();
         }
@@ -299,9 +300,9 @@ public sealed class FamilyMapWindow : Window
                 _webReady = true;
                 await RefreshSelfAsync();
                 await RefreshPeersAsync(quiet: false);
+                await RefreshStaleAsync();
                 await PushMarkersAsync();
                 await PostCmd(new { cmd = "fitAll" });
-                await RefreshStaleAsync();
                 if (_markers.Count == 0)
                     await PostCmd(new { cmd = "focus", lat = 55.75, lng = 37.62, zoom = 4 });
                 _status.Text = string.IsNullOrWhiteSpace(_status.Text) ? "" : _status.Text;
