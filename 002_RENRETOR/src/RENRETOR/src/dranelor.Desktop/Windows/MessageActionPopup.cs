@@ -183,7 +183,6 @@ public sealed partial class MessageActionPopup
         host.StateChanged += OnHostStateChanged;
         host.IsVisibleChanged += OnHostIsVisibleChanged;
         host.Closed += OnHostClosed;
-        host.LocationChanged += OnHostMoved;
         _hostLifecycleHooked = true;
     }
 
@@ -193,7 +192,6 @@ public sealed partial class MessageActionPopup
         _host.StateChanged -= OnHostStateChanged;
         _host.IsVisibleChanged -= OnHostIsVisibleChanged;
         _host.Closed -= OnHostClosed;
-        _host.LocationChanged -= OnHostMoved;
         _hostLifecycleHooked = false;
     }
 
@@ -223,15 +221,6 @@ public sealed partial class MessageActionPopup
         var hostHwnd = new WindowInteropHelper(_host).Handle;
         if (hostHwnd != IntPtr.Zero)
             SetWindowLongPtr(popupSource.Handle, GwlpHwndParent, hostHwnd);
-    }
-
-    /// <summary>Окно сдвинули — попап переставить к той же точке чата.</summary>
-    private void OnHostMoved(object? sender, EventArgs e)
-    {
-        if (!_popup.IsOpen) return;
-        var x = _popup.HorizontalOffset;
-        _popup.HorizontalOffset = x + 0.01;
-        _popup.HorizontalOffset = x;
     }
 
     private void HookOutsideClick(Window host)
