@@ -161,8 +161,12 @@ public static partial class StandInServer
                 ? Ok(new { media.Id, MediaFileId = media.Id, MimeType = media.Mime, media.Url })
                 : Error(422, "Нет файла"));
 
-        app.MapGet("/bff/api/media/{id:long}", (long id) =>
-            store.Media.TryGetValue(id, out var media) ? Results.File(media.Data, media.Mime, media.Name) : Error(404, "media_file_unavailable"));
+        // The thumbnail the chat feed asks for is the media itself.
+        IResult MediaFile(long id) =>
+            store.Media.TryGetValue(id, out var media) ? Results.File(media.Data, media.Mime, media.Name) : Error(404, "media_file_unavailable");
+
+        app.MapGet("/bff/api/media/{id:long}", MediaFile);
+        app.MapGet("/bff/api/media/{id:long}/preview", MediaFile);
 
         app.MapPut("/bff/api/media/{id:long}/audio-card", async (HttpContext ctx, long id) =>
         {
