@@ -2,6 +2,7 @@
 // It answers the paths that BffClient, MessengerSseClient and AppUpdateService call, in the shapes
 // their wire classes read; it keeps what the client sends and gives it back, and checks no more
 // than the client relies on. State lives in memory only.
+using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using System.Threading.Channels;
 
@@ -202,16 +203,24 @@ public static partial class StandInServer
             if (code <= 0)
                 return Error(404, "Обновления не опубликованы");
             var url = update["DownloadUrl"];
+            var setup = update["SetupFile"];
+            var served = string.IsNullOrWhiteSpace(url) && !string.IsNullOrWhiteSpace(setup);
             return Ok(new
             {
                 VersionCode = code,
                 VersionName = update["VersionName"] is { Length: > 0 } name ? name : code.ToString(),
                 MinSupportedVersionCode = update.GetValue<int?>("MinSupportedVersionCode"),
                 ReleaseNotes = update["ReleaseNotes"],
-                DownloadUrl = string.IsNullOrWhiteSpace(url) ? $"{Base(ctx)}releases/Dranelor-Setup.exe" : url,
-                Sha256 = update["Sha256"] is { Length: > 0 } sha ? sha : null,
+                DownloadUrl = served ? $"{Base(ctx)}releases/Dranelor-Setup.exe" : string.IsNullOrWhiteSpace(url) ? null : url,
+                Sha256 = served ? Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(setup!))).ToLowerInvariant()
+                    : update["Sha256"] is { Length: > 0 } sha ? sha : null,
             });
         });
+
+        // The installer named by AppUpdate:SetupFile, at the manifest's download_url.
+        app.MapGet("/releases/Dranelor-Setup.exe", () => store.Settings["AppUpdate:SetupFile"] is { Length: > 0 } setup
+            ? Results.File(Path.GetFullPath(setup), "application/octet-stream", "Dranelor-Setup.exe")
+            : Error(404, "Установщик не выложен"));
 
         // Events for the signed-in account, as server-sent events, until the client goes away.
         app.MapGet("/bff/api/messenger/events", async (HttpContext ctx, IHostApplicationLifetime life) =>

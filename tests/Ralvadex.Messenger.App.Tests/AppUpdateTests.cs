@@ -32,7 +32,9 @@ public sealed class AppUpdateTests : IDisposable
     public async Task TheStandInsManifestIsComparedWithTheInstalledVersion(int published, AppUpdateCheckOutcome expected)
     {
         var code = published.ToString();
-        var standIn = StandInServer.Build(["--urls", "http://127.0.0.1:0",
+        var setup = Path.Combine(_folder, "setup.exe");
+        await File.WriteAllBytesAsync(setup, [0x4D, 0x5A]);
+        var standIn = StandInServer.Build(["--urls", "http://127.0.0.1:0", "--AppUpdate:SetupFile", setup,
             "--AppUpdate:VersionCode", code, "--AppUpdate:VersionName", $"1.0.{code}", "--AppUpdate:MinSupportedVersionCode", code]);
         await standIn.StartAsync();
         try
