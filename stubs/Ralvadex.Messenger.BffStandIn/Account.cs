@@ -18,10 +18,7 @@ public static partial class StandInServer
             var me = Me(ctx);
             if (store.Find(b.Long("contact_uin")) is not { } who || who == me)
                 return Error(404, "Пользователь не найден");
-            var contact = me.Contacts.FirstOrDefault(c => c.Uin == who.Uin);
-            if (contact is null)
-                me.Contacts.Add(contact = new Contact { Id = store.NextId(), Uin = who.Uin });
-            contact.Removed = false;
+            var contact = store.Contact(me, who.Uin);
             contact.Alias = b.Str("alias") ?? contact.Alias;
             return Ok(new { Ok = true, Contact = store.View(contact, me) });
         });
@@ -193,7 +190,7 @@ public static partial class StandInServer
         app.MapPost("/bff/api/dependent-accounts", async (HttpContext ctx) =>
         {
             var b = await Body(ctx);
-            var child = store.AddAccount(null, b.Str("password") ?? "", b.Str("display_name") ?? "");
+            var child = store.AddAccount(null, b.Str("password") ?? "", b.Str("display_name"));
             child.GuardianUin = Me(ctx).Uin;
             return Ok(new { Ok = true, child.Uin });
         });
@@ -229,16 +226,13 @@ public static partial class StandInServer
     }
 
     /// <summary>
-    /// The plain keep, per account, for every other bff/api path (family, invitations, calendar, locations,
-    /// maps, reminders, imports...): PUT keeps the body under its path and GET gives it back; POST adds an
-    /// item with an id to the list under its path, which GET gives back under the path's last word, and
-    /// PUT or DELETE on "path/{id}" change or drop that item.
+    /// The plain keep, per account, for every other bff/api path (maps, location refresh requests, support...):
+    /// PUT keeps the body under its path and GET gives it back; POST adds an item with an id to the list under
+    /// its path, which GET gives back under the path's last word, and PUT or DELETE on "path/{id}" change or
+    /// drop that item.
     /// </summary>
     private static void MapKeep(WebApplication app, Store store)
     {
-        // Where the client reads a list under another name than the path's last word.
-        var listNames = new Dictionary<string, string> { ["family-invitations"] = "outgoing_invitations" };
-
         app.Map("/bff/api/{**path}", async (HttpContext ctx, string path) =>
         {
             var me = Me(ctx);
@@ -258,8 +252,7 @@ public static partial class StandInServer
                         return Ok(doc);
                     if (item is not null)
                         return Ok(item);
-                    var name = listNames.GetValueOrDefault(last, last);
-                    return Ok(new JsonObject { [name] = new JsonArray(store.Items.GetValueOrDefault(key, []).Select(i => (JsonNode)i.DeepClone()).ToArray()) });
+                    return Ok(new JsonObject { [last] = new JsonArray(store.Items.GetValueOrDefault(key, []).Select(i => (JsonNode)i.DeepClone()).ToArray()) });
                 case "POST":
                     var added = await Body(ctx);
                     added["id"] = store.NextId();

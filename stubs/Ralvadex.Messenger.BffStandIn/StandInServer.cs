@@ -26,6 +26,7 @@ public static partial class StandInServer
         MapChats(app, store);
         MapMessages(app, store);
         MapAccount(app, store);
+        MapFamily(app, store);
         MapKeep(app, store);
         store.Seed();
         foreach (var a in store.Accounts)
@@ -185,7 +186,7 @@ public static partial class StandInServer
             return Ok();
         });
 
-        app.MapGet("/bff/me", (HttpContext ctx) => Ok(new { User = Me(ctx).User() }));
+        app.MapGet("/bff/me", (HttpContext ctx) => Ok(new { User = Me(ctx).User(store) }));
 
         app.MapPost("/bff/api/devices/register", async (HttpContext ctx) =>
         {

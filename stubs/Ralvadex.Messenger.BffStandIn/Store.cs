@@ -13,9 +13,11 @@ public sealed class Account
     public long Uin;
     public string? Phone;
     public string Password = "";
-    public string DisplayName = "";
+    public string? DisplayName;
     public string? AvatarUrl;
     public long? GuardianUin;
+    // No payment can be made here: every account stays on the free tariff; only a test sets "family", in-process.
+    public string Tariff = "free";
     public JsonObject Profile = new();
     public List<Contact> Contacts = new();
     public List<JsonObject> Photos = new(), AvatarHistory = new();
@@ -26,7 +28,7 @@ public sealed class Account
 
     public string? Field(string key) => Profile.Str(key);
 
-    public UserDto User() => new()
+    public UserDto User(Store store) => new()
     {
         Id = Uin,
         Uin = Uin,
@@ -40,10 +42,20 @@ public sealed class Account
         MessengerStatusSmileUrl = Field("messenger_status_smile_url"),
         FamilyModeEnabled = Profile.Bool("family_mode_enabled"),
         GuardianUin = GuardianUin,
-        // No payment can be made here: every account stays on the free tariff.
-        Tariff = "free",
-        TariffActive = false,
-        Permissions = new UserPermissionsDto { CreateGroup = true, CreateChannel = true },
+        Tariff = Tariff,
+        TariffActive = Tariff == "family",
+        Family = store.FamilySection(this),
+        Permissions = Permissions(Tariff == "family" && GuardianUin is null),
+    };
+
+    /// <summary>The family branch is managed from an account on the family tariff that is not a dependent.</summary>
+    private static UserPermissionsDto Permissions(bool branch) => new()
+    {
+        CreateGroup = true,
+        CreateChannel = true,
+        ManageFamilyBranch = branch,
+        InviteToFamily = branch,
+        CreateDependentAccounts = branch,
     };
 }
 
@@ -165,6 +177,9 @@ public sealed class Store
     public readonly Dictionary<string, List<JsonObject>> Items = new();
     public readonly List<(long Uin, Channel<string> Events)> Streams = new();
     public readonly List<SystemMessageDto> SystemMessages = new();
+    public readonly List<(long Id, long From, long To, long ContactId)> Invitations = new();
+    public readonly Dictionary<long, (JsonObject Share, DateTimeOffset At)> Locations = new();
+    public readonly List<JsonObject> Events = new();
     private long _nextId = 1000, _nextUin = 100000;
 
     public Store(IConfiguration settings) => Settings = settings;
@@ -189,7 +204,7 @@ public sealed class Store
         return digits.Length == 11 && digits[0] == '7' ? "+" + digits : null;
     }
 
-    public Account AddAccount(string? phone, string password, string name)
+    public Account AddAccount(string? phone, string password, string? name)
     {
         var account = new Account { Uin = ++_nextUin, Phone = phone, Password = password, DisplayName = name };
         Accounts.Add(account);
@@ -228,7 +243,7 @@ public sealed class Store
             session.DeviceId,
             ExpiresAt = session.AccessUntil.ToString("O"),
             RefreshExpiresAt = session.RefreshUntil.ToString("O"),
-            User = account.User(),
+            User = account.User(this),
         });
     }
 
@@ -253,6 +268,38 @@ public sealed class Store
     }
 
     public bool Online(long uin) => Streams.Any(s => s.Uin == uin);
+
+    /// <summary>The owner's contact for this UIN, added if there is none.</summary>
+    public Contact Contact(Account owner, long uin)
+    {
+        var contact = owner.Contacts.FirstOrDefault(c => c.Uin == uin);
+        if (contact is null)
+            owner.Contacts.Add(contact = new Contact { Id = NextId(), Uin = uin });
+        contact.Removed = false;
+        return contact;
+    }
+
+    public const string FamilyGroup = "Семья";
+
+    /// <summary>An account's family: its contacts in the group «Семья» and its dependents (as the Family screens count them), and its guardian.</summary>
+    public List<Account> Family(Account a) => Accounts.Where(o => o.Uin == a.GuardianUin || o.GuardianUin == a.Uin
+        || a.Contacts.Any(c => c.Uin == o.Uin && string.Equals(c.GroupName?.Trim(), FamilyGroup, StringComparison.OrdinalIgnoreCase))).ToList();
+
+    /// <summary>
+    /// The Family section: visible for an account on the family tariff and, inherited, for one in the family of
+    /// such an account (its dependents, and the contacts it keeps in «Семья», e.g. by an accepted invitation);
+    /// enabled by the account's family mode, or for a dependent.
+    /// </summary>
+    public UserFamilyDto FamilySection(Account a)
+    {
+        var inherited = Accounts.Any(f => f.Tariff == "family" && Family(f).Contains(a));
+        return new UserFamilyDto
+        {
+            SectionVisible = a.Tariff == "family" || inherited,
+            SectionEnabled = a.GuardianUin is not null || a.Profile.Bool("family_mode_enabled") == true,
+            Inherited = inherited,
+        };
+    }
 
     /// <summary>Sends an event to the open event streams of these accounts.</summary>
     public void Push(IEnumerable<long> uins, string type, JsonObject data)

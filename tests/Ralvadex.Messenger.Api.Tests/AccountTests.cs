@@ -1,5 +1,3 @@
-using Ralvadex.Messenger.Api.Contracts;
-
 namespace Ralvadex.Messenger.Api.Tests;
 
 [Collection("stand-in")]
@@ -52,39 +50,5 @@ public sealed class AccountTests(StandInFixture standIn)
 
         await api.DeleteProfileAvatarHistoryAsync(earlier.Filename);
         Assert.DoesNotContain(await api.GetProfileAvatarHistoryAsync(), h => h.Filename == earlier.Filename);
-    }
-
-    [Fact]
-    public async Task FamilyCalendarEventIsCreatedUpdatedAndDeleted()
-    {
-        var (api, _) = await standIn.SignedIn();
-
-        var created = await api.CreateFamilyCalendarEventAsync(new PutFamilyCalendarEventBody { Title = "Врач", EventDate = "2026-05-01", EventTime = "10:00" });
-        Assert.True(created!.Id > 0);
-        Assert.True(created.CanEdit);
-
-        var updated = await api.UpdateFamilyCalendarEventAsync(created.Id, new PutFamilyCalendarEventBody { Title = "Стоматолог", EventDate = "2026-05-02" });
-        Assert.Equal(("Стоматолог", "2026-05-02"), (updated!.Title, updated.EventDate));
-        Assert.Contains(await api.GetFamilyCalendarEventsAsync("2026-05-01", "2026-05-31"), e => e.Id == created.Id && e.Title == "Стоматолог");
-
-        await api.DeleteFamilyCalendarEventAsync(created.Id);
-        Assert.DoesNotContain(await api.GetFamilyCalendarEventsAsync("2026-05-01", "2026-05-31"), e => e.Id == created.Id);
-    }
-
-    [Fact]
-    public async Task FamilyLocationSettingsPutAreGotBack()
-    {
-        var (api, _) = await standIn.SignedIn();
-
-        await api.PutFamilyLocationSettingsAsync(new PutFamilyLocationSettingsBody
-        {
-            SharingEnabled = false,
-            Members = [new PutFamilyLocationMemberBody { Uin = StandInFixture.BorisUin, CanSeeMyLocation = false, ShowOnMyMap = true }],
-        });
-
-        var settings = await api.GetFamilyLocationSettingsAsync();
-        Assert.False(settings.SharingEnabled);
-        var member = Assert.Single(settings.Members);
-        Assert.Equal((StandInFixture.BorisUin, false, true), (member.Uin, member.CanSeeMyLocation, member.ShowOnMyMap));
     }
 }

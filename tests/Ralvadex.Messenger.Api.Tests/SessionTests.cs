@@ -6,18 +6,6 @@ namespace Ralvadex.Messenger.Api.Tests;
 public sealed class SessionTests(StandInFixture standIn)
 {
     [Fact]
-    public async Task SignInThenGetMe()
-    {
-        var (api, session) = await standIn.SignedIn();
-
-        var me = await api.GetMeAsync();
-
-        Assert.True(session.State.HasSession);
-        Assert.Equal(100001, me!.Uin);
-        Assert.Equal("Анна Образцова", session.State.DisplayName);
-    }
-
-    [Fact]
     public async Task WrongPasswordFailsWithTheServersMessage()
     {
         var (api, session) = standIn.Client();

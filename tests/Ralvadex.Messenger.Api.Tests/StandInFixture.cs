@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
 using Ralvadex.Messenger.Api;
 using Ralvadex.Messenger.Api.Contracts;
 using Ralvadex.Messenger.BffStandIn;
@@ -30,6 +31,9 @@ public sealed class StandInFixture : IAsyncLifetime
         foreach (var folder in _folders)
             Directory.Delete(folder, true);
     }
+
+    /// <summary>An account's object on the stand-in, for what only a test may set in-process (the tariff).</summary>
+    public Account StandInAccount(long uin) => _app.Services.GetRequiredService<Store>().Find(uin)!;
 
     public string NewFolder()
     {
