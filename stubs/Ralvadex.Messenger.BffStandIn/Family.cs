@@ -62,13 +62,17 @@ public static partial class StandInServer
 
         JsonObject? Mine(HttpContext ctx, long id) => store.Events.FirstOrDefault(e => e.Long("id") == id && e.Long("creator_uin") == Me(ctx).Uin);
 
-        app.MapGet(events, (HttpContext ctx, string from, string to) => Ok(new
+        app.MapGet(events, (HttpContext ctx, string from, string to) =>
         {
-            Events = store.Events
-                .Where(e => (e.Long("creator_uin") == Me(ctx).Uin || e.Longs("visible_uins").Contains(Me(ctx).Uin))
-                    && string.CompareOrdinal(e.Str("event_date"), from) >= 0 && string.CompareOrdinal(e.Str("event_date"), to) <= 0)
-                .Select(e => EventView(e, Me(ctx))).ToList(),
-        }));
+            var me = Me(ctx);
+            return Ok(new
+            {
+                Events = store.Events
+                    .Where(e => (e.Long("creator_uin") == me.Uin || e.Longs("visible_uins").Contains(me.Uin))
+                        && string.CompareOrdinal(e.Str("event_date"), from) >= 0 && string.CompareOrdinal(e.Str("event_date"), to) <= 0)
+                    .Select(e => EventView(e, me)).ToList(),
+            });
+        });
 
         app.MapPost(events, async (HttpContext ctx) =>
         {
