@@ -192,6 +192,7 @@ public static partial class StandInServer
             var b = await Body(ctx);
             var child = store.AddAccount(null, b.Str("password") ?? "", b.Str("display_name"));
             child.GuardianUin = Me(ctx).Uin;
+            store.Contact(child, child.GuardianUin.Value).GroupName = store.Contact(Me(ctx), child.Uin).GroupName = Store.FamilyGroup;
             return Ok(new { Ok = true, child.Uin });
         });
 
@@ -200,7 +201,10 @@ public static partial class StandInServer
         app.MapDelete("/bff/api/dependent-accounts/{uin:long}", (HttpContext ctx, long uin) =>
         {
             if (Dependent(ctx, uin) is { } child)
+            {
                 store.Accounts.Remove(child);
+                Me(ctx).Contacts.RemoveAll(c => c.Uin == uin);
+            }
             return Ok();
         });
 

@@ -318,15 +318,11 @@ public sealed class Store
         Push(chat.Members.Keys.Where(u => u != except), type, data);
     }
 
-    /// <summary>To the private-chat partners, in their chat, and to the other accounts that have the UIN in their contacts.</summary>
+    /// <summary>To the private-chat partners, in their chat (a contact's status otherwise comes with the contact list).</summary>
     public void PushPresence(long uin, bool online)
     {
-        var chats = Chats.Where(c => c.IsPrivate && c.Members.ContainsKey(uin)).ToList();
-        foreach (var chat in chats)
+        foreach (var chat in Chats.Where(c => c.IsPrivate && c.Members.ContainsKey(uin)))
             Push(chat, "contact_presence", new JsonObject { ["uin"] = uin, ["is_online"] = online }, except: uin);
-        var partners = chats.SelectMany(c => c.Members.Keys).ToHashSet();
-        Push(Accounts.Where(a => !partners.Contains(a.Uin) && a.Contacts.Any(c => c.Uin == uin)).Select(a => a.Uin),
-            "contact_presence", new JsonObject { ["uin"] = uin, ["is_online"] = online });
     }
 
     public static string Preview(Msg m) => m.DeletedAt is not null ? "Сообщение удалено" : m.Type switch

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Ralvadex.Messenger.Api.Contracts;
 
 namespace Ralvadex.Messenger.Api.Tests;
 
@@ -21,28 +22,38 @@ public sealed class EventStreamTests(StandInFixture standIn)
     }
 
     [Fact]
-    public async Task TheEventOfAMessageSentByAnotherClientArrives()
+    public async Task TheEventOfAMessageSentByAnotherClientArrives_AndAContactWithoutAChatComingOnlineSendsNoChatlessPresence()
     {
         var (anna, annaSession) = await standIn.SignedIn();
         var (boris, _) = await standIn.Boris();
         var chat = await boris.OpenPrivateChatAsync(100001);
+        await anna.CreateDependentAccountAsync(null, "ребёнок2", "ребёнок2");
+        var (child, childSession) = standIn.Client();
+        await child.LoginAsync(new LoginBody { Uin = (int)(await anna.GetDependentsAsync())[^1].Uin, Password = "ребёнок2" });
         var text = "Событие " + Guid.NewGuid();
         var received = new TaskCompletionSource<JsonElement>();
+        var chatless = new List<string>();
         var (sse, connected) = Listen(anna, annaSession, []);
         sse.EventReceived += (type, data) =>
         {
+            if (type == "contact_presence" && !data.TryGetProperty("chat_id", out _))
+                lock (chatless) chatless.Add(data.GetRawText());
             if (type == "new_message" && data.GetProperty("plain_text").GetString() == text)
                 received.TrySetResult(data);
         };
         await using (sse)
         {
             await connected.WaitAsync(Wait);
+            var (childSse, childConnected) = Listen(child, childSession, []);
+            await using (childSse)
+                await childConnected.WaitAsync(Wait);
             var sent = await boris.SendTextAsync(chat!.Id, text, Guid.NewGuid().ToString());
 
             var data = await received.Task.WaitAsync(Wait);
             Assert.Equal(chat.Id, data.GetProperty("chat_id").GetInt64());
             Assert.Equal(sent!.Id, data.GetProperty("message_id").GetInt64());
             Assert.Equal(StandInFixture.BorisUin, data.GetProperty("sender_uin").GetInt64());
+            lock (chatless) Assert.Empty(chatless);
         }
     }
 

@@ -22,6 +22,7 @@ public sealed class FamilyTests(StandInFixture standIn)
     {
         var (anna, child, childUin) = await AnnaAndANewChild();
         var (boris, _) = await standIn.Boris();
+        Assert.Contains(await child.GetContactsAsync(), c => c.ContactUin == 100001 && c.GroupName == "Семья");
 
         // As FamilyMapWindow shares: to «Семья», and to the members its settings let see it.
         var members = (await child.GetFamilyLocationSettingsAsync()).Members;
