@@ -190,9 +190,10 @@ public static partial class StandInServer
         app.MapPost("/bff/api/dependent-accounts", async (HttpContext ctx) =>
         {
             var b = await Body(ctx);
+            var me = Me(ctx);
             var child = store.AddAccount(null, b.Str("password") ?? "", b.Str("display_name"));
-            child.GuardianUin = Me(ctx).Uin;
-            store.Contact(child, child.GuardianUin.Value).GroupName = store.Contact(Me(ctx), child.Uin).GroupName = Store.FamilyGroup;
+            child.GuardianUin = me.Uin;
+            store.Contact(child, me.Uin).GroupName = store.Contact(me, child.Uin).GroupName = Store.FamilyGroup;
             return Ok(new { Ok = true, child.Uin });
         });
 

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Ralvadex.Messenger.Api.Contracts;
 
 namespace Ralvadex.Messenger.Api.Tests;
 
@@ -27,9 +26,7 @@ public sealed class EventStreamTests(StandInFixture standIn)
         var (anna, annaSession) = await standIn.SignedIn();
         var (boris, _) = await standIn.Boris();
         var chat = await boris.OpenPrivateChatAsync(100001);
-        await anna.CreateDependentAccountAsync(null, "ребёнок2", "ребёнок2");
-        var (child, childSession) = standIn.Client();
-        await child.LoginAsync(new LoginBody { Uin = (int)(await anna.GetDependentsAsync())[^1].Uin, Password = "ребёнок2" });
+        var (child, childSession, _) = await standIn.NewDependent(anna, "ребёнок2");
         var text = "Событие " + Guid.NewGuid();
         var received = new TaskCompletionSource<JsonElement>();
         var chatless = new List<string>();

@@ -10,10 +10,7 @@ public sealed class FamilyTests(StandInFixture standIn)
     {
         standIn.StandInAccount(100001).Tariff = "family";
         var (anna, _) = await standIn.SignedIn();
-        await anna.CreateDependentAccountAsync(null, "ребёнок1", "ребёнок1");
-        var childUin = (await anna.GetDependentsAsync())[^1].Uin;
-        var (child, _) = standIn.Client();
-        await child.LoginAsync(new LoginBody { Uin = (int)childUin, Password = "ребёнок1" });
+        var (child, _, childUin) = await standIn.NewDependent(anna, "ребёнок1");
         return (anna, child, childUin);
     }
 

@@ -57,6 +57,16 @@ public sealed class StandInFixture : IAsyncLifetime
     }
 
     public Task<(BffClient Api, SessionStore Session)> Boris() => SignedIn("+79990000002", "dranelor2");
+
+    /// <summary>A dependent the guardian creates, signed in by its UIN and password.</summary>
+    public async Task<(BffClient Api, SessionStore Session, long Uin)> NewDependent(BffClient guardian, string password)
+    {
+        await guardian.CreateDependentAccountAsync(null, password, password);
+        var uin = (await guardian.GetDependentsAsync())[^1].Uin;
+        var (api, session) = Client();
+        await api.LoginAsync(new LoginBody { Uin = (int)uin, Password = password });
+        return (api, session, uin);
+    }
 }
 
 [CollectionDefinition("stand-in")]
