@@ -28,7 +28,10 @@ public sealed class Account
 
     public string? Field(string key) => Profile.Str(key);
 
-    public UserDto User(Store store) => new()
+    public UserDto User(Store store) => User(store.FamilySection(this));
+
+    /// <summary>A member who sees the Family section (on the family tariff, or inheriting it) has the family tariff's access.</summary>
+    private UserDto User(UserFamilyDto family) => new()
     {
         Id = Uin,
         Uin = Uin,
@@ -43,8 +46,9 @@ public sealed class Account
         FamilyModeEnabled = Profile.Bool("family_mode_enabled"),
         GuardianUin = GuardianUin,
         Tariff = Tariff,
+        TariffEffective = family.SectionVisible == true ? "family" : null,
         TariffActive = Tariff == "family",
-        Family = store.FamilySection(this),
+        Family = family,
         Permissions = Permissions(Tariff == "family" && GuardianUin is null),
     };
 

@@ -64,7 +64,8 @@ public sealed class FamilyTests(StandInFixture standIn)
 
         Assert.Contains(await anna.GetContactsAsync(), c => c.ContactUin == StandInFixture.BorisUin && c.GroupName == "Семья");
         Assert.Contains(await boris.GetContactsAsync(), c => c.ContactUin == 100001 && c.GroupName == "Семья");
-        var family = (await boris.GetMeAsync())!.Family!;
-        Assert.Equal((true, true), (family.SectionVisible, family.Inherited));
+        var me = (await boris.GetMeAsync())!;
+        Assert.Equal((true, true), (me.Family!.SectionVisible, me.Family.Inherited));
+        Assert.Equal("family", me.AccessTariffKey);
     }
 }
