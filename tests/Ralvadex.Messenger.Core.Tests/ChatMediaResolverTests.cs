@@ -51,6 +51,7 @@ public class ChatMediaResolverTests
     [InlineData("image", null, "bff/api/media/9/preview", "9")]
     [InlineData("video", null, """{"media_id":8}""", "8")]
     [InlineData("video", null, "https://v.example/clip.mp4", "https://v.example/clip.mp4")]
+    [InlineData("image", "/uploads/a.jpg", null, "https://h.example/uploads/a.jpg")]
     [InlineData("text", null, "hello", "")]
     public void Media_without_attachments_comes_from_album_uris_or_plain_text(string type, string? uris, string? text, string expected)
     {

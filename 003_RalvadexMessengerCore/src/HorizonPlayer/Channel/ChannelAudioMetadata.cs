@@ -209,9 +209,9 @@ namespace Ralvadex.Messenger.Core.Channel
                     found = await OpenGraphAsync(stream.Url, false, ct).ConfigureAwait(false);
                 }
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
-                // Отмена пробрасывается наружу.
+                // Отмена пробрасывается наружу; таймаут клиента — обычный отказ.
                 throw;
             }
             catch

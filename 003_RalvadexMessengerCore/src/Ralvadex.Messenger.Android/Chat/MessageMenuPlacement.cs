@@ -25,6 +25,11 @@ public static class MessageMenuPlacement
             left = chatW - panelW - margin;
         }
 
+        if (left < margin)
+        {
+            left = margin;
+        }
+
         if (top < margin)
         {
             top = margin;

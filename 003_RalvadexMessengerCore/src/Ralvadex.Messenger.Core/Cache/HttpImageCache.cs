@@ -214,6 +214,8 @@ public sealed class HttpImageCache
             if (u.Scheme is not ("http" or "https")) return false;
             if (!Uri.TryCreate(apiBase, UriKind.Absolute, out var api)) return false;
             if (api.Scheme is not ("http" or "https")) return false;
+            // Токен API не уходит открытым текстом, если само API на https.
+            if (api.Scheme == "https" && u.Scheme != "https") return false;
             return HostEquals(u.Host, api.Host);
         }
         catch { return false; }

@@ -435,7 +435,8 @@ public static class ChatMediaResolver
             url.StartsWith("file://", StringComparison.OrdinalIgnoreCase) ||
             url.StartsWith("pack://", StringComparison.OrdinalIgnoreCase))
             return url;
-        if (Path.IsPathRooted(url))
+        // «/path» — путь на сервере, а не локальный файл.
+        if (!url.StartsWith('/') && Path.IsPathRooted(url))
         {
             try
             {
