@@ -38,6 +38,14 @@ public sealed class FamilyTests(StandInFixture standIn)
     }
 
     [Fact]
+    public async Task APromotionWithAWrongCodeFails()
+    {
+        var (anna, _, childUin) = await AnnaAndANewChild();
+
+        await Assert.ThrowsAsync<HttpRequestException>(() => anna.PromoteDependentToIndependentAsync(childUin, "79990000077", "0000", true, true));
+    }
+
+    [Fact]
     public async Task AnEventIsSeenInItsMonthByTheMemberItIsSharedWith_WhoCannotEditIt()
     {
         var (anna, child, childUin) = await AnnaAndANewChild();

@@ -235,7 +235,7 @@ public sealed class BffClient
                 PasswordConfirmation = password,
             },
             options: JsonOpts);
-        await SendWithRefreshAsync(req, ct);
+        await ReadAsync<OkResponse>(await SendWithRefreshAsync(req, ct), ct);
     }
 
     public async Task UploadProfileAvatarAsync(string filePath, CancellationToken ct = default)
@@ -1168,7 +1168,7 @@ public sealed class BffClient
                 ConsentOffer = consentOffer,
             },
             options: JsonOpts);
-        await SendWithRefreshAsync(req, ct);
+        await ReadAsync<OkResponse>(await SendWithRefreshAsync(req, ct), ct);
     }
 
     public async Task<(IReadOnlyList<IncomingFamilyInvitationDto> Incoming, IReadOnlyList<OutgoingFamilyInvitationDto> Outgoing)> GetFamilyInvitationsAsync(CancellationToken ct = default)
@@ -1722,11 +1722,12 @@ public sealed class BffClient
     }
 
     /// <summary>После 401 обновляем сессию и повторяем запрос один раз.</summary>
+    /// <remarks>Файлы (multipart) уходят потоком и для повтора перематываются, а не копируются в память.</remarks>
     private async Task<HttpResponseMessage> SendWithRefreshAsync(HttpRequestMessage req, CancellationToken ct)
     {
         byte[]? bodyBytes = null;
         System.Net.Http.Headers.MediaTypeHeaderValue? contentType = null;
-        if (req.Content is not null)
+        if (req.Content is not null and not MultipartContent)
         {
             bodyBytes = await req.Content.ReadAsByteArrayAsync(ct);
             contentType = req.Content.Headers.ContentType;
@@ -1763,6 +1764,8 @@ public sealed class BffClient
             if (contentType is not null)
                 retry.Content.Headers.ContentType = contentType;
         }
+        else
+            retry.Content = req.Content;
 
         return await _http.SendAsync(retry, ct);
     }
@@ -1847,13 +1850,13 @@ public sealed class BffClient
         }
 
         public override bool CanRead => true;
-        public override bool CanSeek => false;
+        public override bool CanSeek => _inner.CanSeek;
         public override bool CanWrite => false;
         public override long Length => _length;
         public override long Position
         {
             get => _done;
-            set => throw new NotSupportedException();
+            set => _inner.Position = _done = value;
         }
 
         public override void Flush()
