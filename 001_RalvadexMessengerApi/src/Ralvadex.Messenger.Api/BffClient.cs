@@ -1130,7 +1130,7 @@ public sealed class BffClient
             Password               = password,
             PasswordConfirmation   = passwordConfirmation,
         }, options: JsonOpts);
-        await SendWithRefreshAsync(req, ct);
+        await ReadAsync<OkResponse>(await SendWithRefreshAsync(req, ct), ct);
     }
 
     public async Task DeleteDependentAccountAsync(long uin, CancellationToken ct = default)
@@ -1147,7 +1147,7 @@ public sealed class BffClient
             Password              = password,
             PasswordConfirmation  = passwordConfirmation,
         }, options: JsonOpts);
-        await SendWithRefreshAsync(req, ct);
+        await ReadAsync<OkResponse>(await SendWithRefreshAsync(req, ct), ct);
     }
 
     public async Task PromoteDependentToIndependentAsync(
