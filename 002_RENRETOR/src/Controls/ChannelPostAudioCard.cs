@@ -114,6 +114,12 @@ public sealed class ChannelPostAudioCard : Border
         Child = root;
 
         ChannelPlayback.Changed += OnChanged;
+        Loaded += (_, _) =>
+        {
+            ChannelPlayback.Changed -= OnChanged;
+            ChannelPlayback.Changed += OnChanged;
+            OnChanged();
+        };
         Unloaded += (_, _) => ChannelPlayback.Changed -= OnChanged;
         Paint();
     }

@@ -53,6 +53,12 @@ public sealed class ChannelPostVideoCard : StackPanel
         Children.Add(new Frame16x9 { Child = _frame });
 
         ChannelPlayback.Changed += OnChanged;
+        Loaded += (_, _) =>
+        {
+            ChannelPlayback.Changed -= OnChanged;
+            ChannelPlayback.Changed += OnChanged;
+            OnChanged();
+        };
         Unloaded += (_, _) => ChannelPlayback.Changed -= OnChanged;
     }
 
@@ -114,8 +120,7 @@ public sealed class ChannelPostVideoCard : StackPanel
         }
         catch
         {
-            _opened = false;
-            ShowPoster(_posterUrl);
+            CloseEmbed();
         }
     }
 

@@ -138,6 +138,7 @@ public partial class App : System.Windows.Application
                 catch (Exception ex)
                 {
                     AppLog.Error("auth", "session restore failed → login", ex);
+                    sse.Stop();
                     session.ClearTokens();
                     Services.GetRequiredService<ContactListViewModel>().InvalidateInitialization();
                     windows.ShowLogin();

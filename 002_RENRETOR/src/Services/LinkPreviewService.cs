@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using System.Threading;
@@ -40,11 +41,12 @@ public static class LinkPreviewService
     /// <summary>Empty metadata (incl. Google favicon only) stays in RAM briefly.</summary>
     static readonly TimeSpan EmptyMemoryTtl = TimeSpan.FromSeconds(90);
 
-    static readonly HttpClient Http = new(new HttpClientHandler
+    static readonly HttpClient Http = new(new SocketsHttpHandler
     {
         AllowAutoRedirect = true,
         MaxAutomaticRedirections = 5,
         AutomaticDecompression = DecompressionMethods.All,
+        ConnectCallback = ConnectPublicAsync,
     })
     {
         Timeout = TimeSpan.FromSeconds(12),
@@ -224,7 +226,7 @@ public static class LinkPreviewService
 
         if (IPAddress.TryParse(host, out var ip))
         {
-            if (IPAddress.IsLoopback(ip))
+            if (IPAddress.IsLoopback(ip) || ip.IsIPv6LinkLocal || ip.IsIPv6SiteLocal || ip.IsIPv6UniqueLocal)
                 return false;
             if (ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
             {
@@ -241,6 +243,31 @@ public static class LinkPreviewService
         }
 
         return true;
+    }
+
+    /// <summary>
+    /// Every connection, redirects included, goes only to an address that <see cref="IsPublicHttp"/> allows,
+    /// checked after DNS, so neither a redirect nor a host name can lead into the local network.
+    /// </summary>
+    static async ValueTask<Stream> ConnectPublicAsync(SocketsHttpConnectionContext context, CancellationToken ct)
+    {
+        foreach (var address in await Dns.GetHostAddressesAsync(context.DnsEndPoint.Host, ct).ConfigureAwait(false))
+        {
+            var ip = address.IsIPv4MappedToIPv6 ? address.MapToIPv4() : address;
+            if (!IsPublicHttp(new UriBuilder(Uri.UriSchemeHttp, ip.ToString()).Uri))
+                continue;
+            var socket = new Socket(SocketType.Stream, ProtocolType.Tcp) { NoDelay = true };
+            try
+            {
+                await socket.ConnectAsync(ip, context.DnsEndPoint.Port, ct).ConfigureAwait(false);
+                return new NetworkStream(socket, ownsSocket: true);
+            }
+            catch
+            {
+                socket.Dispose();
+            }
+        }
+        throw new HttpRequestException($"No public address for {context.DnsEndPoint.Host}");
     }
 
     static string CacheDir()

@@ -156,6 +156,11 @@ public sealed class ChannelVideoHostPlate : StackPanel
         Children.Add(_label);
         Children.Add(new Frame16x9 { Child = _frame });
         ChannelPlayback.Changed += OnPlaybackChanged;
+        Loaded += (_, _) =>
+        {
+            ChannelPlayback.Changed -= OnPlaybackChanged;
+            ChannelPlayback.Changed += OnPlaybackChanged;
+        };
         Unloaded += (_, _) =>
         {
             ChannelPlayback.Changed -= OnPlaybackChanged;
@@ -244,8 +249,7 @@ public sealed class ChannelVideoHostPlate : StackPanel
         }
         catch
         {
-            _opened = false;
-            ShowPoster();
+            ClosePlayer();
         }
     }
 

@@ -591,7 +591,7 @@ public sealed class ChannelPostComposerWindow : Window
                         ChannelAudioStreamUrl.Parse(a.Url) == null &&
                         ChannelAudioStreamUrl.FirstIn(a.Url) == null)
                         return "Не удалось разобрать ссылку";
-                    if (ChannelAudioStreamUrl.Parse(a.Url) != null)
+                    if (a.Step == "link" || ChannelAudioStreamUrl.Parse(a.Url) != null)
                         break;
                     if (string.IsNullOrWhiteSpace(a.Path) && a.MediaId is not > 0)
                         return "Выберите mp3";

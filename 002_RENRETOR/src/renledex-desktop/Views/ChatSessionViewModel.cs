@@ -401,7 +401,9 @@ public partial class ChatSessionViewModel : ObservableObject
         _live = ChatMessageMerge.PreservePendingOutgoing(_live.Append(pending)).ToList();
         AppendRowsFast([pending]);
         ComposerText = "";
-        ClearPendingAttaches();
+        // Временные файлы вставки нужны до конца загрузки: их удаляет finally ниже.
+        PendingAttaches.Clear();
+        OnPropertyChanged(nameof(HasPendingAttaches));
         try
         {
             SafeTypingAsync();
@@ -1390,7 +1392,7 @@ public partial class ChatSessionViewModel : ObservableObject
 
     private bool IsOwnSseSender(System.Text.Json.JsonElement data)
     {
-        if (data.TryGetProperty("sender_uin", out var el) && el.TryGetInt64(out var uin) &&
+        if (TryParseLong(data, "sender_uin", out var uin) &&
             _session.State.Uin is long my)
             return uin == my;
         return false;

@@ -39,6 +39,7 @@ public sealed class FeedSmileImage : Grid, ISmileFrameTarget
         };
         Unloaded += (_, _) =>
         {
+            _gen++;
             _motion = false;
             WebpSmileClock.Unsubscribe(this);
             ChatFeedScroll.Changed -= OnFeedScroll;

@@ -102,7 +102,11 @@ public static class DranelorEntityCards
         }
         catch
         {
+            // Сбой сети или сервера не запоминается: при следующем показе карточка запросится снова.
             model = Failed(link);
+            Inflight.TryRemove(link.Url, out _);
+            Updated?.Invoke(link.Url, model);
+            return;
         }
         Memory[link.Url] = model;
         Inflight.TryRemove(link.Url, out _);
