@@ -76,6 +76,7 @@ public static class DranelorEntityCards
     private static async Task LoadAsync(MessengerLinkPreviewHtml.DranelorEntityLink link)
     {
         Model model;
+        var remember = true;
         try
         {
             var api = App.Services.GetRequiredService<BffClient>();
@@ -104,11 +105,10 @@ public static class DranelorEntityCards
         {
             // Сбой сети или сервера не запоминается: при следующем показе карточка запросится снова.
             model = Failed(link);
-            Inflight.TryRemove(link.Url, out _);
-            Updated?.Invoke(link.Url, model);
-            return;
+            remember = false;
         }
-        Memory[link.Url] = model;
+        if (remember)
+            Memory[link.Url] = model;
         Inflight.TryRemove(link.Url, out _);
         Updated?.Invoke(link.Url, model);
     }
