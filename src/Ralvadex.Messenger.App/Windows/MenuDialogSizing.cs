@@ -29,8 +29,7 @@ public static class MenuDialogSizing
         w.Width = MenuDialogShell.Sz(width);
         w.ClearValue(FrameworkElement.HeightProperty);
         w.SizeToContent = SizeToContent.Height;
-        var maxH = Math.Max(MenuDialogShell.Sz(240), SystemParameters.WorkArea.Height * 0.92);
-        w.MaxHeight = maxH;
+        w.MaxHeight = Math.Max(MenuDialogShell.Sz(240), SystemParameters.WorkArea.Height * 0.92);
         w.WindowStartupLocation = WindowStartupLocation.Manual;
         w.ShowInTaskbar = false;
         w.ResizeMode = ResizeMode.NoResize;
@@ -137,7 +136,7 @@ public static class MenuDialogSizing
 
         // Слишком большие диалоги (примечания, множество секций) — ограничить высоту и прижать к верху
         var maxReasonable = Math.Max(MenuDialogShell.Sz(240), area.Height * 0.92);
-        if (h > maxReasonable + 0.5)
+        if (h > maxReasonable + FitEpsilon)
             w.MaxHeight = maxReasonable;
 
         var margin = Math.Max(16, area.Height * 0.03);
