@@ -450,10 +450,10 @@ public sealed class ManageContactsWindow : Window
             var list = new StackPanel();
             foreach (var c in _contacts.OrderBy(x => x.Title, StringComparer.CurrentCultureIgnoreCase))
             {
-                var uin = c.Id;
+                var id = c.Id;
                 var chk = new CheckBox { Content = c.Title, Margin = new Thickness(0, 4, 0, 4), VerticalContentAlignment = VerticalAlignment.Center };
-                chk.Checked += (_, _) => selected.Add(uin);
-                chk.Unchecked += (_, _) => selected.Remove(uin);
+                chk.Checked += (_, _) => selected.Add(id);
+                chk.Unchecked += (_, _) => selected.Remove(id);
                 list.Children.Add(chk);
             }
 
@@ -468,10 +468,10 @@ public sealed class ManageContactsWindow : Window
             if (name.Equals("Семья", StringComparison.OrdinalIgnoreCase))
                 throw new InvalidOperationException("Группа «Семья» задаётся в «Моя семья»");
             _groups.AddKnown(name);
-            foreach (var uin in selected)
+            foreach (var id in selected)
             {
-                if (_contacts.FirstOrDefault(x => x.Id == uin) is { } c)
-                    await _api.UpdateContactAsync(uin, c.Alias, name, false);
+                if (_contacts.FirstOrDefault(x => x.Id == id) is { } c)
+                    await _api.UpdateContactAsync(id, c.Alias, name, false);
             }
 
             dlg.Close();
