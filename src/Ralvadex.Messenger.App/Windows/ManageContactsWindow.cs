@@ -106,12 +106,10 @@ public sealed class ManageContactsWindow : Window
     {
         try
         {
-            var c = await _api.GetContactsAsync();
-            _contacts = c.ToList();
+            _contacts = (await _api.GetContactsAsync()).ToList();
             try
             {
-                var deps = await _api.GetDependentsAsync();
-                _dependentUins = deps.Select(d => d.Uin).Where(u => u > 0).ToHashSet();
+                _dependentUins = (await _api.GetDependentsAsync()).Select(d => d.Uin).Where(u => u > 0).ToHashSet();
             }
             catch
             {
@@ -345,10 +343,9 @@ public sealed class ManageContactsWindow : Window
 
         host.OnSaveAsync = async () =>
         {
-            const string familyGroup = "Семья";
             var groupTrim = group.Text.Trim();
-            if (groupTrim.Equals(familyGroup, StringComparison.OrdinalIgnoreCase) &&
-                !(c.GroupName ?? "").Trim().Equals(familyGroup, StringComparison.OrdinalIgnoreCase))
+            if (groupTrim.Equals(FamilyGroup, StringComparison.OrdinalIgnoreCase) &&
+                !(c.GroupName ?? "").Trim().Equals(FamilyGroup, StringComparison.OrdinalIgnoreCase))
             {
                 throw new InvalidOperationException("Группа «Семья» управляется в меню «Моя семья»");
             }
@@ -465,7 +462,7 @@ public sealed class ManageContactsWindow : Window
         {
             var name = nameBox.Text.Trim();
             if (name.Length == 0) throw new InvalidOperationException("Введите название группы");
-            if (name.Equals("Семья", StringComparison.OrdinalIgnoreCase))
+            if (name.Equals(FamilyGroup, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidOperationException("Группа «Семья» задаётся в «Моя семья»");
             _groups.AddKnown(name);
             foreach (var id in selected)
@@ -595,8 +592,7 @@ public sealed class ManageContactsWindow : Window
 
     private UIElement MemberRow(ContactDto c, string groupName, MenuDialogShell.Host host, Action refresh)
     {
-        const string familyGroupLocked = "Семья";
-        var isFamily = groupName.Equals(familyGroupLocked, StringComparison.OrdinalIgnoreCase);
+        var isFamily = groupName.Equals(FamilyGroup, StringComparison.OrdinalIgnoreCase);
         var isDependent = c.IsDependentOfMe == true || _dependentUins.Contains(c.ContactUin);
         var lockFamilyMember = isFamily && isDependent;
 
@@ -672,8 +668,7 @@ public sealed class ManageContactsWindow : Window
     {
         try
         {
-            var ov = await _api.GetMessengerNotificationOverridesAsync();
-            _groups.MergeServerOverrides(ov);
+            _groups.MergeServerOverrides(await _api.GetMessengerNotificationOverridesAsync());
             RebuildGroups();
         }
         catch
@@ -791,7 +786,7 @@ public sealed class ManageContactsWindow : Window
     /// <summary>Небольшая кнопка-иконка без рамки.</summary>
     private static Button IconAction(string icon, string tip, Brush tint)
     {
-        var b = new Button
+        return new Button
         {
             Width = 40,
             Height = 40,
@@ -803,7 +798,6 @@ public sealed class ManageContactsWindow : Window
             VerticalAlignment = VerticalAlignment.Center,
             Content = new SvgIcon { Source = MenuDialogShell.IconPack(icon), Width = 20, Height = 20, IconBrush = tint }
         };
-        return b;
     }
 
     /// <summary>
