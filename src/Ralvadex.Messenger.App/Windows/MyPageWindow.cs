@@ -100,17 +100,17 @@ public sealed class MyPageWindow : Window
         BuildStatusBlock();
         BuildAlbumSection();
 
-        var leftCol = new StackPanel
+        var avatarCol = new StackPanel
         {
             Width = 180,
             HorizontalAlignment = HorizontalAlignment.Right,
         };
-        leftCol.Children.Add(_avatar);
+        avatarCol.Children.Add(_avatar);
 
         var row = new DockPanel { Margin = new Thickness(0, 0, 0, 0) };
-        DockPanel.SetDock(leftCol, Dock.Right);
-        leftCol.Margin = new Thickness(24, 0, 0, 0);
-        row.Children.Add(leftCol);
+        DockPanel.SetDock(avatarCol, Dock.Right);
+        avatarCol.Margin = new Thickness(24, 0, 0, 0);
+        row.Children.Add(avatarCol);
         row.Children.Add(_fieldsCol);
 
         MenuDialogShell.AddBody(_host, _title, row, _statusBlock, _albumHost);
@@ -124,11 +124,11 @@ public sealed class MyPageWindow : Window
 
     private void BuildStatusBlock()
     {
-        var textCol = new StackPanel { Orientation = Orientation.Horizontal };
-        textCol.Children.Add(_statusSmile);
-        textCol.Children.Add(_statusText);
+        var smileAndText = new StackPanel { Orientation = Orientation.Horizontal };
+        smileAndText.Children.Add(_statusSmile);
+        smileAndText.Children.Add(_statusText);
 
-        var editIcon = new Border
+        var edit = new Border
         {
             Width = 40,
             Height = 40,
@@ -143,18 +143,17 @@ public sealed class MyPageWindow : Window
                 Foreground = MenuDialogShell.TextMuted,
             },
         };
-        var edit = editIcon;
         edit.MouseLeftButtonUp += (_, _) =>
         {
             Close();
             _openStatus?.Invoke();
         };
 
-        var rowCol = new DockPanel();
+        var statusRow = new DockPanel();
         DockPanel.SetDock(edit, Dock.Right);
-        rowCol.Children.Add(edit);
-        rowCol.Children.Add(textCol);
-        _statusBlock.Child = rowCol;
+        statusRow.Children.Add(edit);
+        statusRow.Children.Add(smileAndText);
+        _statusBlock.Child = statusRow;
         _statusBlock.Cursor = System.Windows.Input.Cursors.Hand;
         _statusBlock.MouseLeftButtonUp += (_, e) =>
         {
