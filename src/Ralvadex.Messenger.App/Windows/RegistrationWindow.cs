@@ -433,7 +433,7 @@ public sealed class RegistrationWindow : Window
             BorderThickness = new Thickness(1),
             Margin = new Thickness(0, 4, 0, 0),
             Cursor = System.Windows.Input.Cursors.Hand,
-            Template = GreenTemplate()
+            Template = RoundedButtonTemplate()
         };
         btn.Click += async (_, _) => await onClick();
         return btn;
@@ -451,13 +451,13 @@ public sealed class RegistrationWindow : Window
             BorderThickness = new Thickness(1),
             Margin = new Thickness(0, 8, 0, 0),
             Cursor = System.Windows.Input.Cursors.Hand,
-            Template = GreenTemplate()
+            Template = RoundedButtonTemplate()
         };
         btn.Click += (_, _) => onClick();
         return btn;
     }
 
-    private static ControlTemplate GreenTemplate()
+    private static ControlTemplate RoundedButtonTemplate()
     {
         var t = new ControlTemplate(typeof(Button));
         var border = new FrameworkElementFactory(typeof(Border));
