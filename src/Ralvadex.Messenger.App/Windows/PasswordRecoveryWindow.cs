@@ -140,10 +140,9 @@ public sealed class PasswordRecoveryWindow : Window
                     Render();
                     try
                     {
-                        var phone = ResolveRecoveryPhone();
                         await _api.RecoverResetAsync(new RecoverResetBody
                         {
-                            Phone = phone,
+                            Phone = ResolveRecoveryPhone(),
                             Code = _code.Trim(),
                             Password = _password,
                             PasswordConfirmation = _passwordConfirm,
@@ -176,8 +175,8 @@ public sealed class PasswordRecoveryWindow : Window
 
     private string ResolveRecoveryPhone()
     {
-        var e = AuthPhone.NormalizeRuPhone(_phone);
-        if (e != null) return AuthPhone.ToE164(e);
+        var fromPhone = AuthPhone.NormalizeRuPhone(_phone);
+        if (fromPhone != null) return AuthPhone.ToE164(fromPhone);
         var fromId = AuthPhone.NormalizeRuPhone(_identifier);
         if (fromId != null) return AuthPhone.ToE164(fromId);
         return _phone.StartsWith('+') ? _phone : _phone;
