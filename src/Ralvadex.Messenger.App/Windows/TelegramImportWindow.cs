@@ -117,7 +117,7 @@ public sealed class TelegramImportWindow : Window
                 }
                 var msgType = refs.Count == 0 ? "text" : refs.Count == 1 ? (string)refs[0]["kind"]! : "media";
                 var text = post.Text.Trim();
-                var capped = new Dictionary<string, object?>
+                var payload = new Dictionary<string, object?>
                 {
                     ["created_at"] = post.CreatedAt.ToString("o"),
                     ["body"] = refs.Count == 0 ? text : CaptionBody(refs, text),
@@ -126,8 +126,8 @@ public sealed class TelegramImportWindow : Window
                     ["attachment_refs"] = refs,
                 };
                 if (refs.Count > 0 && text.Length > 0)
-                    capped["attachment_caption"] = text;
-                await _api.ImportTelegramPostsAsync(_chat.Id, importId, new[] { capped }, ct);
+                    payload["attachment_caption"] = text;
+                await _api.ImportTelegramPostsAsync(_chat.Id, importId, new[] { payload }, ct);
                 _bar.Value = ++imported;
             }
             await _api.FinishTelegramImportAsync(_chat.Id, importId, ct);
