@@ -213,8 +213,8 @@ public sealed class MediaViewerWindow : Window
 
     private void RefreshActions(MediaThumbVm item)
     {
-        var dl = _actions?.ShowDownload != false && _actions?.Download != null;
-        _downloadBtn.Visibility = dl ? Visibility.Visible : Visibility.Collapsed;
+        var showDownload = _actions?.ShowDownload != false && _actions?.Download != null;
+        _downloadBtn.Visibility = showDownload ? Visibility.Visible : Visibility.Collapsed;
 
         var state = PhotoLikeDisplayState(item.MediaId);
         if (state is null)
@@ -279,8 +279,8 @@ public sealed class MediaViewerWindow : Window
         if (item.MediaId is not { } mid || mid <= 0)
             return;
 
-        bool was = _liked.Contains(mid);
-        if (was)
+        bool wasLiked = _liked.Contains(mid);
+        if (wasLiked)
             _liked.Remove(mid);
         else
             _liked.Add(mid);
@@ -289,7 +289,7 @@ public sealed class MediaViewerWindow : Window
         _busyLike = true;
         try
         {
-            bool result = await _actions.ToggleLike(mid, was).ConfigureAwait(true);
+            bool result = await _actions.ToggleLike(mid, wasLiked).ConfigureAwait(true);
             if (result)
                 _liked.Add(mid);
             else
@@ -298,7 +298,7 @@ public sealed class MediaViewerWindow : Window
         }
         catch
         {
-            if (was)
+            if (wasLiked)
                 _liked.Add(mid);
             else
                 _liked.Remove(mid);
