@@ -15,8 +15,6 @@ public sealed class SupportWindow : Window
         var hub = new StackPanel();
         var form = new StackPanel { Visibility = Visibility.Collapsed };
         var ticketType = "problem";
-        TextBox subject = null!;
-        TextBox body = null!;
 
         void OpenForm(string type, string titleHint)
         {
@@ -45,8 +43,8 @@ public sealed class SupportWindow : Window
         hub.Children.Add(btnImprove);
         hub.Children.Add(btnComplaint);
 
-        subject = MenuDialogShell.FieldBox();
-        body = MenuDialogShell.FieldBox(multiline: true);
+        var subject = MenuDialogShell.FieldBox();
+        var body = MenuDialogShell.FieldBox(multiline: true);
 
         var backBtn = MenuDialogShell.GlassButton("Назад", width: 108);
         backBtn.Click += (_, _) =>
