@@ -21,9 +21,9 @@ public sealed class MapWindow : Window
                 {
                     using var doc = await api.GetJsonAsync("bff/api/location/visible");
                     var lines = new List<string>();
-                if (doc != null &&
-                    doc.RootElement.TryGetProperty("locations", out var arr) &&
-                    arr.ValueKind == System.Text.Json.JsonValueKind.Array)
+                    if (doc != null &&
+                        doc.RootElement.TryGetProperty("locations", out var arr) &&
+                        arr.ValueKind == System.Text.Json.JsonValueKind.Array)
                     {
                         foreach (var loc in arr.EnumerateArray())
                         {
