@@ -58,7 +58,7 @@ public sealed class SecurityWindow : Window
 
         Loaded += async (_, _) =>
         {
-            using var _defer = host.DeferContent();
+            using var defer = host.DeferContent();
             try
             {
                 var p = await api.GetProfileAsync();

@@ -142,15 +142,14 @@ public sealed class StatusesWindow : Window
 
         Loaded += async (_, _) =>
         {
-            using var _defer = host.DeferContent();
+            using var defer = host.DeferContent();
             try
             {
                 await SmileCatalog.Instance.EnsureLoadedAsync();
                 var p = await api.GetProfileAsync();
                 text.Text = p?.MessengerStatusText ?? "";
                 smileUrl = p?.MessengerStatusSmileUrl;
-                var displayUrl = SmileCatalog.Instance?.ResolveUrl(smileUrl ?? "") ?? smileUrl;
-                smileImg.SourceUrl = MenuDialogShell.AbsoluteMediaUrl(displayUrl);
+                smileImg.SourceUrl = MenuDialogShell.AbsoluteMediaUrl(SmileCatalog.Instance?.ResolveUrl(smileUrl ?? "") ?? smileUrl);
                 switch ((p?.MessengerStatusVisibility ?? "all_contacts").ToLowerInvariant())
                 {
                     case "none": visNone.IsChecked = true; break;
