@@ -323,8 +323,7 @@ public sealed class ProfileWindow : Window
         _historyRow.Children.Clear();
         try
         {
-            var items = await _api.GetProfileAvatarHistoryAsync();
-            _history = items.ToList();
+            _history = (await _api.GetProfileAvatarHistoryAsync()).ToList();
             foreach (var item in _history.Where(h =>
                          !string.IsNullOrWhiteSpace(h.AvatarUrl) &&
                          !string.Equals(h.AvatarUrl, currentUrl, StringComparison.OrdinalIgnoreCase)))
