@@ -299,9 +299,9 @@ public sealed class MessageHoverBar
         var (inBrush, outBrush, _) = AppearanceSettings.Instance.MessageBubbleBrushes;
         _root.Background = row.IsMine ? outBrush : inBrush;
 
-        var hasAccount = string.IsNullOrWhiteSpace(row.Source.DeletedAt)
-                         && row.Source.IsDeletedForEveryone != true
-                         && row.Source.Id > 0;
+        var canReact = string.IsNullOrWhiteSpace(row.Source.DeletedAt)
+                       && row.Source.IsDeletedForEveryone != true
+                       && row.Source.Id > 0;
 
         var sheetHost = new Border
         {
@@ -322,11 +322,11 @@ public sealed class MessageHoverBar
         sheetHost.Child = scroller;
 
         var strip = new StackPanel { Orientation = Orientation.Horizontal };
-        if (hasAccount)
+        if (canReact)
             FillQuick(strip, row, vm);
 
         RotateTransform? expandRot = null;
-        if (hasAccount)
+        if (canReact)
         {
             var chev = new SvgIcon
             {
@@ -351,8 +351,7 @@ public sealed class MessageHoverBar
                 Dismiss();
                 vm.BeginReply(row);
             }));
-        Button? menuButton = null;
-        menuButton = MakeIconButton("Menu.svg", "Меню", () =>
+        var menuButton = MakeIconButton("Menu.svg", "Меню", () =>
         {
             var anchor = new Point();
             if (_bubble != null)
