@@ -206,8 +206,8 @@ public sealed class ManageContactsWindow : Window
 
         var card = new DockPanel { LastChildFill = true };
 
-        var topRow = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
-        DockPanel.SetDock(topRow, Dock.Right);
+        var actions = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
+        DockPanel.SetDock(actions, Dock.Right);
         var openBtn = Chip("ContactList.svg", "Контакты");
         openBtn.Click += (_, _) => OpenGroupSettings(groupName);
         var ringHost = NotifySwitch(mode, () =>
@@ -219,9 +219,9 @@ public sealed class ManageContactsWindow : Window
         });
         var delBtn = Chip("CircleCancel.svg", "Удалить");
         delBtn.Click += (_, _) => OpenDeleteGroup(groupName);
-        topRow.Children.Add(openBtn);
-        topRow.Children.Add(ringHost);
-        topRow.Children.Add(delBtn);
+        actions.Children.Add(openBtn);
+        actions.Children.Add(ringHost);
+        actions.Children.Add(delBtn);
 
         var left = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
         left.Children.Add(new SvgIcon
@@ -242,7 +242,7 @@ public sealed class ManageContactsWindow : Window
             MaxWidth = 160
         });
 
-        card.Children.Add(topRow);
+        card.Children.Add(actions);
         card.Children.Add(left);
 
         return new Border
