@@ -217,8 +217,8 @@ public partial class ContactListViewModel : ObservableObject
             _session.State.DisplayName = me.DisplayName;
         if (!string.IsNullOrWhiteSpace(me.AvatarUrl))
             _session.State.AvatarUrl = me.AvatarUrl;
-        if (me.Uin is { } me_u) _session.State.Uin = me_u;
-        if (me.Id is { } me_id) _session.State.UserId = me_id;
+        if (me.Uin is { } uin) _session.State.Uin = uin;
+        if (me.Id is { } userId) _session.State.UserId = userId;
         _family = me.Family;
         _familyModeEnabled = me.FamilyModeEnabled == true;
         if (persistSession)
@@ -442,15 +442,13 @@ public partial class ContactListViewModel : ObservableObject
     [RelayCommand]
     private void OpenCalendar()
     {
-        var uins = FamilyUins();
-        ShowDialogWindow(new FamilyCalendarWindow(_api, uins));
+        ShowDialogWindow(new FamilyCalendarWindow(_api, FamilyUins()));
     }
 
     [RelayCommand]
     private void OpenMap()
     {
-        var contacts = BuildFamilyContactRows();
-        ShowDialogWindow(new FamilyMapWindow(_api, _session, contacts));
+        ShowDialogWindow(new FamilyMapWindow(_api, _session, BuildFamilyContactRows()));
     }
 
     [RelayCommand]
