@@ -799,8 +799,7 @@ public partial class ChatSessionViewModel : ObservableObject
             return;
         try
         {
-            var clientId = Guid.NewGuid().ToString("N");
-            await _api.ForwardMessageAsync(chat.Id, Chat.Id, msg.Id, body, msg.MessageType ?? "text", clientId);
+            await _api.ForwardMessageAsync(chat.Id, Chat.Id, msg.Id, body, msg.MessageType ?? "text", Guid.NewGuid().ToString("N"));
             Status = $"Переслано в «{chat.Title}»";
         }
         catch (Exception ex)
@@ -1516,18 +1515,18 @@ public partial class ChatSessionViewModel : ObservableObject
                                  !string.IsNullOrWhiteSpace(m.PlainText) ||
                                  (m.Attachments != null && m.Attachments.Count > 0)).ToList();
         _publishedTailOnly = takeLast is { } limit && dated.Count > limit;
-        var chunk0 = _publishedTailOnly
+        var shown = _publishedTailOnly
             ? dated.Skip(dated.Count - takeLast!.Value).ToList()
             : dated.ToList();
 
-        var fp = string.Join("|", chunk0.Select(m =>
+        var fp = string.Join("|", shown.Select(m =>
             $"{m.Id}:{m.ClientMessageId}:{m.SenderUin}:{m.SenderDisplayName}:{m.LocalStatus}:{m.PlainText}:{m.EditedAt}:{m.ReadAt}:{m.DeliveredAt}:{m.Attachments?.Count}:{ReactionsFp(m.Reactions)}:{MediaReactionsFp(m.MediaReactions)}"));
         if (takeLast == null && fp == _lastPublishFp)
             return;
         _lastPublishFp = fp;
 
         var gen = Interlocked.Increment(ref _publishGen);
-        var snaps = chunk0.Select(SnapshotMessage).ToList();
+        var snaps = shown.Select(SnapshotMessage).ToList();
         var chat = Chat;
         var myUserId = _session.State.UserId;
         Func<string, string> absUrl = AbsoluteUrl;
