@@ -147,7 +147,7 @@ public sealed class WebpSmileClip
 
             var frames = new List<BitmapSource>(frameCount);
             var durations = new List<int>(frameCount);
-            var points = codec.FrameInfo;
+            var frameInfos = codec.FrameInfo;
 
             for (var f = 0; f < frameCount; f++)
             {
@@ -155,8 +155,7 @@ public sealed class WebpSmileClip
                 var result = codec.GetPixels(info, canvas.GetPixels(), new SKCodecOptions(f, requiredFrame));
                 if (result != SKCodecResult.Success && result != SKCodecResult.IncompleteInput) break;
                 frames.Add(CopyFrame(canvas));
-                var d = points.Length > f ? points[f].Duration : 100;
-                durations.Add(d);
+                durations.Add(frameInfos.Length > f ? frameInfos[f].Duration : 100);
             }
 
             if (frames.Count == 0) return null;
