@@ -318,8 +318,7 @@ public sealed class AppearanceSettings
 
         try
         {
-            var json = File.ReadAllText(_path);
-            var dto = JsonSerializer.Deserialize<Dto>(json);
+            var dto = JsonSerializer.Deserialize<Dto>(File.ReadAllText(_path));
             if (dto == null)
                 return;
 

@@ -26,8 +26,8 @@ public static class ChannelAudioPeaks
         var ms = DurationMs(path);
         using var reader = new MediaFoundationReader(path);
         var readFormat = reader.WaveFormat;
-        var blockAlign = Math.Max(1, (int)readFormat.BlockAlign);
-        var totalFrames = Math.Max(1, (long)(reader.Length / blockAlign));
+        var blockAlign = Math.Max(1, readFormat.BlockAlign);
+        var totalFrames = Math.Max(1, reader.Length / blockAlign);
         var sums = new double[Count];
         var counts = new int[Count];
         var buffer = new byte[blockAlign * 4096];

@@ -149,8 +149,7 @@ public sealed class WindowManager
 
             var vm = _sp.GetRequiredService<ChatSessionViewModel.Factory>().Invoke(chat);
             vm.TryHydrateFromDiskCache();
-            var geo = _sp.GetRequiredService<WindowGeometryStore>();
-            var window = new ChatSessionWindow(vm, this, geo);
+            var window = new ChatSessionWindow(vm, this, _sp.GetRequiredService<WindowGeometryStore>());
             _chats[chat.Id] = window;
             window.Activated += (_, _) => _lastFocusedChatId = chat.Id;
             window.Closed += (_, _) =>

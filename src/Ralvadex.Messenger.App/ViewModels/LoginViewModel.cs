@@ -127,9 +127,7 @@ public partial class LoginViewModel : ObservableObject
     private void OpenRecovery()
     {
         var owner = Application.Current.Windows.OfType<Windows.LoginWindow>().FirstOrDefault();
-        var w = new Windows.PasswordRecoveryWindow(_api, Identifier)
-        {
-        };
+        var w = new Windows.PasswordRecoveryWindow(_api, Identifier);
         if (owner != null) w.Owner = owner;
         var ok = w.ShowDialog();
         if (ok == true)
