@@ -348,7 +348,7 @@ public partial class ChatSessionView : UserControl
             {
                 try
                 {
-                    BundledSmileSets.Invalidate();
+                    CachedSmileSets.Invalidate();
                     if (SmileCatalog.Instance is not null)
                         await SmileCatalog.Instance.EnsureLoadedAsync();
                 }
