@@ -92,7 +92,7 @@ public partial class App : System.Windows.Application
                 string.IsNullOrWhiteSpace(session.State.AccessToken) ? null : session.State.Bearer;
 
             var smileCatalog = Services.GetRequiredService<SmileCatalog>();
-            _ = smileCatalog.WarmFromDiskAsync();
+            _ = smileCatalog.WarmFromAssetsAsync();
 
             var tray = Services.GetRequiredService<TrayService>();
             tray.Initialize();

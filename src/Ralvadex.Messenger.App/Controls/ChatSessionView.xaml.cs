@@ -348,7 +348,7 @@ public partial class ChatSessionView : UserControl
             {
                 try
                 {
-                    CachedSmileSets.Invalidate();
+                    BundledSmileSets.Invalidate();
                     if (SmileCatalog.Instance is not null)
                         await SmileCatalog.Instance.EnsureLoadedAsync();
                 }

@@ -8,7 +8,7 @@ namespace Ralvadex.Messenger.App.Services;
 
 /// <summary>
 /// Наборы смайлов с сервера (<see cref="BffClient.GetSmileSetsAsync"/>); копия на диске
-/// (<see cref="CachedSmileSets"/>) показывается до ответа сети. Имя смайла → его адрес.
+/// (<see cref="BundledSmileSets"/>) показывается до ответа сети. Имя смайла → его адрес.
 /// </summary>
 public sealed class SmileCatalog
 {
@@ -58,11 +58,11 @@ public sealed class SmileCatalog
     }
 
     /// <summary>Наборы с диска, пока сервер их не дал: при старте и после пустого ответа.</summary>
-    public async Task WarmFromDiskAsync()
+    public async Task WarmFromAssetsAsync()
     {
         try
         {
-            var sets = await CachedSmileSets.LoadAsync(_cache).ConfigureAwait(false);
+            var sets = await BundledSmileSets.LoadAsync(_cache).ConfigureAwait(false);
             if (sets.Count > 0 && _snapshot is null)
                 Publish(sets);
         }
@@ -82,11 +82,11 @@ public sealed class SmileCatalog
                 Publish(sets);
                 lock (_gate)
                     _fromServer = true;
-                await CachedSmileSets.StoreAsync(_cache, sets).ConfigureAwait(false);
+                await BundledSmileSets.StoreAsync(_cache, sets).ConfigureAwait(false);
                 return;
             }
             AppLog.Warn("smiles", "server gave no smile sets");
-            await WarmFromDiskAsync().ConfigureAwait(false);
+            await WarmFromAssetsAsync().ConfigureAwait(false);
         }
         catch (Exception ex)
         {

@@ -7,7 +7,7 @@ namespace Ralvadex.Messenger.App.Services;
 /// Наборы смайлов, сохранённые на диске (<see cref="JsonDiskCache"/>) с последнего ответа сервера:
 /// из них смайлы показываются, пока сеть молчит. Прочитанное держится в памяти до <see cref="Invalidate"/>.
 /// </summary>
-public static class CachedSmileSets
+public static class BundledSmileSets
 {
     private const string CacheKey = "smile_sets";
     private static IReadOnlyList<SmileSetDto>? _sets;
