@@ -427,7 +427,7 @@ public sealed class ChatMessageWire
 
     public ChatMessageDto ToDto()
     {
-        var dto = new ChatMessageDto
+        return new ChatMessageDto
         {
             Id = Id,
             ChatId = ChatId,
@@ -487,8 +487,6 @@ public sealed class ChatMessageWire
             Checklist = Checklist,
             ChannelPost = ChannelPost,
         };
-
-        return dto;
     }
 }
 
