@@ -1461,10 +1461,10 @@ public sealed class BffClient
         try
         {
             using var req = new HttpRequestMessage(HttpMethod.Get, ApiUri("bff/smiles/sets"));
-            var s = await _http.SendAsync(req, ct);
-            if (s.IsSuccessStatusCode)
+            var resp = await _http.SendAsync(req, ct);
+            if (resp.IsSuccessStatusCode)
             {
-                var fromBff = MapSmileSets(await ReadAsync<SmileSetsResponse>(s, ct));
+                var fromBff = MapSmileSets(await ReadAsync<SmileSetsResponse>(resp, ct));
                 if (fromBff.Count > 0)
                     return fromBff;
             }
