@@ -45,7 +45,7 @@ public sealed class ChannelPostAudioCard : Border
             Visibility = Visibility.Collapsed };
         _button = new Border { Width = 48, Height = 48, Background = Brushes.Transparent };
         _wave = new Canvas { Height = 36, VerticalAlignment = VerticalAlignment.Center };
-        _peaks = segment.Peaks.Length == 48 ? segment.Peaks : Enumerable.Repeat(8, 48).ToArray();
+        _peaks = segment.Peaks.Length == ChannelAudioPeaks.Count ? segment.Peaks : Enumerable.Repeat(8, ChannelAudioPeaks.Count).ToArray();
         _reveal = segment.WaveReveal;
         _prepare = segment.Preparing ? _reveal : null;
 
@@ -124,10 +124,10 @@ public sealed class ChannelPostAudioCard : Border
         Paint();
     }
 
-    /// <summary>Закачка файла с долей — из ChannelPostMedia (тот же слот).</summary>
+    /// <summary>Закачка файла с долей — из ChannelPostComposerWindow (тот же слот).</summary>
     public void ShowProgress(int[] peaks, double reveal, bool preparing)
     {
-        if (peaks.Length == 48) _peaks = peaks;
+        if (peaks.Length == ChannelAudioPeaks.Count) _peaks = peaks;
         _reveal = reveal;
         _prepare = preparing ? reveal : null;
         Paint();
@@ -187,7 +187,7 @@ public sealed class ChannelPostAudioCard : Border
     private void DrawWave(double progress)
     {
         _wave.Children.Clear();
-        int[] peaks = _peaks.Length == 48 ? _peaks : Enumerable.Repeat(8, 48).ToArray();
+        int[] peaks = _peaks.Length == ChannelAudioPeaks.Count ? _peaks : Enumerable.Repeat(8, ChannelAudioPeaks.Count).ToArray();
         double width = _wave.ActualWidth > 1 ? _wave.ActualWidth : 220;
         int count = _reveal >= 0.999 ? peaks.Length : (int)Math.Floor(Math.Clamp(_reveal, 0, 1) * peaks.Length);
         double barWidth = width / peaks.Length;
