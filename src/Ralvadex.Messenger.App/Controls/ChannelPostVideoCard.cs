@@ -12,7 +12,7 @@ using Microsoft.Web.WebView2.Wpf;
 namespace Ralvadex.Messenger.App.Controls;
 
 /// <summary>
-/// Видео из поста канала (ТЗ пт.12): постер + ▶ + открывается ВНУТРИ в плеере
+/// Видео из поста канала: постер + ▶ + открывается ВНУТРИ в плеере
 /// по правилам источника. Остальные ссылки поста открываются снаружи отдельно.
 /// </summary>
 public sealed class ChannelPostVideoCard : StackPanel
