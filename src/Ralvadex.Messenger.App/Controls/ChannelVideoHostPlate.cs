@@ -335,9 +335,9 @@ public sealed class ChannelVideoHostPlate : StackPanel
             }
 
             var author = doc.RootElement.TryGetProperty("author_name", out var a) ? a.GetString() : null;
-            var ot = doc.RootElement.TryGetProperty("title", out var t) ? t.GetString() : null;
+            var title = doc.RootElement.TryGetProperty("title", out var t) ? t.GetString() : null;
             var thumb = doc.RootElement.TryGetProperty("thumbnail_url", out var th) ? th.GetString() : null;
-            var credit = ChannelVideoUrl.Credit(author, ot);
+            var credit = ChannelVideoUrl.Credit(author, title);
             await Dispatcher.InvokeAsync(() =>
             {
                 if (gen != _gen)
