@@ -356,17 +356,17 @@ public sealed class PollMessageView : StackPanel
     // photos form the album.
     private static List<MediaThumbVm> ChannelPhotoThumbs(MessageRowVm row)
     {
-        var pairs = row.Segments
+        var photoSegments = row.Segments
             .Where(s => !s.Icon && s.MediaId is > 0)
             .ToList();
-        var thumbs = new List<MediaThumbVm>(pairs.Count);
-        for (var index = 0; index < pairs.Count; index++)
+        var thumbs = new List<MediaThumbVm>(photoSegments.Count);
+        for (var index = 0; index < photoSegments.Count; index++)
         {
-            var url = pairs[index].ImageUrl ?? "";
+            var url = photoSegments[index].ImageUrl ?? "";
             var full = url.Replace("/preview", "", StringComparison.OrdinalIgnoreCase);
             thumbs.Add(new MediaThumbVm
             {
-                MediaId = pairs[index].MediaId,
+                MediaId = photoSegments[index].MediaId,
                 MessageId = row.Source.Id > 0 ? row.Source.Id : null,
                 Url = url,
                 FullUrl = string.IsNullOrWhiteSpace(full) ? url : full,
@@ -495,7 +495,7 @@ public sealed class PollMessageView : StackPanel
             optionRow.Children.Add(visual.MineTint);
             inner.Margin = new Thickness(8, 6, 8, 6);
             optionRow.Children.Add(inner);
-            var option_ = new Button
+            var optionButton = new Button
             {
                 Content = optionRow,
                 Background = Brushes.Transparent,
@@ -505,7 +505,7 @@ public sealed class PollMessageView : StackPanel
                 Cursor = closed || oid <= 0 || (poll.Quiz == true && mine.Count > 0) ? Cursors.Arrow : Cursors.Hand,
                 IsEnabled = !closed && oid > 0 && (poll.Quiz != true || mine.Count == 0),
             };
-            option_.PreviewMouseLeftButtonDown += (_, e) =>
+            optionButton.PreviewMouseLeftButtonDown += (_, e) =>
             {
                 if (IsStreamCover(e.OriginalSource as DependencyObject))
                 {
@@ -529,7 +529,7 @@ public sealed class PollMessageView : StackPanel
                 if (voteButton != null)
                     voteButton.IsEnabled = pending.Count > 0 && !pending.SetEquals(mine);
             };
-            panel.Children.Add(option_);
+            panel.Children.Add(optionButton);
         }
         if (multiple && !closed)
         {
