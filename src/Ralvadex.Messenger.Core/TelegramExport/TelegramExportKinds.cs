@@ -1,15 +1,13 @@
 namespace Ralvadex.Messenger.Core.TelegramExport;
 
 /// <summary>Тип медиа в экспорте.</summary>
-public enum
-    TelegramMediaKind
+public enum TelegramMediaKind
 {
     Image,
     Video,
 }
 
-/// <summary>Почему
-///     файл не вошёл в выгрузку.</summary>
+/// <summary>Почему файл не вошёл в выгрузку.</summary>
 public enum TelegramSkipReason
 {
     Service,
