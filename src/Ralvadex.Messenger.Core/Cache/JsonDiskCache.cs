@@ -5,14 +5,12 @@ namespace Ralvadex.Messenger.Core.Cache;
 /// <summary>JSON-кеш на диске и кеш медиафайлов по аккаунтам.</summary>
 public sealed class JsonDiskCache
 {
-    private
-    static readonly
-        JsonSerializerOptions JsonOpts = new()
-        {
-            PropertyNameCaseInsensitive = true,
-            WriteIndented = false,
-            DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull,
-        };
+    private static readonly JsonSerializerOptions JsonOpts = new()
+    {
+        PropertyNameCaseInsensitive = true,
+        WriteIndented = false,
+        DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull,
+    };
 
     private static readonly string[] MediaExts = { "jpg", "jpeg", "png", "webp", "gif", "bin", "mp4", "webm", "mov" };
     private readonly string _root;
