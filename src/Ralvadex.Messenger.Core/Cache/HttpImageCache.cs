@@ -93,11 +93,11 @@ public sealed class HttpImageCache
         if (string.IsNullOrWhiteSpace(url)) return null;
         if (!IsHttp(url)) return null;
         if (IsUnavailable(url) || IsFileGone(url)) return null;
-        var now = FindLocalPath(url);
-        if (now is not null)
+        var localPath = FindLocalPath(url);
+        if (localPath is not null)
         {
-            onReady?.Invoke(now);
-            return now;
+            onReady?.Invoke(localPath);
+            return localPath;
         }
         if (onReady is null) return null;
 
@@ -141,8 +141,8 @@ public sealed class HttpImageCache
     {
         if (string.IsNullOrWhiteSpace(url) || !IsHttp(url)) return null;
         if (IsUnavailable(url) || IsFileGone(url)) return null;
-        var now = FindLocalPath(url);
-        if (now is not null) return now;
+        var localPath = FindLocalPath(url);
+        if (localPath is not null) return localPath;
         return await DownloadAsync(url, ct).ConfigureAwait(false);
     }
 
