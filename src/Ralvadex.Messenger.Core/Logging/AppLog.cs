@@ -73,8 +73,7 @@ public static class AppLog
     {
         try
         {
-            var dir = LogsDirectory;
-            Process.Start(new ProcessStartInfo { FileName = dir, UseShellExecute = true });
+            Process.Start(new ProcessStartInfo { FileName = LogsDirectory, UseShellExecute = true });
         }
         catch { /* ignored */ }
     }
@@ -111,8 +110,7 @@ public static class AppLog
     {
         if (_writer == null) return;
         MaybeRotateUnlocked();
-        var line = $"{DateTimeOffset.Now:yyyy-MM-dd HH:mm:ss.fff} [{level}] [{area}] {Sanitize(message)}";
-        _writer.WriteLine(line);
+        _writer.WriteLine($"{DateTimeOffset.Now:yyyy-MM-dd HH:mm:ss.fff} [{level}] [{area}] {Sanitize(message)}");
         _writer.Flush();
     }
 
