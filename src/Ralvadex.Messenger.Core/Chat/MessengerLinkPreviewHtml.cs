@@ -107,10 +107,8 @@ public static class MessengerLinkPreviewHtml
         if (string.IsNullOrWhiteSpace(html))
             return new Parsed(null, null, null, null);
 
-        var titleRaw = ExtractPageTitle(html);
-        var descriptionRaw = ExtractPageDescription(html);
-        var title = Decode(titleRaw);
-        var description = Decode(descriptionRaw);
+        var title = Decode(ExtractPageTitle(html));
+        var description = Decode(ExtractPageDescription(html));
         if (IsBlockedPreview(title))
             title = null;
         if (IsBlockedPreview(description))
@@ -127,12 +125,10 @@ public static class MessengerLinkPreviewHtml
                 || (host != null && title.Equals(host, StringComparison.OrdinalIgnoreCase))))
             title = null;
 
-        var favicon = ResolveFavicon(html, pageUrl);
-
         return new Parsed(
             string.IsNullOrWhiteSpace(title) ? null : title,
             string.IsNullOrWhiteSpace(description) ? null : description,
-            favicon,
+            ResolveFavicon(html, pageUrl),
             imageUrl);
     }
 
@@ -175,9 +171,8 @@ public static class MessengerLinkPreviewHtml
         var ldImage = Regex.Match(html, "\"image\"\\s*:\\s*\\{\\s*\"url\"\\s*:\\s*\"((?:[^\"\\\\]|\\\\.){1,2000})\"", RegexOptions.IgnoreCase);
         if (ldImage.Success)
             return UnescapeJson(ldImage);
-        var ldImage2 = Regex.Match(html, "\"image\"\\s*:\\s*\"((?:[^\"\\\\]|\\\\.){1,2000})\"", RegexOptions.IgnoreCase);
 
-        return UnescapeJson(ldImage2);
+        return UnescapeJson(Regex.Match(html, "\"image\"\\s*:\\s*\"((?:[^\"\\\\]|\\\\.){1,2000})\"", RegexOptions.IgnoreCase));
     }
 
     private static bool IsBlockedPreview(string? title)
@@ -326,15 +321,19 @@ public static class MessengerLinkPreviewHtml
 
     private static readonly Regex TitleTagRegex = new(
         @"<title[^>]*>([\s\S]*?)</title>",
-        RegexOptions.IgnoreCase | RegexOptions.Compiled),
-               HeadlineRegex = new(
+        RegexOptions.IgnoreCase | RegexOptions.Compiled);
+
+    private static readonly Regex HeadlineRegex = new(
         @"""headline""\s*:\s*""((?:[^""\\]|\\.){1,400})""",
-        RegexOptions.IgnoreCase | RegexOptions.Compiled),
-               LdDescriptionRegex = new(
+        RegexOptions.IgnoreCase | RegexOptions.Compiled);
+
+    private static readonly Regex LdDescriptionRegex = new(
         @"""description""\s*:\s*""((?:[^""\\]|\\.){1,600})""",
-        RegexOptions.IgnoreCase | RegexOptions.Compiled),
-               StripTagsRegex = new(@"<[^>]+>", RegexOptions.Compiled),
-               WhitespaceRegex = new(@"\s+", RegexOptions.Compiled);
+        RegexOptions.IgnoreCase | RegexOptions.Compiled);
+
+    private static readonly Regex StripTagsRegex = new(@"<[^>]+>", RegexOptions.Compiled);
+
+    private static readonly Regex WhitespaceRegex = new(@"\s+", RegexOptions.Compiled);
 
     public sealed record Parsed(string? Title, string? Description, string? FaviconUrl, string? ImageUrl = null);
 }
