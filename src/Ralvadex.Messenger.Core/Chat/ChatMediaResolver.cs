@@ -22,8 +22,7 @@ public static class ChatMediaResolver
         var mt = (m.MessageType ?? "").Trim().ToLowerInvariant();
         if (mt is "video" or "video_note")
             return false;
-        var count = MediaItemCount(m);
-        return count >= 2;
+        return MediaItemCount(m) >= 2;
     }
 
     /// <summary>Как srv/ChatMessageExtensions.IsVisualMediaMessage.</summary>
@@ -38,8 +37,7 @@ public static class ChatMediaResolver
             return true;
         if (m.ImageAlbumUris is { Count: > 0 })
             return true;
-        var raw = m.PlainText?.Trim() ?? "";
-        return LooksLikeMediaJson(raw);
+        return LooksLikeMediaJson(m.PlainText?.Trim() ?? "");
     }
 
     /// <summary>Как srv MediaItemCount: слоты альбома, вложения, dedupe через reserved.</summary>
@@ -59,8 +57,7 @@ public static class ChatMediaResolver
         var slot = m.ImageAlbumSlotCount ?? 0;
         var uris = m.ImageAlbumUris?.Count ?? 0;
         var att = ImageAttachments(m).Count();
-        var reservedGeneric = Math.Max(slot, Math.Max(uris, att));
-        return reservedGeneric;
+        return Math.Max(slot, Math.Max(uris, att));
     }
 
     public static IReadOnlyList<MediaItem> ResolveImageItems(ChatMessageDto m, string baseUrl)
@@ -313,10 +310,10 @@ public static class ChatMediaResolver
                 foreach (var el in arr.EnumerateArray())
                 {
                     long mid = 0;
-                    if (el.TryGetProperty("media_id", out var idEl))
+                    if (el.TryGetProperty("media_id", out var mediaIdEl))
+                        mediaIdEl.TryGetInt64(out mid);
+                    else if (el.TryGetProperty("id", out var idEl))
                         idEl.TryGetInt64(out mid);
-                    else if (el.TryGetProperty("id", out var idEl2))
-                        idEl2.TryGetInt64(out mid);
                     if (mid <= 0)
                         continue;
                     var type = el.TryGetProperty("type", out var tEl) ? (tEl.GetString() ?? "") : "";
@@ -345,17 +342,17 @@ public static class ChatMediaResolver
                     return list;
             }
 
-            long id2 = 0;
-            if (root.TryGetProperty("media_id", out var mid2))
-                mid2.TryGetInt64(out id2);
-            else if (root.TryGetProperty("id", out var mid3))
-                mid3.TryGetInt64(out id2);
+            long rootId = 0;
+            if (root.TryGetProperty("media_id", out var rootMediaIdEl))
+                rootMediaIdEl.TryGetInt64(out rootId);
+            else if (root.TryGetProperty("id", out var rootIdEl))
+                rootIdEl.TryGetInt64(out rootId);
 
-            if (id2 > 0)
+            if (rootId > 0)
             {
-                var url2 = AbsoluteUrl(baseUrl, $"bff/api/media/{id2}/preview");
-                if (url2 is not null)
-                    list.Add(new MediaItem(id2, url2, defaultType, null, null));
+                var url = AbsoluteUrl(baseUrl, $"bff/api/media/{rootId}/preview");
+                if (url is not null)
+                    list.Add(new MediaItem(rootId, url, defaultType, null, null));
             }
         }
         catch
