@@ -29,8 +29,7 @@ public static class ChatMessageMerge
         IEnumerable<ChatMessageDto> mergedFromApi,
         IEnumerable<ChatMessageDto> live)
     {
-        var merged = PreservePendingOutgoing(MergeMessages(mergedFromApi, live));
-        return CollapseByPositiveId(merged);
+        return CollapseByPositiveId(PreservePendingOutgoing(MergeMessages(mergedFromApi, live)));
     }
 
     /// <summary>
@@ -38,7 +37,7 @@ public static class ChatMessageMerge
     /// </summary>
     private static List<ChatMessageDto> CollapseByPositiveId(IReadOnlyList<ChatMessageDto> list)
     {
-        var noClient = list.Where(m => m.Id <= 0).ToList();
+        var withoutServerId = list.Where(m => m.Id <= 0).ToList();
         var withServerId = list
             .Where(m => m.Id > 0)
             .GroupBy(m => m.Id)
@@ -50,7 +49,7 @@ public static class ChatMessageMerge
                 return best!;
             })
             .ToList();
-        return SortFeed(withServerId.Concat(noClient).ToList());
+        return SortFeed(withServerId.Concat(withoutServerId).ToList());
     }
 
     /// <summary>
