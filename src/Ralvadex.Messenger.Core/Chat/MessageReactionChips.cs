@@ -23,18 +23,18 @@ public static class MessageReactionChips
             }
 
             var count = reaction.Count is > 0 ? reaction.Count.Value : 1;
-            var index = false;
+            var merged = false;
             for (var i = 0; i < chips.Count; i++)
             {
                 if (string.Equals(chips[i].Name, name, StringComparison.OrdinalIgnoreCase))
                 {
                     chips[i] = (chips[i].Name, chips[i].Count + count);
-                    index = true;
+                    merged = true;
                     break;
                 }
             }
 
-            if (!index)
+            if (!merged)
             {
                 chips.Add((name, count));
             }
