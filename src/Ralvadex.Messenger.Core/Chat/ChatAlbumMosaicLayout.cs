@@ -34,12 +34,12 @@ public static class ChatAlbumMosaicLayout
             {
                 var leftW = (w - g) / 2;
                 var leftH = leftW * 4 / 3;
-                var innerW = (leftH - g) / 2;
+                var rightH = (leftH - g) / 2;
                 return new Result(leftH, new[]
                 {
                     new Tile(0, 0, 0, leftW, leftH),
-                    new Tile(1, leftW + g, 0, leftW, innerW),
-                    new Tile(2, leftW + g, innerW + g, leftW, innerW)
+                    new Tile(1, leftW + g, 0, leftW, rightH),
+                    new Tile(2, leftW + g, rightH + g, leftW, rightH)
                 });
             }
 
@@ -60,13 +60,13 @@ public static class ChatAlbumMosaicLayout
                 // Первый ряд: широкая и узкая ячейки, второй ряд — три квадрата.
                 var cellB = (w - 2 * g) / 3;          // квадраты второго ряда
                 var cellAh = cellB;                   // высота первого ряда
-                var rowAh = (w - g) / 3;              // узкая ячейка первого ряда
-                var hero = w - g - rowAh;             // широкая ячейка — 2/3 от (ширина - GAP)
+                var narrowW = (w - g) / 3;            // узкая ячейка первого ряда
+                var hero = w - g - narrowW;           // широкая ячейка — 2/3 от (ширина - GAP)
 
                 return new Result(cellAh + g + cellB, new[]
                 {
                     new Tile(0, 0, 0,           hero,            cellAh),
-                    new Tile(1, hero + g,       0,               rowAh, cellAh),
+                    new Tile(1, hero + g,       0,               narrowW, cellAh),
                     new Tile(2, 0,               cellAh + g,      cellB, cellB),
                     new Tile(3, cellB + g,       cellAh + g,      cellB, cellB),
                     new Tile(4, (cellB + g) * 2, cellAh + g,      cellB, cellB)
