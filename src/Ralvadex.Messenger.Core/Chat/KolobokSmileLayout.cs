@@ -274,7 +274,7 @@ public static class KolobokSmileLayout
         }
 
         // GIF: размер логического экрана, little-endian.
-        if (data.Length >= 10 && data[0] == (byte)'G' && data[1] == (byte)'I' && data[2] == (byte)'F')
+        if (data.Length >= 10 && data[0] == 'G' && data[1] == 'I' && data[2] == 'F')
         {
             var gw = U16Le(data, 6);
             var gh = U16Le(data, 8);
