@@ -519,29 +519,29 @@ namespace Ralvadex.Messenger.Core.Channel
             }
 
             // Заголовок страницы делится по тире на две части; у подборок он берётся целиком.
-            string titleValue;
-            string performerValue;
+            string artist;
+            string title;
             if (!keepTitle)
             {
-                (titleValue, performerValue) = SplitCredit(raw);
+                (artist, title) = SplitCredit(raw);
             }
             else
             {
-                performerValue = Clip(raw);
-                titleValue = "";
+                title = Clip(raw);
+                artist = "";
             }
 
-            if (performerValue.Length == 0)
+            if (title.Length == 0)
             {
-                performerValue = Clip(raw);
+                title = Clip(raw);
             }
 
-            if (Useless(performerValue))
+            if (Useless(title))
             {
                 return null;
             }
 
-            return new ChannelAudioTags(titleValue, performerValue, CoverUrl(Meta(html, "og:image")));
+            return new ChannelAudioTags(artist, title, CoverUrl(Meta(html, "og:image")));
         }
 
         private static async Task<string> GetStringAsync(
@@ -778,19 +778,19 @@ namespace Ralvadex.Messenger.Core.Channel
         }
 
         /// <summary>Заголовок делится по тире, только если тире в нём ровно одно.</summary>
-        private static (string Title, string Artist) SplitCredit(string raw)
+        private static (string Artist, string Title) SplitCredit(string raw)
         {
             var text = Unescape(raw);
             foreach (var sep in new[] { " — ", " – ", " - " })
             {
-                var pos = text.Split(sep);
-                if (pos.Length == 2)
+                var parts = text.Split(sep);
+                if (parts.Length == 2)
                 {
-                    var name = Clip(pos[0]);
-                    var author = Clip(pos[1]);
-                    if (name.Length > 0 && author.Length > 0)
+                    var artist = Clip(parts[0]);
+                    var title = Clip(parts[1]);
+                    if (artist.Length > 0 && title.Length > 0)
                     {
-                        return (name, author);
+                        return (artist, title);
                     }
                 }
             }
