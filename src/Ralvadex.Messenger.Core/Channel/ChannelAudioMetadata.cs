@@ -338,7 +338,7 @@ namespace Ralvadex.Messenger.Core.Channel
             if (token is null)
             {
                 // Без токена остаются только og-метки страницы.
-                return OpenGraphOrNull(await OpenGraphAsync(stream.Url, false, ct).ConfigureAwait(false));
+                return await OpenGraphAsync(stream.Url, false, ct).ConfigureAwait(false);
             }
 
             var payload =
@@ -376,9 +376,6 @@ namespace Ralvadex.Messenger.Core.Channel
                 return null;
             }
         }
-
-        private static ChannelAudioTags OpenGraphOrNull(ChannelAudioTags tags) =>
-            tags;
 
         private static ZvukSpec? ZvukQuery(string kind) => kind switch
         {
