@@ -36,16 +36,7 @@ namespace Ralvadex.Messenger.Core.Channel
             string Query,
             string Operation,
             string Key,
-            string Shape)
-        {
-            public string Query { get; init; } = Query;
-
-            public string Operation { get; init; } = Operation;
-
-            public string Key { get; init; } = Key;
-
-            public string Shape { get; init; } = Shape;
-        }
+            string Shape);
 
         private static readonly HttpClient Http = CreateHttpClient();
 
