@@ -81,8 +81,7 @@ public static class ChannelAudioStreamUrl
 			return null;
 		foreach (Match m in EmbeddedHttps.Matches(text))
 		{
-			var val = m.Value.TrimEnd('.', ',', ')', ';', ']', '!');
-			var c = ParseExact(val);
+			var c = ParseExact(m.Value.TrimEnd('.', ',', ')', ';', ']', '!'));
 			if (c is not null)
 				return c;
 		}
