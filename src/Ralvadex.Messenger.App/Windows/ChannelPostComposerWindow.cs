@@ -250,7 +250,7 @@ public sealed class ChannelPostComposerWindow : Window
             audio.PeaksFinal = false;
             audio.Decode = 0;
             audio.WaveReveal = 0;
-            audio.LivePeaks = new int[48];
+            audio.LivePeaks = new int[ChannelAudioPeaks.Count];
         }
         try
         {
@@ -327,7 +327,7 @@ public sealed class ChannelPostComposerWindow : Window
             return;
         var reveal = ChannelWaveProgress.Reveal(audio.Decode, audio.Copy, audio.Bytes, audio.Settled);
         audio.WaveReveal = audio is { PeaksFinal: true, Settled: true, MediaId: > 0 } ? 1 : reveal;
-        var peaks = audio.LivePeaks.Length == 48 ? audio.LivePeaks : audio.Peaks;
+        var peaks = audio.LivePeaks.Length == ChannelAudioPeaks.Count ? audio.LivePeaks : audio.Peaks;
         if (_audioWaves.TryGetValue(audio, out var card))
             card.ShowProgress(
                 peaks,
@@ -338,7 +338,7 @@ public sealed class ChannelPostComposerWindow : Window
 
     private void RetryAudio(AudioBlockDraft audio)
     {
-        var hasWave = audio.PeaksFinal && audio.DurationMs > 0 && audio.Peaks.Length == 48;
+        var hasWave = audio.PeaksFinal && audio.DurationMs > 0 && audio.Peaks.Length == ChannelAudioPeaks.Count;
         audio.UploadError = null;
         audio.MediaId = null;
         audio.Settled = false;
@@ -531,7 +531,7 @@ public sealed class ChannelPostComposerWindow : Window
             return true;
         if (audio.MediaId is not > 0)
             return true;
-        return audio.Peaks.Length != 48;
+        return audio.Peaks.Length != ChannelAudioPeaks.Count;
     }
 
     protected override void OnClosed(EventArgs e)
@@ -595,7 +595,7 @@ public sealed class ChannelPostComposerWindow : Window
                         break;
                     if (string.IsNullOrWhiteSpace(a.Path) && a.MediaId is not > 0)
                         return "Выберите mp3";
-                    if (a.DurationMs <= 0 || a.DurationMs > 3_600_000 || a.Peaks.Length != 48)
+                    if (a.DurationMs <= 0 || a.DurationMs > ChannelAudioPeaks.MaxMs || a.Peaks.Length != ChannelAudioPeaks.Count)
                         return "Не удалось прочитать аудио";
                     break;
                 }
@@ -732,14 +732,14 @@ public sealed class ChannelPostComposerWindow : Window
     private Controls.ChannelPostAudioCard AudioPlate(AudioBlockDraft audio, bool track)
     {
         var lines = ChannelVideoUrl.AudioLines(audio.Artist, audio.Title, audio.FileName);
-        var peaks = audio.LivePeaks.Length == 48 ? audio.LivePeaks : audio.Peaks;
+        var peaks = audio.LivePeaks.Length == ChannelAudioPeaks.Count ? audio.LivePeaks : audio.Peaks;
         var card = new Controls.ChannelPostAudioCard(new PostSegment
         {
             Audio = true,
             AudioArtist = lines.Artist,
             AudioTitle = lines.Title,
             DurationMs = audio.DurationMs,
-            Peaks = peaks.Length == 48 ? peaks : [],
+            Peaks = peaks.Length == ChannelAudioPeaks.Count ? peaks : [],
             MediaId = audio.MediaId,
             WaveReveal = audio.WaveReveal,
             Preparing = string.IsNullOrEmpty(audio.UploadError) && audio.MediaId is not > 0
