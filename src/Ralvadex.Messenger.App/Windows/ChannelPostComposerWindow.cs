@@ -39,7 +39,7 @@ public sealed class ChannelPostComposerWindow : Window
     private readonly Button _back;
     private readonly List<ChannelPostBlockDraft> _items = [];
     private readonly Func<ChannelPostDraft, Task> _publish;
-    private readonly Func<string, IProgress<int>?, CancellationToken, Task<long>>? _uploadAudio;
+    private readonly Func<string, IProgress<int>?, CancellationToken, Task<long>>? _uploadMedia;
     private readonly CancellationTokenSource _uploads = new();
     private readonly Dictionary<AudioBlockDraft, Controls.ChannelPostAudioCard> _audioWaves = [];
     private string? _iconPath;
@@ -49,9 +49,9 @@ public sealed class ChannelPostComposerWindow : Window
     public ChannelPostComposerWindow(
         ChatMessageDto? existing,
         Func<ChannelPostDraft, Task> publish,
-        Func<string, IProgress<int>?, CancellationToken, Task<long>>? uploadAudio = null)
+        Func<string, IProgress<int>?, CancellationToken, Task<long>>? uploadMedia = null)
     {
-        _uploadAudio = uploadAudio;
+        _uploadMedia = uploadMedia;
         _publish = publish;
         _save = existing is { Id: > 0 };
         Title = _save ? "Изменить запись" : "Новая запись";
@@ -97,7 +97,7 @@ public sealed class ChannelPostComposerWindow : Window
             Margin = new Thickness(0, 12, 0, 4),
             Cursor = Cursors.Hand
         });
-        ((TextBlock)_editor.Children[^1]).MouseLeftButtonUp += (_, _) =>
+        _editor.Children[^1].MouseLeftButtonUp += (_, _) =>
             _picker.Visibility = _picker.Visibility == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible;
 
         AddPick("Иконка записи", AddIcon);
@@ -213,7 +213,7 @@ public sealed class ChannelPostComposerWindow : Window
     private async Task FinishVideoAsync(VideoBlockDraft video)
     {
         var path = video.Path ?? "";
-        if (_uploadAudio is null || path.Length == 0)
+        if (_uploadMedia is null || path.Length == 0)
         {
             video.UploadError = "Не удалось загрузить";
             await Dispatcher.InvokeAsync(Rebuild);
@@ -222,7 +222,7 @@ public sealed class ChannelPostComposerWindow : Window
         try
         {
             var progress = new Progress<int>(pct => video.UploadPercent = pct);
-            var mediaId = await _uploadAudio(path, progress, _uploads.Token);
+            var mediaId = await _uploadMedia(path, progress, _uploads.Token);
             video.MediaId = mediaId;
             video.UploadPercent = 100;
             video.UploadError = null;
@@ -272,9 +272,9 @@ public sealed class ChannelPostComposerWindow : Window
                 }).Peaks)
                 : Task.FromResult(audio.Peaks);
 
-            if (_uploadAudio == null)
+            if (_uploadMedia == null)
                 throw new InvalidOperationException("Не удалось загрузить");
-            var uploadTask = _uploadAudio(
+            var uploadTask = _uploadMedia(
                 path,
                 new Progress<int>(pct => _ = Dispatcher.BeginInvoke(() =>
                 {
@@ -811,8 +811,7 @@ public sealed class ChannelPostComposerWindow : Window
                     HorizontalAlignment = HorizontalAlignment.Left,
                     Margin = new Thickness(0, 4, 0, 0)
                 };
-                var again = audio;
-                retry.Click += (_, _) => RetryAudio(again);
+                retry.Click += (_, _) => RetryAudio(audio);
                 card.Children.Add(retry);
             }
         }
