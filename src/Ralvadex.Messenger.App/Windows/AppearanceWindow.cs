@@ -291,11 +291,11 @@ public sealed class AppearanceWindow : Window
             inner = overlay;
         }
 
-        var row2 = new Border { Background = Brushes.Transparent, Cursor = Cursors.Hand };
-        row2.Child = inner;
-        row2.Tag = indicator;
-        row2.MouseLeftButtonUp += (_, _) => onSelect();
-        return row2;
+        var radioRow = new Border { Background = Brushes.Transparent, Cursor = Cursors.Hand };
+        radioRow.Child = inner;
+        radioRow.Tag = indicator;
+        radioRow.MouseLeftButtonUp += (_, _) => onSelect();
+        return radioRow;
     }
 
     private static void ApplyIosRadioVisual(Border? row, bool selected)
@@ -450,7 +450,7 @@ public sealed class AppearanceWindow : Window
             wrap.Children.Add(sw);
         }
 
-        var bordered = new Border
+        return new Border
         {
             Background = Freeze(new SolidColorBrush(Color.FromArgb(245, 255, 255, 255))),
             BorderBrush = Stroke,
@@ -465,7 +465,6 @@ public sealed class AppearanceWindow : Window
                 Opacity = .25
             }
         };
-        return bordered;
     }
 
     private UIElement BuildBackgroundDropdown()
