@@ -124,13 +124,13 @@ public sealed class FamilyCalendarWindow : Window
         toolbar.Children.Add(actions);
         toolbar.Children.Add(header);
 
-        var left = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = _dayList };
+        var dayScroll = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = _dayList };
         var right = new DockPanel { Margin = new Thickness(8, 0, 12, 12) };
         DockPanel.SetDock(_dayTitle, Dock.Top);
         DockPanel.SetDock(_status, Dock.Bottom);
         right.Children.Add(_dayTitle);
         right.Children.Add(_status);
-        right.Children.Add(left);
+        right.Children.Add(dayScroll);
 
         var split = new Grid { Margin = new Thickness(12, 0, 0, 0) };
         split.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1.1, GridUnitType.Star) });
