@@ -422,8 +422,8 @@ public sealed class FamilyMapWindow : Window
     {
         try
         {
-            var pos = await global::Windows.Devices.Geolocation.Geolocator.RequestAccessAsync();
-            if (pos != global::Windows.Devices.Geolocation.GeolocationAccessStatus.Allowed)
+            var access = await global::Windows.Devices.Geolocation.Geolocator.RequestAccessAsync();
+            if (access != global::Windows.Devices.Geolocation.GeolocationAccessStatus.Allowed)
             {
                 _status.Text = "Разрешите доступ к геолокации в параметрах Windows";
                 await PostCmd(new { cmd = "focus", lat = 55.75, lng = 37.62, zoom = 4 });
@@ -634,8 +634,8 @@ public sealed class FamilyMapWindow : Window
         try
         {
             await RefreshSelfAsync();
-            var requestIds = await _api.RequestAllLocationRefreshAsync();
-            var pending = requestIds
+            var requestedUins = await _api.RequestAllLocationRefreshAsync();
+            var pending = requestedUins
                 .Select(u => u.ToString())
                 .ToHashSet(StringComparer.Ordinal);
             var snapshots = pending.ToDictionary(
