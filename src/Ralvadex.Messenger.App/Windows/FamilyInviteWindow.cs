@@ -113,7 +113,7 @@ public sealed class FamilyInviteWindow : Window
             Foreground = MenuDialogShell.TextPrimary
         };
 
-        var inviteSends = new Button
+        var inviteBtn = new Button
         {
             Content = "Пригласить",
             HorizontalAlignment = System.Windows.HorizontalAlignment.Right,
@@ -124,7 +124,7 @@ public sealed class FamilyInviteWindow : Window
             BorderThickness = new Thickness(0),
             Cursor = System.Windows.Input.Cursors.Hand
         };
-        inviteSends.Click += (_, _) =>
+        inviteBtn.Click += (_, _) =>
         {
             try { Clipboard.SetText(text); }
             catch { /* ignore */ }
@@ -132,7 +132,7 @@ public sealed class FamilyInviteWindow : Window
                 onDranelorShared?.Invoke();
         };
 
-        MenuDialogShell.AddBody(host, tb, inviteSends);
+        MenuDialogShell.AddBody(host, tb, inviteBtn);
         MenuDialogSizing.PlaceInWorkArea(dlg);
         dlg.ShowDialog();
     }
