@@ -131,8 +131,7 @@ public sealed class ContactQrScannerWindow : Window
                 _host.SetStatus("В буфере нет изображения", isError: true);
                 return;
             }
-            var src = Clipboard.GetImage();
-            var text = ContactQrCodec.DecodeQrText(src);
+            var text = ContactQrCodec.DecodeQrText(Clipboard.GetImage());
             if (text is null)
                 _host.SetStatus("QR-код не найден на изображении", isError: true);
             else

@@ -81,7 +81,7 @@ namespace Ralvadex.Messenger.App.Windows
 
         private async Task SaveAsync()
         {
-            var body = new PutFamilyLocationSettingsBody
+            await _api.PutFamilyLocationSettingsAsync(new PutFamilyLocationSettingsBody
             {
                 SharingEnabled = _sharing.IsChecked.GetValueOrDefault(),
                 Members = _rows.Select(r => new PutFamilyLocationMemberBody
@@ -90,8 +90,7 @@ namespace Ralvadex.Messenger.App.Windows
                     CanSeeMyLocation = r.CanSeeMine.IsChecked.GetValueOrDefault(),
                     ShowOnMyMap = r.ShowOnMap.IsChecked.GetValueOrDefault()
                 }).ToList()
-            };
-            await _api.PutFamilyLocationSettingsAsync(body, default);
+            }, default);
             DialogResult = true;
             Close();
         }

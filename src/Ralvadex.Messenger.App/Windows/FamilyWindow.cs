@@ -693,14 +693,13 @@ public sealed class FamilyWindow : Window
         };
         var host = MenuDialogShell.Attach(dlg, title, "Family.svg", false, "Закрыть", "Применить", 400);
 
-        var avatarAbs = AbsoluteUrl(dep.AvatarUrl ?? hint?.AvatarUrl);
         var avatar = new Ralvadex.Messenger.App.Controls.CachedRemoteImage
         {
             Width = 64,
             Height = 64,
             CornerRadius = new CornerRadius(32),
             HorizontalAlignment = HorizontalAlignment.Left,
-            SourceUrl = avatarAbs,
+            SourceUrl = AbsoluteUrl(dep.AvatarUrl ?? hint?.AvatarUrl),
             Margin = new Thickness(0, 0, 0, 8)
         };
 
