@@ -305,9 +305,8 @@ public sealed class FamilyWindow : Window
                 }
                 else
                 {
-                    var contact = c;
                     _contentHost.Children.Add(MemberRow(c.Title, c.AvatarUrl, c.MessengerStatusText, lockBadge: false,
-                        onRemove: async () => await RemoveFromFamilyAsync(contact)));
+                        onRemove: async () => await RemoveFromFamilyAsync(c)));
                 }
             }
 
