@@ -39,7 +39,7 @@ public sealed class ChannelPostComposerWindow : Window
     private readonly Button _back;
     private readonly List<ChannelPostBlockDraft> _items = [];
     private readonly Func<ChannelPostDraft, Task> _publish;
-    private readonly Func<string, IProgress<int>?, CancellationToken, Task<long>>? _uploadAudio;
+    private readonly Func<string, IProgress<int>?, CancellationToken, Task<long>>? _uploadMedia;
     private readonly CancellationTokenSource _uploads = new();
     private readonly Dictionary<AudioBlockDraft, Controls.ChannelPostAudioCard> _audioWaves = [];
     private string? _iconPath;
@@ -49,9 +49,9 @@ public sealed class ChannelPostComposerWindow : Window
     public ChannelPostComposerWindow(
         ChatMessageDto? existing,
         Func<ChannelPostDraft, Task> publish,
-        Func<string, IProgress<int>?, CancellationToken, Task<long>>? uploadAudio = null)
+        Func<string, IProgress<int>?, CancellationToken, Task<long>>? uploadMedia = null)
     {
-        _uploadAudio = uploadAudio;
+        _uploadMedia = uploadMedia;
         _publish = publish;
         _save = existing is { Id: > 0 };
         Title = _save ? "Изменить запись" : "Новая запись";
@@ -97,7 +97,7 @@ public sealed class ChannelPostComposerWindow : Window
             Margin = new Thickness(0, 12, 0, 4),
             Cursor = Cursors.Hand
         });
-        ((TextBlock)_editor.Children[^1]).MouseLeftButtonUp += (_, _) =>
+        _editor.Children[^1].MouseLeftButtonUp += (_, _) =>
             _picker.Visibility = _picker.Visibility == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible;
 
         AddPick("Иконка записи", AddIcon);
@@ -213,7 +213,7 @@ public sealed class ChannelPostComposerWindow : Window
     private async Task FinishVideoAsync(VideoBlockDraft video)
     {
         var path = video.Path ?? "";
-        if (_uploadAudio is null || path.Length == 0)
+        if (_uploadMedia is null || path.Length == 0)
         {
             video.UploadError = "Не удалось загрузить";
             await Dispatcher.InvokeAsync(Rebuild);
@@ -222,7 +222,7 @@ public sealed class ChannelPostComposerWindow : Window
         try
         {
             var progress = new Progress<int>(pct => video.UploadPercent = pct);
-            var mediaId = await _uploadAudio(path, progress, _uploads.Token);
+            var mediaId = await _uploadMedia(path, progress, _uploads.Token);
             video.MediaId = mediaId;
             video.UploadPercent = 100;
             video.UploadError = null;
@@ -250,7 +250,7 @@ public sealed class ChannelPostComposerWindow : Window
             audio.PeaksFinal = false;
             audio.Decode = 0;
             audio.WaveReveal = 0;
-            audio.LivePeaks = new int[48];
+            audio.LivePeaks = new int[ChannelAudioPeaks.Count];
         }
         try
         {
@@ -272,9 +272,9 @@ public sealed class ChannelPostComposerWindow : Window
                 }).Peaks)
                 : Task.FromResult(audio.Peaks);
 
-            if (_uploadAudio == null)
+            if (_uploadMedia == null)
                 throw new InvalidOperationException("Не удалось загрузить");
-            var uploadTask = _uploadAudio(
+            var uploadTask = _uploadMedia(
                 path,
                 new Progress<int>(pct => _ = Dispatcher.BeginInvoke(() =>
                 {
@@ -327,7 +327,7 @@ public sealed class ChannelPostComposerWindow : Window
             return;
         var reveal = ChannelWaveProgress.Reveal(audio.Decode, audio.Copy, audio.Bytes, audio.Settled);
         audio.WaveReveal = audio is { PeaksFinal: true, Settled: true, MediaId: > 0 } ? 1 : reveal;
-        var peaks = audio.LivePeaks.Length == 48 ? audio.LivePeaks : audio.Peaks;
+        var peaks = audio.LivePeaks.Length == ChannelAudioPeaks.Count ? audio.LivePeaks : audio.Peaks;
         if (_audioWaves.TryGetValue(audio, out var card))
             card.ShowProgress(
                 peaks,
@@ -338,7 +338,7 @@ public sealed class ChannelPostComposerWindow : Window
 
     private void RetryAudio(AudioBlockDraft audio)
     {
-        var hasWave = audio.PeaksFinal && audio.DurationMs > 0 && audio.Peaks.Length == 48;
+        var hasWave = audio.PeaksFinal && audio.DurationMs > 0 && audio.Peaks.Length == ChannelAudioPeaks.Count;
         audio.UploadError = null;
         audio.MediaId = null;
         audio.Settled = false;
@@ -531,7 +531,7 @@ public sealed class ChannelPostComposerWindow : Window
             return true;
         if (audio.MediaId is not > 0)
             return true;
-        return audio.Peaks.Length != 48;
+        return audio.Peaks.Length != ChannelAudioPeaks.Count;
     }
 
     protected override void OnClosed(EventArgs e)
@@ -595,7 +595,7 @@ public sealed class ChannelPostComposerWindow : Window
                         break;
                     if (string.IsNullOrWhiteSpace(a.Path) && a.MediaId is not > 0)
                         return "Выберите mp3";
-                    if (a.DurationMs <= 0 || a.DurationMs > 3_600_000 || a.Peaks.Length != 48)
+                    if (a.DurationMs <= 0 || a.DurationMs > ChannelAudioPeaks.MaxMs || a.Peaks.Length != ChannelAudioPeaks.Count)
                         return "Не удалось прочитать аудио";
                     break;
                 }
@@ -732,14 +732,14 @@ public sealed class ChannelPostComposerWindow : Window
     private Controls.ChannelPostAudioCard AudioPlate(AudioBlockDraft audio, bool track)
     {
         var lines = ChannelVideoUrl.AudioLines(audio.Artist, audio.Title, audio.FileName);
-        var peaks = audio.LivePeaks.Length == 48 ? audio.LivePeaks : audio.Peaks;
+        var peaks = audio.LivePeaks.Length == ChannelAudioPeaks.Count ? audio.LivePeaks : audio.Peaks;
         var card = new Controls.ChannelPostAudioCard(new PostSegment
         {
             Audio = true,
             AudioArtist = lines.Artist,
             AudioTitle = lines.Title,
             DurationMs = audio.DurationMs,
-            Peaks = peaks.Length == 48 ? peaks : [],
+            Peaks = peaks.Length == ChannelAudioPeaks.Count ? peaks : [],
             MediaId = audio.MediaId,
             WaveReveal = audio.WaveReveal,
             Preparing = string.IsNullOrEmpty(audio.UploadError) && audio.MediaId is not > 0
@@ -811,8 +811,7 @@ public sealed class ChannelPostComposerWindow : Window
                     HorizontalAlignment = HorizontalAlignment.Left,
                     Margin = new Thickness(0, 4, 0, 0)
                 };
-                var again = audio;
-                retry.Click += (_, _) => RetryAudio(again);
+                retry.Click += (_, _) => RetryAudio(audio);
                 card.Children.Add(retry);
             }
         }

@@ -305,9 +305,8 @@ public sealed class FamilyWindow : Window
                 }
                 else
                 {
-                    var contact = c;
                     _contentHost.Children.Add(MemberRow(c.Title, c.AvatarUrl, c.MessengerStatusText, lockBadge: false,
-                        onRemove: async () => await RemoveFromFamilyAsync(contact)));
+                        onRemove: async () => await RemoveFromFamilyAsync(c)));
                 }
             }
 
@@ -693,14 +692,13 @@ public sealed class FamilyWindow : Window
         };
         var host = MenuDialogShell.Attach(dlg, title, "Family.svg", false, "Закрыть", "Применить", 400);
 
-        var avatarAbs = AbsoluteUrl(dep.AvatarUrl ?? hint?.AvatarUrl);
         var avatar = new Ralvadex.Messenger.App.Controls.CachedRemoteImage
         {
             Width = 64,
             Height = 64,
             CornerRadius = new CornerRadius(32),
             HorizontalAlignment = HorizontalAlignment.Left,
-            SourceUrl = avatarAbs,
+            SourceUrl = AbsoluteUrl(dep.AvatarUrl ?? hint?.AvatarUrl),
             Margin = new Thickness(0, 0, 0, 8)
         };
 
