@@ -117,7 +117,7 @@ public partial class App : System.Windows.Application
             {
                 try
                 {
-                    var me = await Services.GetRequiredService<BffClient>().GetMeAsync();
+                    await Services.GetRequiredService<BffClient>().GetMeAsync();
                     AppLog.Info("auth", "GetMe ok");
                     try
                     {
