@@ -1744,7 +1744,7 @@ public sealed class BffClient
         if (resp.StatusCode != HttpStatusCode.Unauthorized)
             return resp;
 
-        var path = req.RequestUri?.AbsolutePath.TrimStart('/') + req.RequestUri?.Query;
+        var path = req.RequestUri?.PathAndQuery[BaseUri().AbsolutePath.Length..];
         var method = req.Method;
         resp.Dispose();
 
