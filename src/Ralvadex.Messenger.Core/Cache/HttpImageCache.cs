@@ -179,7 +179,7 @@ public sealed class HttpImageCache
         var ext = GuessExt(url, resp.Content.Headers.ContentType?.MediaType);
         var key = HashKey(url);
         var finalPath = Path.Combine(_root, key + ext);
-        var temp = finalPath + ".tmp";
+        var temp = finalPath + "." + Guid.NewGuid().ToString("N") + ".tmp";
         await using (var fs = File.Create(temp))
         {
             await resp.Content.CopyToAsync(fs, ct).ConfigureAwait(false);

@@ -98,6 +98,7 @@ public static class ChannelAudioId3
         string value = encoding switch
         {
             0 => Encoding.Latin1.GetString(body),
+            1 when body is [0xFE, 0xFF, ..] => Encoding.BigEndianUnicode.GetString(body),
             1 => Encoding.Unicode.GetString(body),
             2 => Encoding.BigEndianUnicode.GetString(body),
             _ => Encoding.UTF8.GetString(body),
@@ -118,7 +119,7 @@ public static class ChannelAudioId3
     private static string Clip(string value)
     {
         string trimmed = value.Trim();
-        return trimmed.Length <= MaxTag ? trimmed : trimmed[..MaxTag];
+        return trimmed.Length <= MaxTag ? trimmed : trimmed[..(char.IsHighSurrogate(trimmed[MaxTag - 1]) ? MaxTag - 1 : MaxTag)];
     }
 
     private static int Synchsafe(ReadOnlySpan<byte> bytes)

@@ -766,9 +766,8 @@ namespace Ralvadex.Messenger.Core.Channel
         }
 
         /// <summary>Заголовок делится по тире, только если тире в нём ровно одно.</summary>
-        private static (string Artist, string Title) SplitCredit(string raw)
+        private static (string Artist, string Title) SplitCredit(string text)
         {
-            var text = Unescape(raw);
             foreach (var sep in new[] { " — ", " – ", " - " })
             {
                 var parts = text.Split(sep);
@@ -802,7 +801,6 @@ namespace Ralvadex.Messenger.Core.Channel
         private static string Unescape(string raw)
         {
             var named = raw
-                .Replace("&amp;", "&", StringComparison.Ordinal)
                 .Replace("&quot;", "\"", StringComparison.Ordinal)
                 .Replace("&#34;", "\"", StringComparison.Ordinal)
                 .Replace("&#39;", "'", StringComparison.Ordinal)
@@ -823,7 +821,7 @@ namespace Ralvadex.Messenger.Core.Channel
 
                     return char.ConvertFromUtf32(code);
                 });
-            return decoded.Trim();
+            return decoded.Replace("&amp;", "&", StringComparison.Ordinal).Trim();
         }
 
         private static string Id(string path, string pattern)

@@ -61,17 +61,11 @@ public static class ChannelAudioStreamUrl
 		if (direct is not null)
 			return direct;
 
-		// Первая кандидат после ParseExact(direct)==null включает
+		// Кандидаты после ParseExact(direct)==null включают
 		// незакрытую/закрытую скобку, пунктуацию на хвосте и т.п. —
-		// пробуем её урезанной, чтобы «текст https://...zvuk.com/track/5
+		// пробуем их урезанными, чтобы «текст https://...zvuk.com/track/5
 		// )» всё равно разбиралась.
-		var m = EmbeddedHttps.Match(trimmed);
-		if (!m.Success)
-			return null;
-		var candidate = m.Value.TrimEnd('.', ',', ')', ';', ']', '!');
-		if (candidate == trimmed)
-			return null;
-		return ParseExact(candidate);
+		return FirstIn(trimmed);
 	}
 
 	public static ChannelAudioStreamRef FirstIn(string raw)
@@ -96,7 +90,7 @@ public static class ChannelAudioStreamUrl
 		foreach (var ch in trimmed)
 			if (char.IsWhiteSpace(ch))
 				return false;
-		return FirstIn(trimmed) is not null;
+		return ParseExact(trimmed) is not null;
 	}
 
 	/// <summary>Короткая подпись вида контента для карточки.</summary>

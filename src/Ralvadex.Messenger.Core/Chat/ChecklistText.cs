@@ -44,7 +44,7 @@ public static class ChecklistText
     public static string Collapse(string raw, int limit)
     {
         var t = (raw ?? "").Replace('\r', ' ').Replace('\n', ' ').Trim();
-        return t.Length <= limit ? t : t[..limit];
+        return t.Length <= limit ? t : t[..(char.IsHighSurrogate(t[limit - 1]) ? limit - 1 : limit)];
     }
 
     public static string ResolvedPermission(string? raw) =>

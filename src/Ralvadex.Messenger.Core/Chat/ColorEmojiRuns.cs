@@ -19,7 +19,8 @@ public static class ColorEmojiRuns
         var i = 0;
         while (i < s.Length)
         {
-            var rune = Rune.GetRuneAt(s, i);
+            if (!Rune.TryGetRuneAt(s, i, out var rune))
+                rune = Rune.ReplacementChar;
             if (IsEmojiBase(rune))
             {
                 if (buf.Length > 0 && !emoji)
@@ -58,7 +59,8 @@ public static class ColorEmojiRuns
 
         while (i < text.Length)
         {
-            var next = Rune.GetRuneAt(text, i);
+            if (!Rune.TryGetRuneAt(text, i, out var next))
+                break;
             var code = next.Value;
             if (code is 0x20E3 or 0xFE0E or 0xFE0F or >= 0x1F3FB and <= 0x1F3FF)
             {
@@ -69,9 +71,8 @@ public static class ColorEmojiRuns
             if (next.Value == 0x200D)
             {
                 var after = i + next.Utf16SequenceLength;
-                if (after >= text.Length || !IsEmojiBase(Rune.GetRuneAt(text, after)))
+                if (after >= text.Length || !Rune.TryGetRuneAt(text, after, out var zw) || !IsEmojiBase(zw))
                     break;
-                var zw = Rune.GetRuneAt(text, after);
                 i = after + zw.Utf16SequenceLength;
                 continue;
             }

@@ -214,7 +214,7 @@ public static class MessengerLinkPreviewHtml
         if (u.StartsWith('/'))
             return origin + u;
 
-        return origin + "/" + u.TrimStart('.', '/');
+        return Uri.TryCreate(baseUri, u, out var resolved) ? resolved.AbsoluteUri : null;
     }
 
     private static string? ExtractPageDescription(string html) =>
@@ -289,6 +289,7 @@ public static class MessengerLinkPreviewHtml
 
         var t = m.Groups[1].Value
             .Replace("\\\"", "\"", StringComparison.Ordinal)
+            .Replace("\\/", "/", StringComparison.Ordinal)
             .Trim();
 
         return string.IsNullOrWhiteSpace(t) ? null : t;

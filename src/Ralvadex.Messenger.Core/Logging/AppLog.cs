@@ -102,6 +102,7 @@ public static class AppLog
         if (_inited) return;
         _dir = AppIdentity.Combine(new[] { "logs" });
         Directory.CreateDirectory(_dir);
+        PruneOldFilesUnlocked(_dir);
         OpenWriterUnlocked();
         _inited = true;
     }

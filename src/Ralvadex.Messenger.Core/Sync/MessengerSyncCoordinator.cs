@@ -17,11 +17,14 @@ public sealed class MessengerSyncCoordinator
         }
         var key = $"{chatId}:{messageId}";
         var now = Environment.TickCount64;
-        if (_lastNewMessageAtMs.TryGetValue(key, out var prev) && now - prev < NewMessageDedupeMs)
+        lock (_lastNewMessageAtMs)
         {
-            return false;
+            if (_lastNewMessageAtMs.TryGetValue(key, out var prev) && now - prev < NewMessageDedupeMs)
+            {
+                return false;
+            }
+            _lastNewMessageAtMs[key] = now;
         }
-        _lastNewMessageAtMs[key] = now;
         if (_lastNewMessageAtMs.Count > DedupeMapCap)
         {
             var staleBefore = now - NewMessageDedupeMs * 4;
