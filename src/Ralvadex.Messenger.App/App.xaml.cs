@@ -244,9 +244,8 @@ public partial class App : System.Windows.Application
             var session = Services.GetService<SessionStore>();
             if (session is null || !session.State.HasSession) return;
 
-            _reconnectDebounce?.Cancel();
             var cts = new System.Threading.CancellationTokenSource();
-            _reconnectDebounce = cts;
+            Interlocked.Exchange(ref _reconnectDebounce, cts)?.Cancel();
             _ = DebouncedReconnectAsync(refreshSession, cts.Token);
         }
         catch (Exception ex)

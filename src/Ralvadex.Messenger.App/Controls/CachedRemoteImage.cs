@@ -24,7 +24,7 @@ public sealed class CachedRemoteImage : Border
 
     public static readonly DependencyProperty DecodePixelWidthProperty =
         DependencyProperty.Register(nameof(DecodePixelWidth), typeof(int), typeof(CachedRemoteImage),
-            new PropertyMetadata(960, OnChanged));
+            new PropertyMetadata(960, OnDecodeWidthChanged));
 
     public string? SourceUrl
     {
@@ -77,6 +77,9 @@ public sealed class CachedRemoteImage : Border
 
     private static void OnChanged(DependencyObject d, DependencyPropertyChangedEventArgs e) =>
         ((CachedRemoteImage)d).Reload(force: false);
+
+    private static void OnDecodeWidthChanged(DependencyObject d, DependencyPropertyChangedEventArgs e) =>
+        ((CachedRemoteImage)d).Reload(force: true);
 
     private void Reload(bool force)
     {
@@ -139,7 +142,7 @@ public sealed class CachedRemoteImage : Border
                             return;
                         _ = Task.Run(() => DecodeAndApply(path, url, decodeW, gen));
                     });
-                    ScheduleRetry(url, gen);
+                    ScheduleRetry(url, gen, decodeW);
                     return;
                 }
             }
@@ -153,7 +156,7 @@ public sealed class CachedRemoteImage : Border
         }
     }
 
-    private void ScheduleRetry(string url, int gen)
+    private void ScheduleRetry(string url, int gen, int decodeW)
     {
         var n = Interlocked.Increment(ref _retries);
         if (n > 4) return;
@@ -170,7 +173,7 @@ public sealed class CachedRemoteImage : Border
                 if (_image.Source != null) return;
                 var local = HttpImageCache.Shared.FindLocalPath(url);
                 if (local != null)
-                    _ = Task.Run(() => DecodeAndApply(local, url, DecodePixelWidth, gen));
+                    _ = Task.Run(() => DecodeAndApply(local, url, decodeW, gen));
                 else
                     Reload(force: true);
             });

@@ -168,7 +168,7 @@ public sealed class ChannelPostAudioCard : Border
             _button.IsHitTestVisible = true;
         }
 
-        int duration = _segment.DurationMs > 0 ? _segment.DurationMs : (int)ChannelPlayback.Duration.TotalMilliseconds;
+        int duration = _segment.DurationMs > 0 ? _segment.DurationMs : mine ? (int)ChannelPlayback.Duration.TotalMilliseconds : 0;
         int shown = mine ? (int)ChannelPlayback.Position.TotalMilliseconds : 0;
         _position.Text = Clock(shown);
         _duration.Text = Clock(duration);

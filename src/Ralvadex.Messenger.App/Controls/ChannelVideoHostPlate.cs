@@ -176,6 +176,7 @@ public sealed class ChannelVideoHostPlate : StackPanel
                 {
                     // already gone
                 }
+                ShowPoster();
             }
         };
     }

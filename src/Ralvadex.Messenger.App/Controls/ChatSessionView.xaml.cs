@@ -26,6 +26,7 @@ public partial class ChatSessionView : UserControl
         nameof(BubbleMaxAlbum), typeof(double), typeof(ChatSessionView), new PropertyMetadata(280d));
 
     private bool _scrollPending;
+    private bool _stickPending;
     private bool _bootstrapping;
     private bool _revealScheduled;
     private ScrollViewer? _msgScroll;
@@ -509,15 +510,19 @@ public partial class ChatSessionView : UserControl
         if (_bootstrapping)
             return;
         if (_scrollPending)
+        {
+            _stickPending |= ShouldStickToTail(e);
             return;
+        }
         _scrollPending = true;
         Dispatcher.BeginInvoke(() =>
         {
             _scrollPending = false;
-            if (ShouldStickToTail(e))
+            if (_stickPending || ShouldStickToTail(e))
                 ScrollToEnd();
             else
                 RefreshScrollToBottomButton();
+            _stickPending = false;
         }, System.Windows.Threading.DispatcherPriority.Loaded);
     }
 

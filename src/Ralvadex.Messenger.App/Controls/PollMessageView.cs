@@ -357,7 +357,7 @@ public sealed class PollMessageView : StackPanel
     private static List<MediaThumbVm> ChannelPhotoThumbs(MessageRowVm row)
     {
         var photoSegments = row.Segments
-            .Where(s => !s.Icon && s.MediaId is > 0)
+            .Where(s => !s.Icon && !s.Audio && s.MediaId is > 0)
             .ToList();
         var thumbs = new List<MediaThumbVm>(photoSegments.Count);
         for (var index = 0; index < photoSegments.Count; index++)

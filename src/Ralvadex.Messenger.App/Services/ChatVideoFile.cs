@@ -5,6 +5,8 @@ namespace Ralvadex.Messenger.App.Services;
 
 public static class ChatVideoFile
 {
+    private static readonly object CopyGate = new();
+
     public static async Task<string?> EnsureLocalAsync(string? url, CancellationToken ct = default)
     {
         if (string.IsNullOrWhiteSpace(url)) return null;
@@ -17,8 +19,9 @@ public static class ChatVideoFile
         if (local is not null && local.EndsWith(".bin", StringComparison.OrdinalIgnoreCase))
         {
             var withExt = Path.ChangeExtension(local, ".mp4");
-            if (!File.Exists(withExt))
-                File.Copy(local, withExt, overwrite: false);
+            lock (CopyGate)
+                if (!File.Exists(withExt))
+                    File.Copy(local, withExt, overwrite: false);
             return withExt;
         }
         return local;

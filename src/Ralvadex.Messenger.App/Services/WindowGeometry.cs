@@ -130,8 +130,8 @@ public sealed class MainShellGeometry
     public void ClampToWorkArea()
     {
         var wa = System.Windows.SystemParameters.WorkArea;
-        Width = Math.Clamp(Width, 640, wa.Width);
-        Height = Math.Clamp(Height, 420, wa.Height);
+        Width = Math.Clamp(Width, Math.Min(640, wa.Width), wa.Width);
+        Height = Math.Clamp(Height, Math.Min(420, wa.Height), wa.Height);
         if (ListWidth <= 0)
             ListWidth = Width / 3;
         ListWidth = Math.Clamp(ListWidth, 240, Math.Max(240, Width - 320));
@@ -149,8 +149,8 @@ public sealed class ChatWindowGeometry
 
     public void Clamp()
     {
-        Width = Math.Clamp(Width, 360, System.Windows.SystemParameters.WorkArea.Width);
-        Height = Math.Clamp(Height, 400, System.Windows.SystemParameters.WorkArea.Height);
+        Width = Math.Clamp(Width, Math.Min(360, System.Windows.SystemParameters.WorkArea.Width), System.Windows.SystemParameters.WorkArea.Width);
+        Height = Math.Clamp(Height, Math.Min(400, System.Windows.SystemParameters.WorkArea.Height), System.Windows.SystemParameters.WorkArea.Height);
     }
 }
 
@@ -178,8 +178,8 @@ public sealed class ContactListGeometry
     public void ClampToWorkArea()
     {
         var wa = System.Windows.SystemParameters.WorkArea;
-        Width = Math.Clamp(Width, 280, wa.Width);
-        Height = Math.Clamp(Height, 320, wa.Height);
+        Width = Math.Clamp(Width, Math.Min(280, wa.Width), wa.Width);
+        Height = Math.Clamp(Height, Math.Min(320, wa.Height), wa.Height);
         Left = Math.Clamp(Left, wa.Left, wa.Right - Width);
         Top = Math.Clamp(Top, wa.Top, wa.Bottom - Height);
     }

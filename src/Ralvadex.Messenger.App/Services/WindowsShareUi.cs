@@ -23,6 +23,8 @@ internal static class WindowsShareUi
     public static bool Show(Window owner, string? text, BitmapSource? image = null)
     {
         string? tmpPng = null;
+        DataTransferManager? manager = null;
+        TypedEventHandler<DataTransferManager, DataRequestedEventArgs>? handler = null;
         try
         {
             if (image is not null)
@@ -32,11 +34,10 @@ internal static class WindowsShareUi
             }
 
             var hwnd = new WindowInteropHelper(owner).EnsureHandle();
-            var manager = ManagerForWindow(hwnd);
-            TypedEventHandler<DataTransferManager, DataRequestedEventArgs>? handler = null;
+            manager = ManagerForWindow(hwnd);
             handler = (_, args) =>
             {
-                manager.DataRequested -= handler;
+                manager!.DataRequested -= handler;
                 var data = args.Request.Data;
                 data.Properties.Title = "Dranelor";
                 data.SetText(text ?? "");
@@ -52,6 +53,8 @@ internal static class WindowsShareUi
         }
         catch
         {
+            if (manager is not null)
+                manager.DataRequested -= handler;
             try
             {
                 var dataObject = new DataObject();
@@ -62,6 +65,8 @@ internal static class WindowsShareUi
                 }
 
                 System.Windows.Clipboard.SetDataObject(dataObject, true);
+                if (tmpPng is not null)
+                    File.Delete(tmpPng);
             }
             catch
             {

@@ -546,6 +546,12 @@ public partial class ChatSessionViewModel : ObservableObject
         if (name.Length == 0)
             return;
         Services.RecentMessageReactionsStore.Shared.Record(name);
+        var before = msg.Reactions?.Select(r => new MessageReactionDto
+        {
+            SmileName = r.SmileName,
+            Count = r.Count,
+            ReactedByMe = r.ReactedByMe
+        }).ToList();
         ApplyLocalReaction(msg, name);
         _lastPublishFp = null;
         Publish(_live);
@@ -556,6 +562,9 @@ public partial class ChatSessionViewModel : ObservableObject
         }
         catch (Exception ex)
         {
+            msg.Reactions = before;
+            _lastPublishFp = null;
+            Publish(_live);
             Status = ex.Message;
         }
     }
@@ -1257,8 +1266,8 @@ public partial class ChatSessionViewModel : ObservableObject
         try
         {
             long id = 0;
-            if (data.TryGetProperty("id", out var idEl))
-                idEl.TryGetInt64(out id);
+            if (data.TryGetProperty("id", out _))
+                TryParseLong(data, "id", out id);
             else if (data.TryGetProperty("message_id", out var midEl))
             {
                 if (midEl.ValueKind == System.Text.Json.JsonValueKind.Number)
@@ -1614,8 +1623,8 @@ public partial class ChatSessionViewModel : ObservableObject
         IReadOnlyList<MediaThumbVm> items = thumb.Album is { Count: > 0 } album
             ? album
             : single;
-        var start = Math.Max(0, items.ToList().FindIndex(x =>
-            x.MediaId == thumb.MediaId && x.Url == thumb.Url));
+        var start = items.ToList().FindIndex(x =>
+            x.MediaId == thumb.MediaId && x.Url == thumb.Url);
         if (start < 0)
             start = thumb.Index;
         var messageId = thumb.MessageId

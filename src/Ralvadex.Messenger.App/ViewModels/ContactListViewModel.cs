@@ -197,7 +197,7 @@ public partial class ContactListViewModel : ObservableObject
         if (me != null) ApplyMe(me, persistSession: false);
 
         var profile = await _cache.LoadAsync<ProfileDto>(_cache.ProfileKey(uin));
-        if (profile != null && string.IsNullOrWhiteSpace(ProfileStatus))
+        if (profile != null && string.IsNullOrWhiteSpace(me?.MessengerStatusText))
             ApplyMessengerStatus(profile.MessengerStatusText, profile.MessengerStatusSmileUrl);
 
         var cachedChats = await _cache.LoadAsync<List<ChatDto>>(_cache.ChatsKey(uin));

@@ -61,8 +61,8 @@ public sealed class AboutWindow : Window
             host.SetStatus($"BaseUrl: {session?.State.BaseUrl ?? "—"}");
         };
 
-        var policy = HyperlinkLike("Политика обработки персональных данных", () => OpenLegal("pd_policy.pdf"));
-        var offer = HyperlinkLike("Пользовательское соглашение", () => OpenLegal("offer.pdf"));
+        var policy = HyperlinkLike("Политика обработки персональных данных", () => OpenLegal(host, "pd_policy.pdf"));
+        var offer = HyperlinkLike("Пользовательское соглашение", () => OpenLegal(host, "offer.pdf"));
         var openLogs = HyperlinkLike("Открыть папку логов", () =>
         {
             try
@@ -130,7 +130,7 @@ public sealed class AboutWindow : Window
         return tb;
     }
 
-    private static void OpenLegal(string file)
+    private static void OpenLegal(MenuDialogShell.Host host, string file)
     {
         try
         {
@@ -139,7 +139,7 @@ public sealed class AboutWindow : Window
             var url = $"{baseUrl}/storage/doc/{file}";
             Process.Start(new ProcessStartInfo { FileName = url, UseShellExecute = true });
         }
-        catch { /* ignore */ }
+        catch (Exception ex) { host.SetStatus(ex.Message); }
     }
 
     private static ImageSource? LoadPackBitmap(string packUri)

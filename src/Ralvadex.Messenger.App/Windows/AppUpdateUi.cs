@@ -152,6 +152,7 @@ public static class AppUpdateUi
 
         var downloading = false;
         var launchedSetup = false;
+        var cancel = new CancellationTokenSource();
 
         host.OnSaveAsync = async () =>
         {
@@ -163,7 +164,7 @@ public static class AppUpdateUi
             {
                 var svc = App.Services.GetRequiredService<AppUpdateService>();
                 var reporter = new Progress<double>(p => progress.Value = p);
-                await svc.DownloadAndLaunchSetupAsync(offer, reporter);
+                await svc.DownloadAndLaunchSetupAsync(offer, reporter, cancel.Token);
                 launchedSetup = true;
                 host.SetStatus("Установщик запущен. Приложение закроется.", isError: false);
                 await Task.Delay(400);
@@ -186,6 +187,7 @@ public static class AppUpdateUi
                 Application.Current.Shutdown();
                 return;
             }
+            cancel.Cancel();
             if (!fromUser)
             {
                 try

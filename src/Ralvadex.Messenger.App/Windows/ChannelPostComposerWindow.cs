@@ -236,6 +236,7 @@ public sealed class ChannelPostComposerWindow : Window
     {
         var path = audio.Path ?? "";
         audio.UploadCancel?.Cancel();
+        audio.UploadCancel?.Dispose();
         var cts = CancellationTokenSource.CreateLinkedTokenSource(_uploads.Token);
         audio.UploadCancel = cts;
         var epoch = ++audio.WaveEpoch;
@@ -664,6 +665,7 @@ public sealed class ChannelPostComposerWindow : Window
             _editor.Visibility = Visibility.Visible;
             _next.Content = "Предпросмотр";
             _next.IsEnabled = true;
+            _back.IsCancel = true;
         }
     }
 

@@ -186,11 +186,14 @@ public sealed class FamilyCalendarWindow : Window
     {
         _monthTitle.Text = _month.ToString("MMMM yyyy", Ru);
         _status.Text = "Загрузка…";
+        var month = _month;
         try
         {
             var from = _month.ToString("yyyy-MM-dd");
             var to = _month.AddMonths(1).AddDays(-1).ToString("yyyy-MM-dd");
             var events = await _api.GetFamilyCalendarEventsAsync(from, to);
+            if (month != _month)
+                return;
             _events = events.ToList();
             RebuildMonth();
             RebuildDay();

@@ -558,7 +558,7 @@ public sealed class FamilyMapWindow : Window
             await PushMarkersAsync();
 
             if (!quiet)
-                _status.Text = _markers.Count <= 1 ? "Пока нет точек семьи на карте" : "";
+                _status.Text = _markers.Keys.Any(k => k != SelfKey) ? "" : "Пока нет точек семьи на карте";
         }
         catch (Exception ex)
         {

@@ -38,6 +38,7 @@ public sealed class MediaViewerWindow : Window
     private int _index;
     private bool _busyDownload;
     private bool _busyLike;
+    private int _toastGen;
 
     public MediaViewerWindow(IReadOnlyList<MediaThumbVm> album, int startIndex, MediaViewerActions? actions = null)
     {
@@ -315,13 +316,13 @@ public sealed class MediaViewerWindow : Window
     {
         _toast.Text = text;
         _toast.Visibility = Visibility.Visible;
-        var gen = Environment.TickCount64;
+        var gen = ++_toastGen;
         _ = Task.Run(async () =>
         {
             await Task.Delay(1800).ConfigureAwait(false);
             await Dispatcher.InvokeAsync(() =>
             {
-                if (Environment.TickCount64 - gen >= 1700)
+                if (gen == _toastGen)
                     _toast.Visibility = Visibility.Collapsed;
             });
         });

@@ -92,6 +92,7 @@ public sealed partial class MessageActionPopup
     {
         if (!ReferenceEquals(_host, hostWindow))
         {
+            UnhookOutsideClick();
             UnhookHostLifecycle();
             _host = hostWindow;
             HookHostLifecycle(hostWindow);
@@ -111,7 +112,7 @@ public sealed partial class MessageActionPopup
 
         var chatW = layoutRoot.ActualWidth > 80 ? layoutRoot.ActualWidth : 400;
         var chatH = layoutRoot.ActualHeight > 80 ? layoutRoot.ActualHeight : 400;
-        var menuW = Math.Clamp(chatW - 28, 260, Math.Min(chatW - 16, 420));
+        var menuW = Math.Clamp(chatW - 28, Math.Min(260, chatW - 16), Math.Min(chatW - 16, 420));
         _root.MaxWidth = menuW;
         _root.Width = double.NaN;
         _root.ClearValue(FrameworkElement.MinWidthProperty);

@@ -465,11 +465,12 @@ public sealed class MessageHoverBar
         var disp = _host?.Dispatcher ?? Application.Current?.Dispatcher;
         if (disp == null) return;
         var index = 0;
+        var shown = _root.Child;
 
         Action next = null!;
         next = () =>
         {
-            if (!_popup.IsOpen || !_sheetOpen) return;
+            if (!_popup.IsOpen || !ReferenceEquals(_root.Child, shown)) return;
             if (index >= snapshot.Count) return;
             if (index > 0)
                 stack.Children.Add(new Border

@@ -401,24 +401,26 @@ public sealed class MyPageWindow : Window
         _busy = true;
         _addPhotoBtn.IsEnabled = false;
         _addPhotoBtn.Content = "Загрузка…";
+        IReadOnlyList<ProfileAlbumPhotoDto>? album = null;
         try
         {
-            IReadOnlyList<ProfileAlbumPhotoDto>? album = null;
             foreach (var path in paths)
                 album = await _api.UploadProfilePhotoAsync(path);
             if (album != null && album.Count > 0)
             {
                 _photos = album.OrderBy(x => x.SortOrder ?? 0).ThenBy(x => x.Id).ToList();
                 RebuildAlbum();
+                _host.SetStatus("Фото добавлены");
             }
             else
             {
                 await ReloadAsync();
             }
-            _host.SetStatus("Фото добавлены");
         }
         catch (Exception ex)
         {
+            if (album != null)
+                await ReloadAsync();
             _host.SetStatus(ex.Message, isError: true);
         }
         finally

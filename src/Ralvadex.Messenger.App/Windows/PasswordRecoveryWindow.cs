@@ -119,8 +119,8 @@ public sealed class PasswordRecoveryWindow : Window
                 break;
 
             case Step.Password:
-                _root.Children.Add(Pwd(v => _password = v));
-                _root.Children.Add(Pwd(v => _passwordConfirm = v));
+                _root.Children.Add(Pwd(_password, v => _password = v));
+                _root.Children.Add(Pwd(_passwordConfirm, v => _passwordConfirm = v));
                 _root.Children.Add(Green(_busy ? "Сохранение..." : "Сменить пароль", !_busy, async () =>
                 {
                     if (_password != _passwordConfirm)
@@ -198,9 +198,9 @@ public sealed class PasswordRecoveryWindow : Window
         return GlassWrap(box);
     }
 
-    private static Border Pwd(Action<string> set)
+    private static Border Pwd(string value, Action<string> set)
     {
-        var box = new PasswordBox { FontSize = 15 };
+        var box = new PasswordBox { Password = value, FontSize = 15 };
         box.PasswordChanged += (_, _) => set(box.Password);
         return GlassWrap(box);
     }

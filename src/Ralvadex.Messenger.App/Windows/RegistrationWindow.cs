@@ -196,6 +196,7 @@ public sealed class RegistrationWindow : Window
                         {
                             _loginUin = v.LoginUin?.ToString() ?? v.User?.Uin?.ToString() ?? "";
                             _step = Step.Profile;
+                            _hint = "";
                         }
                         else
                         {
