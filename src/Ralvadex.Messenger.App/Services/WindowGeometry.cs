@@ -149,8 +149,9 @@ public sealed class ChatWindowGeometry
 
     public void Clamp()
     {
-        Width = Math.Clamp(Width, Math.Min(360, System.Windows.SystemParameters.WorkArea.Width), System.Windows.SystemParameters.WorkArea.Width);
-        Height = Math.Clamp(Height, Math.Min(400, System.Windows.SystemParameters.WorkArea.Height), System.Windows.SystemParameters.WorkArea.Height);
+        var wa = System.Windows.SystemParameters.WorkArea;
+        Width = Math.Clamp(Width, Math.Min(360, wa.Width), wa.Width);
+        Height = Math.Clamp(Height, Math.Min(400, wa.Height), wa.Height);
     }
 }
 
